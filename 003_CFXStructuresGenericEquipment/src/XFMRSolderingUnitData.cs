@@ -1,0 +1,10 @@
+using CFX;
+
+namespace CFX.Structures.GenericEquipment;
+
+/// <summary>
+/// Transformer soldering per-unit data relies on the zone lists.
+/// </summary>
+public class XFMRSolderingUnitData : GenericUnitData
+{
+}

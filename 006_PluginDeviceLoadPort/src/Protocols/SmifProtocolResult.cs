@@ -1,0 +1,20 @@
+namespace Plugin.Device.LoadPort.Protocols;
+
+/// <summary>SMIF 指令/查询的协议层结果。</summary>
+public sealed record SmifProtocolResult(SmifProtocolStatus Status, string Detail = "")
+{
+    /// <summary>
+    /// Only Ok counts as success; Rejected, Timeout and CommunicationError are all failures.
+    /// </summary>
+    public bool Success => Status == SmifProtocolStatus.Ok;
+
+    public static SmifProtocolResult Ok(string detail = "") => new(SmifProtocolStatus.Ok, detail);
+}
+
+public enum SmifProtocolStatus
+{
+    Ok,                 // 设备回 INF 回执
+    Rejected,           // 设备回 NAK
+    Timeout,            // 在指定时间内未收到预期回执
+    CommunicationError, // 发送失败
+}

@@ -1,0 +1,24 @@
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using SDM.Communication.Contracts.Abstractions;
+using SDM.Communication.Contracts.Results;
+using SDM.Communication.Contracts.Subscriptions;
+using SDM.Communication.Plc;
+using SDM.Plugin;
+
+namespace Plugin.Platform.Communication.Services
+{
+    /// <summary>
+    /// Connects and disconnects channels by name and reports per-channel connection state.
+    /// </summary>
+    public interface IPlcSessionManager
+    {
+        Task ConnectAsync(string channelName);
+        Task DisconnectAsync(string channelName);
+        bool IsConnected(string channelName);
+        /// <summary>
+        /// Returns a channel that the caller requires to be available.
+        /// </summary>
+        IPlcChannel GetRequiredChannel(string channelName);
+    }
+}
