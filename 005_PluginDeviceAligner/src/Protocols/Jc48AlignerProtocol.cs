@@ -104,10 +104,10 @@ public sealed class Jc48AlignerProtocol
             return null;
         }
         // Removes the reply header, including the trailing E, and the line terminators; anything
-        // left that is not an integer yields null.
+        // left that is not a hex number yields null.
         var codeStr = raw.Replace(">" + Prefix + "E", string.Empty).Replace(">", string.Empty)
             .Replace("\r", string.Empty).Replace("\n", string.Empty).Trim();
-        if (!int.TryParse(codeStr, out var code))
+        if (!int.TryParse(codeStr, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var code))
         {
             return null;
         }
@@ -231,4 +231,13 @@ public sealed record AlignerProtocolResult(AlignerProtocolStatus Status, string 
     public bool Success => Status == AlignerProtocolStatus.Ok;
 
     public static AlignerProtocolResult Ok(string detail = "") => new(AlignerProtocolStatus.Ok, detail);
+
+    /// <summary>设备执行错误。</summary>
+    public static AlignerProtocolResult DeviceError(string detail) => new(AlignerProtocolStatus.DeviceError, detail);
+
+    /// <summary>超时未完成。</summary>
+    public static AlignerProtocolResult Timeout(string detail) => new(AlignerProtocolStatus.Timeout, detail);
+
+    /// <summary>通信异常。</summary>
+    public static AlignerProtocolResult CommunicationError(string detail) => new(AlignerProtocolStatus.CommunicationError, detail);
 }

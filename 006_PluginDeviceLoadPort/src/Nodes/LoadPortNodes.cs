@@ -5,44 +5,8 @@ using Plugin.Device.LoadPort.Services;
 using SDM.Core.Abstractions;
 using SDM.Flow.Abstractions;
 using SDM.Flow.Models;
-using SDM.Plugin.Abstractions;
 
 namespace Plugin.Device.LoadPort.Nodes;
-
-/// <summary>
-/// LoadPort 节点共用的设备解析基类，集中解析按 DeviceId 绑定的 LoadPort。
-/// </summary>
-public abstract class LoadPortNodeBase : FlowNodeBase
-{
-        private readonly ILoadPortRegistry _registry;
-
-        protected LoadPortNodeBase(ILogService? logger = null, ILoadPortRegistry? registry = null) : base(logger)
-        {
-                // Without an injected registry, nodes fall back to the shared default instance, so
-                // nodes built this way all resolve against the same registry.
-                _registry = registry ?? DefaultLoadPortRegistry.Instance;
-        }
-
-    /// <summary>
-    /// 解析 LoadPort；解析失败时返回带 Fail 分支的失败结果。
-    /// </summary>
-    protected SDM.EqpSemi.Devices.ILoadPort? ResolveLoadPort(out FlowNodeResult failure)
-    {
-        // The out parameter must be assigned on every path. This default value is only meaningful
-        // when the method returns null.
-        failure = Failure();
-        var loadPort = _registry.Find(DeviceId);
-        if (loadPort is null)
-        {
-            // The branch key is passed explicitly as null here, unlike the other Failure calls in
-            // these nodes, which use the default.
-            failure = Failure($"未解析到 LoadPort：{DeviceId}", branchKey: null);
-            return null;
-        }
-
-        return loadPort;
-    }
-}
 
 [FlowNode("LoadPortClose", FlowNodeGroup.Load, "载具关盒", Icon = "LoadPort", IconAsset = "NodeAction.png")]
 public sealed class LoadPortCloseNode : LoadPortNodeBase

@@ -10,11 +10,3 @@ public sealed record SmifProtocolResult(SmifProtocolStatus Status, string Detail
 
     public static SmifProtocolResult Ok(string detail = "") => new(SmifProtocolStatus.Ok, detail);
 }
-
-public enum SmifProtocolStatus
-{
-    Ok,                 // 设备回 INF 回执
-    Rejected,           // 设备回 NAK
-    Timeout,            // 在指定时间内未收到预期回执
-    CommunicationError, // 发送失败
-}
