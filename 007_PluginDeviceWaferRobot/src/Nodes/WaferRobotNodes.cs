@@ -13,12 +13,12 @@ public abstract class WaferRobotNodeBase : FlowNodeBase
     [Param(Label = "设备ID", Group = "设备", Order = 0, Required = true)]
     public string DeviceId { get; set; } = string.Empty;
 
-    protected WaferRobotNodeBase(ILogService logger, IWaferRobotRegistry registry) : base(logger)
+    protected WaferRobotNodeBase(ILogService? logger, IWaferRobotRegistry? registry) : base(logger)
     {
         Registry = registry;
     }
 
-    protected IWaferRobotRegistry Registry { get; }
+    protected IWaferRobotRegistry? Registry { get; }
 
     /// <summary>
     /// On failure returns null with a failure result to return as-is; on success the failure is

@@ -1,4 +1,4 @@
-using BRAVANIA.EqpSemi.Devices;
+using SDM.EqpSemi.Devices;
 
 namespace Plugin.Device.WaferRobot.Services;
 

@@ -709,6 +709,13 @@ namespace LanneliaCommunication.Enthernet.Ftp
                 }
             }
 
+            if (!string.IsNullOrEmpty( result.ErrorMessage ))
+            {
+                transferTask.CloseCommunication( );
+                CloseFtpClient( pipeTcpNet );
+                return new OperateResult( result.ErrorMessage );
+            }
+
             OperateResult<byte[]> okResult = ReceiveHelper( pipeTcpNet );
             if (!okResult.IsSuccess)
             {

@@ -70,7 +70,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 				}
 				parts.Add( part );
 			}
-			return "\\" + string.Join( "\\", parts );
+			return System.IO.Path.DirectorySeparatorChar + string.Join( System.IO.Path.DirectorySeparatorChar.ToString( ), parts );
 		}
 
 		/// <summary>
@@ -83,7 +83,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 		{
 			string currentDirectory = CurrentDirectory;
 			if (string.IsNullOrEmpty( currentDirectory )) currentDirectory = "/";
-			if (fileName.StartsWith( "/" )) fileName = fileName.Substring( 1 );
+			if (fileName.StartsWith( "/" )) currentDirectory = "/";
 
 			return basePath + NormalizeVirtualPath( currentDirectory + "/" + fileName );
 		}
