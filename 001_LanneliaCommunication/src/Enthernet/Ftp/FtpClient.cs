@@ -675,8 +675,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             if (!pasvResult.IsSuccess) return OperateResult.CreateFailedResult<string>( pasvResult );
             PipeTcpNet transferTask = pasvResult.Content;
 
-            // Size is left at 0 for uploads, so progress callbacks receive 0 as their second
-            // argument.
+            // Size is taken from the local file once it is opened for the transfer.
             FtpFileResult result = new FtpFileResult
             {
                 PipeTcpNet = transferTask,
@@ -742,6 +741,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                     // that into ErrorMessage.
                     using (FileStream fs = new FileStream( result.Files[0].Name, FileMode.Open, FileAccess.Read ))
                     {
+                        result.Files[0].Size = fs.Length;
                         while (true)
                         {
                             int count = fs.Read( sendBytes, 0, sendBytes.Length );
