@@ -714,6 +714,7 @@ namespace TalsaZa{
                                     jj += Frame_buffer[i].Data[j * 3 + 7];
                                     f[j] = jj / 1000f;
                                 }
+                                Frame_buffer.RemoveAt(i);
                                 return f;
                             }
                         }
@@ -828,6 +829,7 @@ namespace TalsaZa{
                                         RM.Str = "India"; break;
                                 }
                                 RM.IsBelievable = true;
+                                Frame_buffer.RemoveAt(i);
                                 return RM;
                             }
                         }
@@ -928,6 +930,7 @@ namespace TalsaZa{
                                 _Gen2.BL = (byte)(Frame_buffer[i].Data[7] & 0x0F);
                                 _Gen2.Ta = (byte)(Frame_buffer[i].Data[8] >> 4);
                                 _Gen2.IsBelievable = true;
+                                Frame_buffer.RemoveAt(i);
                                 return _Gen2;
                             }
                         }
@@ -2348,6 +2351,7 @@ namespace TalsaZa{
             DateTime LastTime = DateTime.Now;
             FrameTimeOutClear(5000);
             Delay(10);
+            time += 100;
             int ii = 0;
             while (ii <= time)
             {
@@ -2456,6 +2460,7 @@ namespace TalsaZa{
             DateTime LastTime = DateTime.Now;
             FrameTimeOutClear(5000);
             Delay(10);
+            time += 100;
             int ii = 0;
             while (ii <= time)
             {
@@ -2721,6 +2726,7 @@ namespace TalsaZa{
             DateTime LastTime = DateTime.Now;
             FrameTimeOutClear(5000);
             Delay(10);
+            time += 100;
             int ii = 0;
             while (ii <= time)
             {
@@ -2822,6 +2828,7 @@ namespace TalsaZa{
             DateTime LastTime = DateTime.Now;
             FrameTimeOutClear(5000);
             Delay(10);
+            time += 100;
             int ii = 0;
             while (ii <= time)
             {
@@ -2953,9 +2960,8 @@ namespace TalsaZa{
                     {
                         StatusCode = Frame_buffer[i].Data[4];
                         // An 0xA1 record starts at Data[5] because these frames have no tag-count
-                        // byte. Shift 4 is passed here, and the same shift is used below to size
-                        // the data.
-                        if (Frame_buffer[i].Data[4] == 0 && TagRecordEnd(Frame_buffer[i], 5, 4) >= 0)
+                        // byte. Shift 3 as for 0xA2: the data-length field counts bits.
+                        if (Frame_buffer[i].Data[4] == 0 && TagRecordEnd(Frame_buffer[i], 5, 3) >= 0)
                         {
                             TagInfo TF = new TagInfo();
                             int index = 5;
@@ -2974,12 +2980,10 @@ namespace TalsaZa{
                             }
                             TF.EPC = aa;
                             TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
-                            // The trailing data is read only to advance the index; TF.Data is not
-                            // filled on this path.
                             int k2 = Frame_buffer[i].Data[index++] << 8;
                             k2 += Frame_buffer[i].Data[index++];
-                            k2 >>= 4;
-                            byte[] bb = new byte[k2];
+                            k2 >>= 3;
+                            byte[] bb = TF.Data = new byte[k2];
                             for (int k = 0; k < k2; k++)
                             {
                                 bb[k] = Frame_buffer[i].Data[index++];

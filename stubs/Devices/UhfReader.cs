@@ -7,7 +7,6 @@
 // reads, writes, block-writes and erases their memory, locks them (Gen2 lock mask and action) and
 // kills them. Continuous inventories stream tag frames until stopped. What it refuses gets the
 // status the client's StatusCodeTranslate names.
-using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 
@@ -18,9 +17,9 @@ public sealed class UhfReader : IDeviceMode, IDisposable
     private readonly object _gate = new();
     private TcpListener? _listener;
     private FileStream? _serialStream;
-    private CancellationTokenSource? _cts;
+    private volatile bool _stopped;
 
-    public string Name => "UhfReader";
+    public string Name => "uhf-reader";
     public string Usage => "[--port 6100] [--serial /tmp/uhfB]";
 
     /// <summary>Inventory round period of the streamed and timed inventories.</summary>
@@ -33,7 +32,6 @@ public sealed class UhfReader : IDeviceMode, IDisposable
         (916800, 920800), (920000, 926000), (865000, 867000),
     ];
 
-    private byte _antennaMode = 1;
     private List<byte> _antennas = [1];
     private readonly int[] _power = [3000, 3000, 3000, 3000, 3000, 3000, 3000, 3000];
     private byte _region = 6;
@@ -104,43 +102,45 @@ public sealed class UhfReader : IDeviceMode, IDisposable
     /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the bound port.</summary>
     public int Start(int port = 0)
     {
-        _cts = new CancellationTokenSource();
         _listener = new TcpListener(IPAddress.Loopback, port);
         _listener.Start();
-        _ = AcceptLoopAsync(_listener, _cts.Token);
+        var listener = _listener;
+        Spawn(() =>
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); }
+                catch (Exception) { return; }
+                client.NoDelay = true;
+                Spawn(() => { using (client) Serve(client.GetStream()); });
+            }
+        });
         return ((IPEndPoint)_listener.LocalEndpoint).Port;
     }
 
-    /// <summary>Serves the serial device at path (one end of a pty pair) at 115200 8N1.</summary>
+    /// <summary>Serves the serial device at path (one end of a pty pair that socat keeps raw).</summary>
     public void StartSerial(string path)
     {
-        _cts = new CancellationTokenSource();
         _serialStream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 0);
-        _ = ServeAsync(_serialStream, _cts.Token);
+        var stream = _serialStream;
+        Spawn(() => Serve(stream));
     }
 
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
-            catch (Exception) { return; }
-            client.NoDelay = true;
-            _ = ServeAsync(client.GetStream(), ct).ContinueWith(_ => client.Dispose());
-        }
-    }
+    // Blocking I/O on threads of its own: the client polls for each reply in a window of about
+    // 100 ms, which a busy thread pool would miss.
+    private static void Spawn(Action body) => new Thread(() => body()) { IsBackground = true }.Start();
 
-    private async Task ServeAsync(Stream stream, CancellationToken ct)
+    private void Serve(Stream stream)
     {
         var link = new Link(stream);
         var pending = new List<byte>();
         var buffer = new byte[1024];
         try
         {
-            while (!ct.IsCancellationRequested)
+            while (!_stopped)
             {
-                var n = await stream.ReadAsync(buffer, ct);
+                var n = stream.Read(buffer);
                 if (n == 0) return;
                 pending.AddRange(buffer.AsSpan(0, n));
                 while (pending.Count >= 6)
@@ -153,24 +153,22 @@ public sealed class UhfReader : IDeviceMode, IDisposable
                     if (pending[len - 1] != 0x0D || pending[len - 2] != xor) { pending.RemoveAt(0); continue; }
                     var frame = pending.GetRange(0, len).ToArray();
                     pending.RemoveRange(0, len);
-                    System.IO.File.AppendAllText("/tmp/uhf-trace.log", $"{DateTime.Now:HH:mm:ss.fff} rx {frame[3]:X2} tid {Environment.CurrentManagedThreadId} pool {ThreadPool.ThreadCount} pend {ThreadPool.PendingWorkItemCount}\n");
-                    await AnswerAsync(link, frame[3], frame[4..^2]);
-                    System.IO.File.AppendAllText("/tmp/uhf-trace.log", $"{DateTime.Now:HH:mm:ss.fff} done {frame[3]:X2}\n");
+                    Answer(link, frame[3], frame[4..^2]);
                 }
             }
         }
-        catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException or InvalidOperationException) { }
-        finally { await link.StopAsync(); }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException) { }
+        finally { link.Stop(); }
     }
 
-    /// <summary>One connection: writes are serialized, and at most one inventory streams on it.</summary>
+    /// <summary>One connection: writes are serialized, and at most one inventory runs on it.</summary>
     private sealed class Link(Stream stream)
     {
-        private readonly SemaphoreSlim _write = new(1, 1);
+        private readonly object _write = new();
         private CancellationTokenSource? _run;
-        private Task _task = Task.CompletedTask;
+        private Thread? _thread;
 
-        public async Task SendAsync(byte cmd, byte status, byte[]? data = null)
+        public void Send(byte cmd, byte status, byte[]? data = null)
         {
             data ??= [];
             var f = new byte[data.Length + 7];
@@ -178,58 +176,55 @@ public sealed class UhfReader : IDeviceMode, IDisposable
             data.CopyTo(f, 5);
             for (var i = 2; i < f.Length - 2; i++) f[^2] ^= f[i];
             f[^1] = 0x0D;
-            await _write.WaitAsync();
-            try { await stream.WriteAsync(f); }
-            finally { _write.Release(); }
+            lock (_write) stream.Write(f);
         }
 
-        public void Run(Func<CancellationToken, Task> body)
+        public void Run(Action<CancellationToken> body)
         {
             _run = new CancellationTokenSource();
             var token = _run.Token;
-            _task = Task.Run(async () =>
+            _thread = new Thread(() =>
             {
-                try { await body(token); }
-                catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException) { }
-            });
+                try { body(token); }
+                catch (Exception e) when (e is IOException or ObjectDisposedException) { }
+            }) { IsBackground = true };
+            _thread.Start();
         }
 
-        public async Task StopAsync()
+        public void Stop()
         {
             _run?.Cancel();
-            await _task;
+            _thread?.Join();
         }
     }
 
-    private async Task AnswerAsync(Link link, byte cmd, byte[] p)
+    private void Answer(Link link, byte cmd, byte[] p)
     {
         try
         {
             switch (cmd)
             {
                 case 0x12:
-                    await link.StopAsync();
-                    lock (_gate) _streaming = false;
-                    await link.SendAsync(cmd, 0);
+                    link.Stop();
+                    link.Send(cmd, 0);
                     return;
                 case 0x02 or 0xA2 or 0xA4:
-                    await link.StopAsync();
+                    link.Stop();
                     StartInventory(link, cmd, p, Time(p), timed: true);
                     return;
                 case 0x11 or 0xA1 or 0xA3:
-                    await link.StopAsync();
-                    var time = Time(p);
-                    StartInventory(link, cmd, p, time, timed: false);
-                    await link.SendAsync(cmd, 0);
+                    link.Stop();
+                    StartInventory(link, cmd, p, Time(p), timed: false);
+                    link.Send(cmd, 0);
                     return;
             }
             byte[] data;
             lock (_gate) data = Answer(cmd, p);
-            await link.SendAsync(cmd, 0, data);
+            link.Send(cmd, 0, data);
         }
         catch (Fault f)
         {
-            await link.SendAsync(cmd, f.Code);
+            link.Send(cmd, f.Code);
         }
     }
 
@@ -248,7 +243,6 @@ public sealed class UhfReader : IDeviceMode, IDisposable
             case 0x41:
                 if (p.Length < 2 || p[0] is not (1 or 2) || (p[0] == 1 && p.Length != 2)) throw new Fault(0x10);
                 if (p[1..].Any(a => a is < 1 or > 4)) throw new Fault(0x77);
-                _antennaMode = p[0];
                 _antennas = p[1..].ToList();
                 return [];
             case 0x71:
@@ -447,7 +441,7 @@ public sealed class UhfReader : IDeviceMode, IDisposable
         var area = o;
         if (access) lock (_gate) Area(p, ref area);
         lock (_gate) _streaming = true;
-        link.Run(async ct =>
+        link.Run(ct =>
         {
             var start = Environment.TickCount64;
             var seen = false;
@@ -455,12 +449,10 @@ public sealed class UhfReader : IDeviceMode, IDisposable
             {
                 do
                 {
-                    System.IO.File.AppendAllText("/tmp/uhf-trace.log", $"{DateTime.Now:HH:mm:ss.fff} round {cmd:X2}\n");
                     var records = new List<byte[]>();
                     lock (_gate)
                     {
-                        var at = 2;
-                        if (access) at = 6;
+                        var at = access ? 6 : 2;
                         foreach (var tag in Select(p, ref at, absent))
                         {
                             var record = Record(tag);
@@ -482,12 +474,12 @@ public sealed class UhfReader : IDeviceMode, IDisposable
                     seen |= records.Count > 0;
                     if (timed)
                     {
-                        if (records.Count > 0) await link.SendAsync(cmd, 0, [(byte)records.Count, .. records.SelectMany(r => r)]);
+                        if (records.Count > 0) link.Send(cmd, 0, [(byte)records.Count, .. records.SelectMany(r => r)]);
                     }
-                    else foreach (var record in records) await link.SendAsync(cmd == 0x11 ? (byte)0x01 : cmd, 0, record);
-                    await Task.Delay(RoundMs, ct);
+                    else foreach (var record in records) link.Send(cmd == 0x11 ? (byte)0x01 : cmd, 0, record);
+                    if (ct.WaitHandle.WaitOne(RoundMs)) return;
                 } while ((time == 0 && !timed) || Environment.TickCount64 - start < time);
-                if (timed && !seen) await link.SendAsync(cmd, 0x40);
+                if (timed && !seen) link.Send(cmd, 0x40);
             }
             finally { lock (_gate) _streaming = false; }
         });
@@ -502,7 +494,7 @@ public sealed class UhfReader : IDeviceMode, IDisposable
 
     public void Dispose()
     {
-        _cts?.Cancel();
+        _stopped = true;
         _listener?.Stop();
         _serialStream?.Dispose();
     }
