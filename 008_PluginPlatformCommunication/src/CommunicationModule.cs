@@ -7,15 +7,15 @@ using Microsoft.Extensions.DependencyInjection;
 using Prism.Ioc;
 using Prism.Modularity;
 
-using BRAVANIA.Communication.Abstractions;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Equipment.Operation;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Plugin.SDK;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Plugin.Wpf;
-using BRAVANIA.UI.Foundation;
-using BRAVANIA.UI.Foundation.Localization;
+using SDM.Communication.Abstractions;
+using SDM.Core.Abstractions;
+using SDM.Equipment.Operation;
+using SDM.Flow.Abstractions;
+using SDM.Plugin.SDK;
+using SDM.Plugin.SDK.Registration;
+using SDM.Plugin.Wpf;
+using SDM.UI.Foundation;
+using SDM.UI.Foundation.Localization;
 
 using Plugin.Platform.Communication.Services;
 
@@ -55,7 +55,7 @@ public class CommunicationModule : IModule
     private void ConfigureManual(IServiceCollection services)
     {
         services.AddSingleton<CommunicationRuntimeParticipant>();
-        services.AddSingletonAlias<IBravaniaRuntimeParticipant, CommunicationRuntimeParticipant>();
+        services.AddSingletonAlias<ISdmRuntimeParticipant, CommunicationRuntimeParticipant>();
 
         SettingViewDef commCfgDef = new()
         {
@@ -76,14 +76,14 @@ public class CommunicationModule : IModule
     }
 }
 
-internal sealed class CommunicationRuntimeParticipant : IBravaniaRuntimeParticipant
+internal sealed class CommunicationRuntimeParticipant : ISdmRuntimeParticipant
 {
-    private readonly BRAVANIA.Core.Abstractions.ICommService _commService;
-    private readonly BRAVANIA.Core.Abstractions.ILogService _logger;
+    private readonly SDM.Core.Abstractions.ICommService _commService;
+    private readonly SDM.Core.Abstractions.ILogService _logger;
 
     public CommunicationRuntimeParticipant(
-        BRAVANIA.Core.Abstractions.ICommService commService,
-        BRAVANIA.Core.Abstractions.ILogService logger)
+        SDM.Core.Abstractions.ICommService commService,
+        SDM.Core.Abstractions.ILogService logger)
     {
         _commService = commService;
         _logger = logger;

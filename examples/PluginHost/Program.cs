@@ -12,6 +12,8 @@ internal static class Program
     {
         ["node"] = NodeCommands.RunAsync,
         ["nodes"] = NodeCommands.ListAsync,
+        ["plc"] = PlcCommands.RunAsync,
+        ["comm"] = CommCommands.RunAsync,
     };
 
     public static async Task<int> Main(string[] args)

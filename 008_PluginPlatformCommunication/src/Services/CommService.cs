@@ -40,6 +40,7 @@ public class CommService : ICommService, IDisposable
     private readonly IMachineDocument _document;
     private string? _defaultChannelKey;
     private bool _channelDefinitionsLoaded;
+    private bool _channelDefinitionsChanged;
     private bool _disposed;
 
     /// <summary>
@@ -161,6 +162,7 @@ public class CommService : ICommService, IDisposable
             SetDefaultChannel(normalizedKey);
         }
 
+        _channelDefinitionsChanged = true;
         _logger?.Debug($"已保存通道定义: {normalizedKey}");
     }
 
@@ -177,6 +179,8 @@ public class CommService : ICommService, IDisposable
         {
             return false;
         }
+
+        _channelDefinitionsChanged = true;
 
         try
         {
@@ -228,6 +232,12 @@ public class CommService : ICommService, IDisposable
     {
         ct.ThrowIfCancellationRequested();
         EnsureChannelDefinitionsLoaded();
+        // Only definitions changed through this service since the load are written, so what the
+        // settings editor saved in the meantime is not overwritten with the loaded set.
+        if (!_channelDefinitionsChanged)
+        {
+            return Task.CompletedTask;
+        }
 
         var edit = _document.BeginEdit();
         var oldComm = edit.Definition.Communication;
@@ -257,6 +267,7 @@ public class CommService : ICommService, IDisposable
             DefaultChannel = savedDefaultChannel
         };
         _document.Save(edit);
+        _channelDefinitionsChanged = false;
         _logger?.Info($"已保存通信通道定义: {combined.Count} 个");
         return Task.CompletedTask;
     }
@@ -518,6 +529,7 @@ public class CommService : ICommService, IDisposable
             }
 
             _channelDefinitionsLoaded = true;
+            _channelDefinitionsChanged = false;
 
             _logger?.Info($"已加载通信通道定义: {_channelDefinitions.Count} 个");
         }
@@ -573,6 +585,7 @@ public class CommService : ICommService, IDisposable
         {
             RemoteHost = uri.Host,
             RemotePort = port,
+            ConnectTimeoutMs = ParsePositiveIntOption(options, "connectTimeoutMs", defaultTimeoutMs),
             ReceiveTimeoutMs = receiveTimeoutMs,
             SendTimeoutMs = sendTimeoutMs,
             EnableAutoReconnect = false
@@ -670,6 +683,8 @@ public class CommService : ICommService, IDisposable
             "handshake",
             "slave",
             "timeoutMs",
+            "sleepTime",
+            "isStringReverse",
             "addressStartWithZero",
             "dataFormat",
             "rtsEnable");
@@ -686,6 +701,8 @@ public class CommService : ICommService, IDisposable
             SlaveId = (byte)ParseRangeIntOption(options, "slave", 1, 1, 247),
             TimeoutMs = receiveTimeoutMs,
             RtsEnable = ParseBoolOption(options, "rtsEnable", true),
+            SleepTime = ParsePositiveIntOption(options, "sleepTime", 50),
+            IsStringReverse = ParseBoolOption(options, "isStringReverse", false),
             AddressStartWithZero = ParseBoolOption(options, "addressStartWithZero", true),
             DataFormat = options.TryGetValue("dataFormat", out var dataFormatStr) ? dataFormatStr : "CDAB",
         };
@@ -930,9 +947,10 @@ public class CommService : ICommService, IDisposable
     /// </summary>
     private static string ParseSerialPortName(Uri uri)
     {
+        // A device path of several segments, such as serial:///tmp/ttyA, keeps its leading '/'.
         var rawPortName = !string.IsNullOrWhiteSpace(uri.Host)
             ? Uri.UnescapeDataString(uri.Host)
-            : Uri.UnescapeDataString(uri.AbsolutePath.Trim('/'));
+            : Uri.UnescapeDataString(uri.Segments.Length > 2 ? uri.AbsolutePath.TrimEnd('/') : uri.AbsolutePath.Trim('/'));
 
         if (string.IsNullOrWhiteSpace(rawPortName))
         {

@@ -1,8 +1,5 @@
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using SDM.Communication.Contracts.Abstractions;
-using SDM.Communication.Contracts.Results;
-using SDM.Communication.Contracts.Subscriptions;
 using SDM.Communication.Plc;
 using SDM.Plugin;
 

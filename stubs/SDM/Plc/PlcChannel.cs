@@ -111,19 +111,21 @@ public sealed class TcpPlcChannel : IPlcChannel
         lock (_sync)
         {
             Close();
+            // A blocking connect on its own thread, so the timeout holds even when the thread pool is busy.
             var client = new TcpClient();
-            try
+            Exception? error = null;
+            var connect = new Thread(() =>
             {
-                if (!client.ConnectAsync(_options.Host, _options.Port).Wait(_options.ConnectTimeoutMs))
-                {
-                    client.Dispose();
-                    return new OperateResult($"连接 {_options.Host}:{_options.Port} 超时");
-                }
-            }
-            catch (Exception ex)
+                try { client.Connect(_options.Host, _options.Port); }
+                catch (Exception ex) { error = ex; }
+            }) { IsBackground = true };
+            connect.Start();
+            if (!connect.Join(_options.ConnectTimeoutMs) || error != null)
             {
                 client.Dispose();
-                return new OperateResult($"连接 {_options.Host}:{_options.Port} 失败: {ex.GetBaseException().Message}");
+                return new OperateResult(error == null
+                    ? $"连接 {_options.Host}:{_options.Port} 超时"
+                    : $"连接 {_options.Host}:{_options.Port} 失败: {error.Message}");
             }
 
             client.ReceiveTimeout = _options.ReceiveTimeoutMs;

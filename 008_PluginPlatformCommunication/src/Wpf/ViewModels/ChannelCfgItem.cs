@@ -247,8 +247,8 @@ public sealed partial class ChannelCfgItem : SDM.UI.Foundation.Mvvm.ObservableOb
         ProtocolType.Plc => $"plc://{Host}:{Port}?driver={DriverKey}",
         ProtocolType.Tcp => $"tcp://{Host}:{Port}?connectTimeoutMs={ConnectTimeoutMs}&receiveTimeoutMs={ReceiveTimeoutMs}&sendTimeoutMs={SendTimeoutMs}",
         ProtocolType.Com => $"serial://{PortName}?baud={BaudRate}&data={DataBits}&stop={StopBits}&parity={Parity}&handshake={Handshake}&readTimeoutMs={ReadTimeoutMs}&writeTimeoutMs={WriteTimeoutMs}",
-        ProtocolType.ModbusTcp => $"modbus-tcp://{Host}:{Port}?slave={UnitId}&timeoutMs={ModbusTimeoutMs}&byteOrder={ByteOrder}&pollingInterval={PollingIntervalMs}&maxRetries={MaxRetries}&sleepTime={SleepTime}&isStringReverse={IsStringReverse}&isCheckMessageId={IsCheckMessageId}&addressStartWithZero={AddressStartWithZero}&dataFormat={DataFormat}",
-        ProtocolType.ModbusRtu => $"modbus-rtu://{PortName}?baud={BaudRate}&data={DataBits}&stop={StopBits}&parity={Parity}&handshake={Handshake}&slave={UnitId}&timeoutMs={ModbusTimeoutMs}&byteOrder={ByteOrder}&pollingInterval={PollingIntervalMs}&maxRetries={MaxRetries}&sleepTime={SleepTime}&isStringReverse={IsStringReverse}&isCheckMessageId={IsCheckMessageId}&addressStartWithZero={AddressStartWithZero}&dataFormat={DataFormat}",
+        ProtocolType.ModbusTcp => $"modbus-tcp://{Host}:{Port}?slave={UnitId}&timeoutMs={ModbusTimeoutMs}&sleepTime={SleepTime}&isStringReverse={IsStringReverse}&isCheckMessageId={IsCheckMessageId}&addressStartWithZero={AddressStartWithZero}&dataFormat={DataFormat}",
+        ProtocolType.ModbusRtu => $"modbus-rtu://{PortName}?baud={BaudRate}&data={DataBits}&stop={StopBits}&parity={Parity}&handshake={Handshake}&slave={UnitId}&timeoutMs={ModbusTimeoutMs}&sleepTime={SleepTime}&isStringReverse={IsStringReverse}&addressStartWithZero={AddressStartWithZero}&dataFormat={DataFormat}",
         _ => string.Empty,
     };
 

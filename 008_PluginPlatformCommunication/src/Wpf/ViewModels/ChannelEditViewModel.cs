@@ -1,5 +1,6 @@
 using Plugin.Platform.Communication.Models;
 using Plugin.Platform.Communication.Services;
+using SDM.Communication.Plc;
 using SDM.UI.Foundation.Localization;
 using SDM.UI.Foundation.Mvvm;
 using System.Collections.ObjectModel;
@@ -235,8 +236,16 @@ public sealed class ChannelEditViewModel : ObservableObject
             // ── 通过共享通讯中心执行连接测试 ──
             if (_commService is null) throw new InvalidOperationException("通讯服务未启动，无法测试连接。");
             // Elapsed time covers only the connection test call, since the stopwatch stops right
-            // after it.
-            await _commService.TestConnectionAsync(Channel.BuildConnectionString());
+            // after it. A PLC channel is not a CommService channel: it is tried through the PLC
+            // client factory with the options the PLC channel resolver reads from the same fields.
+            if (Channel.ProtocolType == ProtocolType.Plc)
+            {
+                using var plc = new PlcClientFactory().CreateChannel(Channel.DriverKey, new PlcConnectionOptions { DriverKey = Channel.DriverKey, Host = Channel.Host, Port = Channel.Port, ConnectTimeoutMs = Channel.ConnectTimeoutMs, ReceiveTimeoutMs = Channel.ReceiveTimeoutMs, Station = Channel.Station, Rack = Channel.Rack, Slot = Channel.Slot, CpuType = Channel.CpuType });
+                var connected = await Task.Run(plc.Connect);
+                if (!connected.IsSuccess) throw new InvalidOperationException(connected.Message);
+            }
+            else
+                await _commService.TestConnectionAsync(Channel.BuildConnectionString());
             sw.Stop();
 
             TestResult = true;

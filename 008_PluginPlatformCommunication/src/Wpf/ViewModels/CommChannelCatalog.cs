@@ -7,13 +7,10 @@ using SDM.Core.Cfg;
 using SDM.Core.Cfg.Options;
 using SDM.Core.Hardware;
 using SDM.Machine.Configuration;
-using SDM.Plugin.Wpf.Extensions;
 using SDM.UI.Controls.ResourceEditing;
 using SDM.UI.Foundation.Localization;
 
 using Plugin.Platform.Communication.Services;
-using Plugin.Platform.Communication.Wpf.Extensions;
-using Plugin.Platform.Communication.Wpf.Models;
 using Plugin.Platform.Communication.Wpf.Views;
 
 namespace Plugin.Platform.Communication.Wpf.ViewModels;
@@ -263,8 +260,8 @@ public sealed class CommChannelCatalog : IResourceEditingCatalog<ChannelCfgItem>
     private static bool SupportsCommServiceProtocol(ChannelCfgItem channel) =>
         channel.ProtocolType is
             ProtocolType.Tcp or
-            ProtocolType.Udp or
-            ProtocolType.Serial or ProtocolType.MitsuFxSt;
+            ProtocolType.Com or
+            ProtocolType.ModbusTcp or ProtocolType.ModbusRtu;
 
     /// <summary>
     /// Returns the default when the key is missing or the text does not parse as a member of the

@@ -4,7 +4,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using Microsoft.Extensions.Logging;
 
 using SDM.Communication.Modbus;
 using SDM.Core.Abstractions;

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Plugin.Platform.Communication.Models;
 using Plugin.Platform.Communication.Services;
 using System.Text.Json;
-using SDM.UI.Foundation.Dialogs;
 
 namespace Plugin.Platform.Communication.Wpf.ViewModels;
 

@@ -6,9 +6,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.UI.Foundation.Mvvm;
+using SDM.Core.Abstractions;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Mvvm;
 
 namespace Plugin.Platform.Communication.Wpf.ViewModels;
 

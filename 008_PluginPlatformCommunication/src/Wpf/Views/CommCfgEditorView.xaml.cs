@@ -3,10 +3,10 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using BRAVANIA.UI.Controls;
-using BRAVANIA.UI.Controls.ResourceEditing;
-using BRAVANIA.UI.Foundation;
-using BRAVANIA.UI.Foundation.Localization;
+using SDM.UI.Controls;
+using SDM.UI.Controls.ResourceEditing;
+using SDM.UI.Foundation;
+using SDM.UI.Foundation.Localization;
 using Plugin.Platform.Communication.Wpf.ViewModels;
 
 namespace Plugin.Platform.Communication.Wpf.Views;

@@ -1,9 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using BRAVANIA.UI.Controls;
-using BRAVANIA.UI.Foundation;
-using BRAVANIA.UI.Foundation.Localization;
+using SDM.UI.Controls;
+using SDM.UI.Foundation;
+using SDM.UI.Foundation.Localization;
 using Plugin.Platform.Communication.Wpf.ViewModels;
 
 namespace Plugin.Platform.Communication.Wpf.Views;
