@@ -32,8 +32,8 @@ public sealed class JelWaferRobot : IDeviceMode, IDisposable
     private TcpListener? _listener;
     private CancellationTokenSource? _cts;
 
-    public string Name => "JelRobot";
-    public string Usage => "[--port 5100] [--unit 1] [--cassette N=CONTENTS]... [--move-ms 200]  (CONTENTS: one 0/1/E a slot)";
+    public string Name => "jel-robot";
+    public string Usage => "[--port 10007] [--unit 1] [--cassette N=CONTENTS]... [--move-ms 200]  (CONTENTS: one 0/1/E a slot)";
 
     public int UnitId { get; set; } = 1;
     public int MoveMs { get; set; } = 200;
@@ -52,7 +52,7 @@ public sealed class JelWaferRobot : IDeviceMode, IDisposable
 
     public async Task RunAsync(string[] args, CancellationToken ct)
     {
-        var port = 5100;
+        var port = 10007;
         var cassettes = new List<string>();
         for (var i = 0; i < args.Length; i++)
         {
@@ -65,7 +65,7 @@ public sealed class JelWaferRobot : IDeviceMode, IDisposable
                 default: throw new ArgumentException($"unknown option {args[i]}");
             }
         }
-        if (cassettes.Count == 0) cassettes.Add("1=1111111111111111111111111");
+        if (cassettes.Count == 0) cassettes.AddRange(new[] { "1=1111111111111111111111100", "2=0000000000000000000000000" });
         foreach (var c in cassettes)
         {
             var parts = c.Split('=', 2);
