@@ -2,6 +2,9 @@ using Devices;
 using LanneliaCommunication.Profinet.Inovance;
 using Xunit;
 
+// The FTP tests block pool threads while a transfer waits; the stand-ins answer on pool threads.
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
 namespace LanneliaCommunication.Tests;
 
 /// <summary>InovanceEasyNet against the PLC stand-in on 127.0.0.1, one stand-in per test.</summary>
@@ -10,7 +13,7 @@ public sealed class InovanceEasyNetTests : IDisposable
     private readonly InovanceEasyNetDevice device = new InovanceEasyNetDevice( );
     private readonly InovanceEasyNet plc;
 
-    public InovanceEasyNetTests( ) => plc = new InovanceEasyNet( "127.0.0.1", device.Start( 0 ) ) { ReceiveTimeOut = 2000 };
+    public InovanceEasyNetTests( ) => plc = new InovanceEasyNet( "127.0.0.1", device.Start( 0 ) );
 
     public void Dispose( )
     {
