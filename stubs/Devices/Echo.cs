@@ -1,16 +1,13 @@
 // Stand-in for a plain peer of the TCP and serial debug console (not a real device): every byte it
 // receives, on a TCP connection to 127.0.0.1 or on one end of a socat pty pair, it sends back.
 using System.IO.Ports;
-using System.Net;
-using System.Net.Sockets;
 
 namespace Devices;
 
 public sealed class Echo : IDeviceMode, IDisposable
 {
-    private TcpListener? _listener;
+    private readonly TcpDeviceServer _tcp = new();
     private SerialPort? _serial;
-    private CancellationTokenSource? _cts;
 
     public string Name => "echo";
     public string Usage => "[--port 7000] [--serial /tmp/ttyB]   (give --port, --serial or both)";
@@ -50,39 +47,14 @@ public sealed class Echo : IDeviceMode, IDisposable
     }
 
     /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the bound port.</summary>
-    public int StartTcp(int port = 0)
-    {
-        _cts ??= new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync(_listener, _cts.Token);
-        return ((IPEndPoint)_listener.LocalEndpoint).Port;
-    }
+    public int StartTcp(int port = 0) => _tcp.Start(port, (client, ct) => CopyAsync(client.GetStream(), ct));
 
     /// <summary>Echoes on a serial device (one end of a pty pair).</summary>
     public void StartSerial(string path, int baud = 9600)
     {
-        _cts ??= new CancellationTokenSource();
         _serial = new SerialPort(path, baud);
         _serial.Open();
-        _ = CopyAsync(_serial.BaseStream, _cts.Token);
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
-            catch (Exception) { return; }
-            _ = ServeAsync(client, ct);
-        }
-    }
-
-    private static async Task ServeAsync(TcpClient client, CancellationToken ct)
-    {
-        using var _ = client;
-        await CopyAsync(client.GetStream(), ct);
+        _ = CopyAsync(_serial.BaseStream, _tcp.Token);
     }
 
     private static async Task CopyAsync(Stream stream, CancellationToken ct)
@@ -101,8 +73,7 @@ public sealed class Echo : IDeviceMode, IDisposable
 
     public void Dispose()
     {
-        _cts?.Cancel();
-        _listener?.Stop();
+        _tcp.Dispose();
         _serial?.Dispose();
     }
 }

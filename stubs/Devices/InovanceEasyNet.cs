@@ -3,7 +3,6 @@
 // from a bit memory per area (X/Y, M/S, B, D, R, W) that writes change. A frame for an unknown area,
 // past the end of an area, or with an unknown function gets the error reply: function byte 0x0F and
 // the error code in bytes 10-11 (1 = bad function or area, 2 = address out of range).
-using System.Net;
 using System.Net.Sockets;
 
 namespace Devices;
@@ -18,8 +17,7 @@ public sealed class InovanceEasyNetDevice : IDeviceMode, IDisposable
         [0x40] = new byte[WordAreaSize / 8], [0x50] = new byte[WordAreaSize / 8], [0x60] = new byte[WordAreaSize / 8],
     };
     private readonly object _lock = new();
-    private TcpListener? _listener;
-    private CancellationTokenSource? _cts;
+    private readonly TcpDeviceServer _tcp = new();
 
     public string Name => "inovance-easynet";
     public string Usage => "[--port 502]";
@@ -41,44 +39,21 @@ public sealed class InovanceEasyNetDevice : IDeviceMode, IDisposable
     }
 
     /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the bound port.</summary>
-    public int Start(int port = 0)
-    {
-        _cts = new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync(_listener, _cts.Token);
-        return ((IPEndPoint)_listener.LocalEndpoint).Port;
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
-            catch (Exception) { return; }
-            _ = ServeAsync(client, ct);
-        }
-    }
+    public int Start(int port = 0) => _tcp.Start(port, ServeAsync);
 
     private async Task ServeAsync(TcpClient client, CancellationToken ct)
     {
-        using var _ = client;
         var stream = client.GetStream();
-        try
+        while (true)
         {
-            while (true)
-            {
-                var head = new byte[2];
-                await stream.ReadExactlyAsync(head, ct);
-                var frame = new byte[Math.Max(2, (int)BitConverter.ToUInt16(head, 0))];
-                head.CopyTo(frame, 0);
-                await stream.ReadExactlyAsync(frame.AsMemory(2), ct);
-                var reply = Answer(frame);
-                await stream.WriteAsync(reply, ct);
-            }
+            var head = new byte[2];
+            await stream.ReadExactlyAsync(head, ct);
+            var frame = new byte[Math.Max(2, (int)BitConverter.ToUInt16(head, 0))];
+            head.CopyTo(frame, 0);
+            await stream.ReadExactlyAsync(frame.AsMemory(2), ct);
+            var reply = Answer(frame);
+            await stream.WriteAsync(reply, ct);
         }
-        catch (Exception) { }
     }
 
     /// <summary>The reply to one request frame.</summary>
@@ -130,9 +105,5 @@ public sealed class InovanceEasyNetDevice : IDeviceMode, IDisposable
         return reply;
     }
 
-    public void Dispose()
-    {
-        _cts?.Cancel();
-        _listener?.Stop();
-    }
+    public void Dispose() => _tcp.Dispose();
 }

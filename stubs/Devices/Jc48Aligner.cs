@@ -5,8 +5,6 @@
 // stage): gripping an empty stage is a vacuum error (72), aligning needs a home (31) and a held wafer (72),
 // an unknown command or bad value is a command error (08). Commands for another unit get no answer.
 using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace Devices;
@@ -14,8 +12,7 @@ namespace Devices;
 public sealed class Jc48Aligner : IDeviceMode, IDisposable
 {
     private readonly object _gate = new();
-    private TcpListener? _listener;
-    private CancellationTokenSource? _cts;
+    private readonly TcpDeviceServer _tcp = new();
     private DateTime _busyUntil;
     private int _errorCode;
 
@@ -60,14 +57,17 @@ public sealed class Jc48Aligner : IDeviceMode, IDisposable
     }
 
     /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the bound port.</summary>
-    public int StartTcp(int port = 0)
+    public int StartTcp(int port = 0) => _tcp.Start(port, (client, ct) =>
     {
-        _cts ??= new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync(_listener, _cts.Token);
-        return ((IPEndPoint)_listener.LocalEndpoint).Port;
-    }
+        var stream = client.GetStream();
+        return TcpDeviceServer.ReadFramesAsync(stream, '\r', ['\n'], async line =>
+        {
+            if (Handle(line) is { } reply)
+            {
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(reply), ct);
+            }
+        }, ct);
+    });
 
     /// <summary>Answers one command line (without its CR); null when it gives no answer.</summary>
     public string? Handle(string line)
@@ -135,47 +135,5 @@ public sealed class Jc48Aligner : IDeviceMode, IDisposable
         return commandError;
     }
 
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
-            catch (Exception) { return; }
-            _ = ServeAsync(client, ct);
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client, CancellationToken ct)
-    {
-        using var _ = client;
-        var stream = client.GetStream();
-        var buffer = new byte[1024];
-        var pending = new StringBuilder();
-        try
-        {
-            int read;
-            while ((read = await stream.ReadAsync(buffer, ct)) > 0)
-            {
-                pending.Append(Encoding.ASCII.GetString(buffer, 0, read));
-                int end;
-                while ((end = pending.ToString().IndexOf('\r')) >= 0)
-                {
-                    var line = pending.ToString(0, end).Trim('\n');
-                    pending.Remove(0, end + 1);
-                    if (Handle(line) is { } reply)
-                    {
-                        await stream.WriteAsync(Encoding.ASCII.GetBytes(reply), ct);
-                    }
-                }
-            }
-        }
-        catch (Exception) { }
-    }
-
-    public void Dispose()
-    {
-        _cts?.Cancel();
-        _listener?.Stop();
-    }
+    public void Dispose() => _tcp.Dispose();
 }

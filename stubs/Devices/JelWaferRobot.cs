@@ -12,8 +12,6 @@
 // when a pick finds no wafer or a place finds the slot taken. Programs without "WCP" reach cassette
 // 0, a one-slot stage.
 using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -29,8 +27,7 @@ public sealed class JelWaferRobot : IDeviceMode, IDisposable
     private readonly bool[] _holds = new bool[2];
     private readonly bool[] _vacuum = new bool[2];
     private readonly Dictionary<string, string> _programs = new();
-    private TcpListener? _listener;
-    private CancellationTokenSource? _cts;
+    private readonly TcpDeviceServer _tcp = new();
 
     public string Name => "jel-robot";
     public string Usage => "[--port 10007] [--unit 1] [--cassette N=CONTENTS]... [--move-ms 200]  (CONTENTS: one 0/1/E a slot)";
@@ -78,80 +75,41 @@ public sealed class JelWaferRobot : IDeviceMode, IDisposable
     }
 
     /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the bound port.</summary>
-    public int Start(int port = 0)
+    public int Start(int port = 0) => _tcp.Start(port, (client, ct) =>
     {
-        _cts = new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync(_listener, _cts.Token);
-        return ((IPEndPoint)_listener.LocalEndpoint).Port;
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
-            catch (Exception) { return; }
-            _ = ServeAsync(client, ct);
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client, CancellationToken ct)
-    {
-        using var _ = client;
         var stream = client.GetStream();
-        var buffer = new byte[4096];
-        var pending = new StringBuilder();
         string? loadLine = null;
-        try
+        return TcpDeviceServer.ReadFramesAsync(stream, '\r', ['\n', ' '], async line =>
         {
-            while (!ct.IsCancellationRequested)
+            Console.WriteLine($"<- {line}");
+            if (!line.StartsWith('$'))
             {
-                var n = await stream.ReadAsync(buffer, ct);
-                if (n == 0) return;
-                pending.Append(Encoding.ASCII.GetString(buffer, 0, n));
-                var text = pending.ToString();
-                var end = text.LastIndexOf('\r');
-                if (end < 0) continue;
-                pending.Clear().Append(text[(end + 1)..]);
-                foreach (var raw in text[..end].Split('\r'))
+                // A program line is taken only right after the preset command.
+                if (loadLine is not null) lock (_gate) _programs[loadLine] = line;
+                loadLine = null;
+                return;
+            }
+            var digits = line.Skip(1).TakeWhile(char.IsDigit).Count();
+            if (digits == 0 || int.Parse(line.AsSpan(1, digits), CultureInfo.InvariantCulture) != UnitId) return;
+            var command = line[(1 + digits)..];
+            if (command.StartsWith("BC") && int.TryParse(command[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var band))
+                Band = band;
+            else if (command.StartsWith('I'))
+                loadLine = command[1..];
+            else if (command.StartsWith('G'))
+            {
+                string? program;
+                lock (_gate) _programs.TryGetValue(command[1..], out program);
+                if (program is null) return;
+                await Task.Delay(MoveMs, ct);
+                foreach (var reply in Run(program))
                 {
-                    var line = raw.Trim('\n', ' ');
-                    if (line.Length == 0) continue;
-                    Console.WriteLine($"<- {line}");
-                    if (!line.StartsWith('$'))
-                    {
-                        // A program line is taken only right after the preset command.
-                        if (loadLine is not null) lock (_gate) _programs[loadLine] = line;
-                        loadLine = null;
-                        continue;
-                    }
-                    var digits = line.Skip(1).TakeWhile(char.IsDigit).Count();
-                    if (digits == 0 || int.Parse(line.AsSpan(1, digits), CultureInfo.InvariantCulture) != UnitId) continue;
-                    var command = line[(1 + digits)..];
-                    if (command.StartsWith("BC") && int.TryParse(command[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var band))
-                        Band = band;
-                    else if (command.StartsWith('I'))
-                        loadLine = command[1..];
-                    else if (command.StartsWith('G'))
-                    {
-                        string? program;
-                        lock (_gate) _programs.TryGetValue(command[1..], out program);
-                        if (program is null) continue;
-                        await Task.Delay(MoveMs, ct);
-                        foreach (var reply in Run(program))
-                        {
-                            Console.WriteLine($"-> {reply}");
-                            await stream.WriteAsync(Encoding.ASCII.GetBytes(reply + "\r"), ct);
-                        }
-                    }
+                    Console.WriteLine($"-> {reply}");
+                    await stream.WriteAsync(Encoding.ASCII.GetBytes(reply + "\r"), ct);
                 }
             }
-        }
-        catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException) { }
-    }
+        }, ct);
+    });
 
     /// <summary>Runs one program on the robot's state and returns the lines it sends back.</summary>
     private List<string> Run(string program)
@@ -207,9 +165,5 @@ public sealed class JelWaferRobot : IDeviceMode, IDisposable
         return replies;
     }
 
-    public void Dispose()
-    {
-        _cts?.Cancel();
-        _listener?.Stop();
-    }
+    public void Dispose() => _tcp.Dispose();
 }

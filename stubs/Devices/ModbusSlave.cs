@@ -6,7 +6,6 @@
 // exception 2, a bad quantity or coil value exception 3.
 using System.Buffers.Binary;
 using System.IO.Ports;
-using System.Net;
 using System.Net.Sockets;
 
 namespace Devices;
@@ -17,9 +16,8 @@ public sealed class ModbusSlave : IDeviceMode, IDisposable
     private readonly object _gate = new();
     private readonly bool[] _coils = new bool[Size];
     private readonly ushort[] _registers = new ushort[Size];
-    private TcpListener? _listener;
+    private readonly TcpDeviceServer _tcp = new();
     private SerialPort? _serial;
-    private CancellationTokenSource? _cts;
 
     public string Name => "modbus-slave";
     public string Usage => "[--port 1502] [--serial /tmp/mbB] [--unit 1] [--baud 9600]   (give --port, --serial or both)";
@@ -64,61 +62,37 @@ public sealed class ModbusSlave : IDeviceMode, IDisposable
     }
 
     /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the bound port.</summary>
-    public int StartTcp(int port = 0)
-    {
-        _cts ??= new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync(_listener, _cts.Token);
-        return ((IPEndPoint)_listener.LocalEndpoint).Port;
-    }
+    public int StartTcp(int port = 0) => _tcp.Start(port, ServeTcpAsync);
 
     /// <summary>Serves Modbus RTU on a serial device (one end of a pty pair).</summary>
     public void StartSerial(string path, int baud = 9600)
     {
-        _cts ??= new CancellationTokenSource();
         _serial = new SerialPort(path, baud) { ReadTimeout = 20 };
         _serial.Open();
         var serial = _serial;
-        var ct = _cts.Token;
+        var ct = _tcp.Token;
         _ = Task.Factory.StartNew(() => SerialLoop(serial, ct), TaskCreationOptions.LongRunning);
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
-            catch (Exception) { return; }
-            _ = ServeTcpAsync(client, ct);
-        }
     }
 
     private async Task ServeTcpAsync(TcpClient client, CancellationToken ct)
     {
-        using var _ = client;
         var stream = client.GetStream();
         var header = new byte[7];
-        try
+        while (!ct.IsCancellationRequested)
         {
-            while (!ct.IsCancellationRequested)
-            {
-                await stream.ReadExactlyAsync(header, ct);
-                var length = BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(4));
-                if (length < 2 || length > 254) return;
-                var pdu = new byte[length - 1];
-                await stream.ReadExactlyAsync(pdu, ct);
-                var reply = header[6] == UnitId ? Handle(pdu) : [(byte)(pdu[0] | 0x80), 11];
-                var frame = new byte[7 + reply.Length];
-                header.AsSpan(0, 4).CopyTo(frame);
-                BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(4), (ushort)(reply.Length + 1));
-                frame[6] = header[6];
-                reply.CopyTo(frame, 7);
-                await stream.WriteAsync(frame, ct);
-            }
+            await stream.ReadExactlyAsync(header, ct);
+            var length = BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(4));
+            if (length < 2 || length > 254) return;
+            var pdu = new byte[length - 1];
+            await stream.ReadExactlyAsync(pdu, ct);
+            var reply = header[6] == UnitId ? Handle(pdu) : [(byte)(pdu[0] | 0x80), 11];
+            var frame = new byte[7 + reply.Length];
+            header.AsSpan(0, 4).CopyTo(frame);
+            BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(4), (ushort)(reply.Length + 1));
+            frame[6] = header[6];
+            reply.CopyTo(frame, 7);
+            await stream.WriteAsync(frame, ct);
         }
-        catch (Exception) { }
     }
 
     private void SerialLoop(SerialPort serial, CancellationToken ct)
@@ -228,8 +202,7 @@ public sealed class ModbusSlave : IDeviceMode, IDisposable
 
     public void Dispose()
     {
-        _cts?.Cancel();
-        _listener?.Stop();
+        _tcp.Dispose();
         _serial?.Dispose();
     }
 }

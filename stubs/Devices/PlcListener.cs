@@ -5,7 +5,6 @@
 //   "W <address> <hex>"    -> "OK"
 //   anything else          -> "ERR <message>"
 using System.Collections.Concurrent;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
@@ -15,8 +14,7 @@ public sealed class PlcListener : IDeviceMode, IDisposable
 {
     private readonly ConcurrentDictionary<string, byte[]> _memory = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<TcpClient, byte> _sessions = new();
-    private readonly CancellationTokenSource _cts = new();
-    private TcpListener? _listener;
+    private readonly TcpDeviceServer _tcp = new();
 
     public string Name => "plc-listener";
     public string Usage => "[--port 10010]";
@@ -39,13 +37,7 @@ public sealed class PlcListener : IDeviceMode, IDisposable
     }
 
     /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the bound port.</summary>
-    public int Start(int port = 0)
-    {
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync(_listener, _cts.Token);
-        return ((IPEndPoint)_listener.LocalEndpoint).Port;
-    }
+    public int Start(int port = 0) => _tcp.Start(port, ServeAsync);
 
     /// <summary>Closes every open session (as a PLC does when it restarts); the memory is kept.</summary>
     public void CloseSessions()
@@ -89,17 +81,6 @@ public sealed class PlcListener : IDeviceMode, IDisposable
         }
     }
 
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
-            catch (Exception) { return; }
-            _ = ServeAsync(client, ct);
-        }
-    }
-
     private async Task ServeAsync(TcpClient client, CancellationToken ct)
     {
         _sessions[client] = 0;
@@ -114,18 +95,15 @@ public sealed class PlcListener : IDeviceMode, IDisposable
                 await writer.WriteLineAsync(Handle(line));
             }
         }
-        catch (Exception) { }
         finally
         {
             _sessions.TryRemove(client, out _);
-            client.Dispose();
         }
     }
 
     public void Dispose()
     {
-        _cts.Cancel();
-        _listener?.Stop();
+        _tcp.Dispose();
         CloseSessions();
     }
 }

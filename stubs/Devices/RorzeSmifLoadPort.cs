@@ -5,8 +5,6 @@
 // whatever it refuses (unknown command, load without a carrier or with the door already open) gets
 // a NAK frame. Loading clamps the carrier, opens the door and maps the slots; unloading and homing
 // close the door, unclamp and forget the map.
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace Devices;
@@ -14,8 +12,7 @@ namespace Devices;
 public sealed class RorzeSmifLoadPort : IDeviceMode, IDisposable
 {
     private readonly object _gate = new();
-    private TcpListener? _listener;
-    private CancellationTokenSource? _cts;
+    private readonly TcpDeviceServer _tcp = new();
 
     public string Name => "rorze-smif";
     public string Usage => "[--port 10006] [--map 1111111111111111111111110] [--carrier-id CST-0001] [--no-carrier] [--move-ms 300]";
@@ -51,57 +48,18 @@ public sealed class RorzeSmifLoadPort : IDeviceMode, IDisposable
     }
 
     /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the bound port.</summary>
-    public int Start(int port = 0)
+    public int Start(int port = 0) => _tcp.Start(port, (client, ct) =>
     {
-        _cts = new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync(_listener, _cts.Token);
-        return ((IPEndPoint)_listener.LocalEndpoint).Port;
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
-            catch (Exception) { return; }
-            _ = ServeAsync(client, ct);
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client, CancellationToken ct)
-    {
-        using var _ = client;
         var stream = client.GetStream();
-        var buffer = new byte[1024];
-        var pending = new StringBuilder();
-        try
+        return TcpDeviceServer.ReadFramesAsync(stream, ';', ['\r', '\n', ' '], async frame =>
         {
-            while (!ct.IsCancellationRequested)
-            {
-                var n = await stream.ReadAsync(buffer, ct);
-                if (n == 0) return;
-                pending.Append(Encoding.ASCII.GetString(buffer, 0, n));
-                var text = pending.ToString();
-                var end = text.LastIndexOf(';');
-                if (end < 0) continue;
-                pending.Clear().Append(text[(end + 1)..]);
-                foreach (var frame in text[..end].Split(';'))
-                {
-                    var trimmed = frame.Trim('\r', '\n', ' ');
-                    if (trimmed.Length == 0) continue;
-                    Console.WriteLine($"<- {trimmed}");
-                    var reply = await AnswerAsync(trimmed, ct);
-                    if (reply is null) continue;
-                    Console.WriteLine($"-> {reply}");
-                    await stream.WriteAsync(Encoding.ASCII.GetBytes(reply + ";\r"), ct);
-                }
-            }
-        }
-        catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException) { }
-    }
+            Console.WriteLine($"<- {frame}");
+            var reply = await AnswerAsync(frame, ct);
+            if (reply is null) return;
+            Console.WriteLine($"-> {reply}");
+            await stream.WriteAsync(Encoding.ASCII.GetBytes(reply + ";\r"), ct);
+        }, ct);
+    });
 
     /// <summary>Answers one frame (without ';'); null when nothing is sent back (the host's ACK).</summary>
     private async Task<string?> AnswerAsync(string frame, CancellationToken ct)
@@ -153,9 +111,5 @@ public sealed class RorzeSmifLoadPort : IDeviceMode, IDisposable
 
     private static char Bit(bool value) => value ? '1' : '0';
 
-    public void Dispose()
-    {
-        _cts?.Cancel();
-        _listener?.Stop();
-    }
+    public void Dispose() => _tcp.Dispose();
 }

@@ -92,10 +92,7 @@ public class AlignerRuleTests
         await rig.RunAsync<AlignerConnectNode>("SIM");
         await rig.RunAsync<AlignerConnectNode>("JC");
 
-        foreach (var participant in rig.Participants)
-        {
-            await participant.StopAsync(CancellationToken.None);
-        }
+        await rig.StopAsync();
 
         Assert.All(rig.Container.Resolve<IAlignerRegistry>().Aligners, a => Assert.False(a.IsConnected));
     }

@@ -18,10 +18,7 @@ public class LoadPortTests
         Assert.True((await rig.RunAsync<LoadPortConnectNode>("SIM")).Success);
         Assert.True((await rig.RunAsync<LoadPortConnectNode>("SMIF")).Success);
 
-        foreach (var participant in rig.Participants)
-        {
-            await participant.StopAsync(CancellationToken.None);
-        }
+        await rig.StopAsync();
 
         Assert.All(rig.Registry.LoadPorts, lp => Assert.False(lp.IsConnected));
     }

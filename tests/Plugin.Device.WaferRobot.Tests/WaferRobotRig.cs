@@ -1,10 +1,6 @@
+using Plugin.Device.Tests;
 using Plugin.Device.WaferRobot.Services;
 using Prism.Ioc;
-using SDM.Core.Abstractions;
-using SDM.Flow.Abstractions;
-using SDM.Flow.Models;
-using SDM.Machine.Configuration;
-using SDM.Plugin.SDK;
 using JelStandIn = Devices.JelWaferRobot;
 
 namespace Plugin.Device.WaferRobot.Tests;
@@ -15,7 +11,7 @@ namespace Plugin.Device.WaferRobot.Tests;
 /// (cassette 1, five slots), LP2 (cassette 2, five slots) and AL1 (no cassette, one slot), the
 /// module's registrations, and its runtime participant initialized.
 /// </summary>
-internal sealed class WaferRobotRig : IDisposable
+internal sealed class WaferRobotRig : PluginRig<JelStandIn>
 {
     private const string Stations = """
         [ { "StationId": "LP1", "Band": 0, "SlotCount": 5, "CassetteNumber": 1, "MapPoint": 9,
@@ -25,15 +21,12 @@ internal sealed class WaferRobotRig : IDisposable
           { "StationId": "AL1", "SlotCount": 1, "UpperPoints": [21, 22, 23, 24], "LowerPoints": [25, 26, 27, 28] } ]
         """;
 
-    private readonly string _machineFile = Path.GetTempFileName();
-
-    private WaferRobotRig(int armCount)
+    private WaferRobotRig(int armCount) : base(new JelStandIn { MoveMs = 0 })
     {
-        Device = new JelStandIn { MoveMs = 0 };
         Device.SetCassette(1, "11111");
         Device.SetCassette(2, "1E000");
         var port = Device.Start();
-        File.WriteAllText(_machineFile, $$"""
+        Wire($$"""
             { "Device": { "WaferRobot": { "Robots": [
               { "DeviceId": "SIM", "Protocol": "Simulated", "ArmCount": {{armCount}}, "SimActionDelayMs": 5,
                 "Stations": {{Stations}} },
@@ -41,70 +34,10 @@ internal sealed class WaferRobotRig : IDisposable
                 "Transport": { "Host": "127.0.0.1", "Port": {{port}} },
                 "Jel": { "UnitId": 1, "BandSwitchDelayMs": 0, "PresetDelayMs": 0, "ProgramSettleDelayMs": 0 },
                 "Stations": {{Stations}} } ] } } }
-            """);
-        Container.RegisterInstance(typeof(ILogService), Log);
-        Container.RegisterInstance(typeof(IActiveMachineDefinition), new MachineDefinitionFile(_machineFile));
-        new WaferRobotModule().RegisterTypes(Container);
+            """, new WaferRobotModule());
     }
-
-    public JelStandIn Device { get; }
-
-    public ContainerExtension Container { get; } = new();
-
-    public ListLog Log { get; } = new();
 
     public IWaferRobotRegistry Registry => Container.Resolve<IWaferRobotRegistry>();
 
-    public IEnumerable<ISdmRuntimeParticipant> Participants => Container.Resolve<IEnumerable<ISdmRuntimeParticipant>>();
-
-    public static async Task<WaferRobotRig> StartAsync(int armCount = 2)
-    {
-        var rig = new WaferRobotRig(armCount);
-        foreach (var participant in rig.Participants)
-        {
-            await participant.InitializeAsync(CancellationToken.None);
-        }
-        return rig;
-    }
-
-    /// <summary>Creates the node through the container, as the host does, sets it up and runs it.</summary>
-    public Task<FlowNodeResult> RunAsync<TNode>(string deviceId, Action<TNode>? setUp = null) where TNode : FlowNodeBase
-    {
-        var node = Container.Resolve<TNode>();
-        typeof(TNode).GetProperty("DeviceId")!.SetValue(node, deviceId);
-        setUp?.Invoke(node);
-        return node.ExecuteAsync(new Context());
-    }
-
-    public void Dispose()
-    {
-        Container.Dispose();
-        Device.Dispose();
-        File.Delete(_machineFile);
-    }
-
-    private sealed class Context : IFlowContext
-    {
-    }
-}
-
-internal sealed class ListLog : ILogService
-{
-    public List<string> Lines { get; } = new();
-
-    public void Debug(string message) => Add(message);
-
-    public void Info(string message) => Add(message);
-
-    public void Warn(string message) => Add(message);
-
-    public void Error(string message, Exception? exception = null) => Add(message);
-
-    private void Add(string message)
-    {
-        lock (Lines)
-        {
-            Lines.Add(message);
-        }
-    }
+    public static Task<WaferRobotRig> StartAsync(int armCount = 2) => InitializeAsync(new WaferRobotRig(armCount));
 }

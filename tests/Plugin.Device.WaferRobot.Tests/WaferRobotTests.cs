@@ -18,10 +18,7 @@ public class WaferRobotTests
         Assert.True((await rig.RunAsync<WaferRobotConnectNode>("SIM")).Success);
         Assert.True((await rig.RunAsync<WaferRobotConnectNode>("JEL")).Success);
 
-        foreach (var participant in rig.Participants)
-        {
-            await participant.StopAsync(CancellationToken.None);
-        }
+        await rig.StopAsync();
 
         Assert.All(rig.Registry.Robots, r => Assert.False(r.IsConnected));
     }

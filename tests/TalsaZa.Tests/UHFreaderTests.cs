@@ -64,6 +64,7 @@ public sealed class UHFreaderTests : IDisposable
             device.StartSerial(a + "B");
             var reader = new UHFreader();
             Assert.True(reader.ComConnect(a + "A"));
+            reader.GetTemperature(); // untimed warm-up: the first frames of a fresh pty can miss the reply window
             Assert.False(reader.NetConnect("127.0.0.1", 1));
             Assert.True(reader.SetPower(21.5f));
             Assert.Equal(21.5f, reader.GetPower().Ant4_WritePower);
