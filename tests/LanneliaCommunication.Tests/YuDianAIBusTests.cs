@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using Devices;
+using Tests.Shared;
 using LanneliaCommunication.Instrument.Temperature;
 using Xunit;
 
@@ -8,33 +8,22 @@ namespace LanneliaCommunication.Tests;
 /// <summary>A socat pty pair with the controller stand-in (stations 0 and 1) on one end.</summary>
 public sealed class YuDianFixture : IDisposable
 {
-    private readonly Process socat;
-    public readonly string ClientPath;
+    private readonly PtyPair pty = PtyPair.Start( );
     public readonly YuDianAIBusDevice Device = new YuDianAIBusDevice( );
 
-    public YuDianFixture( )
-    {
-        string name = Path.Combine( Path.GetTempPath( ), "yudian-" + Guid.NewGuid( ).ToString( "N" ) );
-        ClientPath = name + "A";
-        socat = Process.Start( new ProcessStartInfo( "socat", $"pty,raw,echo=0,link={name}A pty,raw,echo=0,link={name}B" ) { RedirectStandardError = true } );
-        socat.BeginErrorReadLine( );
-        Stopwatch wait = Stopwatch.StartNew( );
-        while (!(File.Exists( name + "A" ) && File.Exists( name + "B" )) && wait.ElapsedMilliseconds < 5000) Thread.Sleep( 20 );
-        Device.Start( name + "B", 0, 1 );
-    }
+    public YuDianFixture( ) => Device.Start( pty.B, 0, 1 );
 
     public YuDianAIBus Bus( )
     {
         YuDianAIBus bus = new YuDianAIBus( ) { ReceiveTimeOut = 500 };
-        bus.SerialPortSetting( ClientPath );
+        bus.SerialPortSetting( pty.A );
         return bus;
     }
 
     public void Dispose( )
     {
         Device.Dispose( );
-        socat.Kill( );
-        socat.WaitForExit( 2000 );
+        pty.Dispose( );
     }
 }
 

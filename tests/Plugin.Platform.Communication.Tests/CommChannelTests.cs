@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Devices;
+using Tests.Shared;
 using Plugin.Platform.Communication.Services;
 using Plugin.Platform.Communication.Wpf.ViewModels;
 using Prism.Ioc;
@@ -194,7 +195,7 @@ public sealed class CommChannelTests
         using var pty = PtyPair.Start();
         using var slave = new ModbusSlave();
         slave.StartSerial(pty.B);
-        var vm = new ModbusRtuDebugViewModel(new ListLog()) { PortName = pty.A, SlaveId = 1 };
+        var vm = new ModbusRtuDebugViewModel(new PlcHost.NullLog()) { PortName = pty.A, SlaveId = 1 };
 
         await vm.ConnectCommand.ExecuteAsync(null);
         Assert.True(vm.IsConnected);
@@ -281,7 +282,7 @@ public sealed class CommChannelTests
         if (!listening) listener.Stop();
         using var rig = CommRig.Create();
         var channel = new ChannelCfgItem { Key = "Comm1", ProtocolType = ProtocolType.Plc, Host = "127.0.0.1", Port = port };
-        var vm = new ChannelEditViewModel(channel, new PlcDriverRegistry(), rig.Container.Resolve<PlcChannelResolver>(), rig.Comm, new ListLog());
+        var vm = new ChannelEditViewModel(channel, new PlcDriverRegistry(), rig.Container.Resolve<PlcChannelResolver>(), rig.Comm, new PlcHost.NullLog());
 
         vm.TestConnectionCommand.Execute(null);
         var clock = Stopwatch.StartNew();
@@ -297,18 +298,14 @@ public sealed class CommChannelTests
         private CommRig(string path)
         {
             Path = path;
-            var file = new MachineDefinitionFile(path);
-            Document = file;
-            Container.RegisterInstance(typeof(ILogService), new ListLog());
-            Container.RegisterInstance(typeof(IActiveMachineDefinition), file);
-            Container.RegisterInstance(typeof(IMachineDocument), file);
-            new CommunicationModule().RegisterTypes(Container);
+            Container = PlcHost.Start(path);
+            Document = Container.Resolve<IMachineDocument>();
             Comm = Container.Resolve<CommService>();
             Participant = Container.Resolve<IEnumerable<ISdmRuntimeParticipant>>().Single();
         }
 
         public string Path { get; }
-        public ContainerExtension Container { get; } = new();
+        public ContainerExtension Container { get; }
         public IMachineDocument Document { get; }
         public CommService Comm { get; }
         public ISdmRuntimeParticipant Participant { get; }
@@ -328,43 +325,5 @@ public sealed class CommChannelTests
             Container.Dispose();
             File.Delete(Path);
         }
-    }
-
-    /// <summary>A socat pty pair; A and B are the two link paths.</summary>
-    private sealed class PtyPair : IDisposable
-    {
-        private readonly Process _socat;
-
-        private PtyPair(string a, string b, Process socat) => (A, B, _socat) = (a, b, socat);
-
-        public string A { get; }
-        public string B { get; }
-
-        public static PtyPair Start()
-        {
-            var stem = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"pty-{Guid.NewGuid():N}");
-            var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={stem}-A pty,raw,echo=0,link={stem}-B")
-            {
-                RedirectStandardError = true
-            })!;
-            var clock = Stopwatch.StartNew();
-            while (!(File.Exists(stem + "-A") && File.Exists(stem + "-B")) && clock.ElapsedMilliseconds < 5000) Thread.Sleep(20);
-            return new PtyPair(stem + "-A", stem + "-B", socat);
-        }
-
-        public void Dispose()
-        {
-            _socat.Kill();
-            _socat.WaitForExit();
-            _socat.Dispose();
-        }
-    }
-
-    private sealed class ListLog : ILogService
-    {
-        public void Debug(string message) { }
-        public void Info(string message) { }
-        public void Warn(string message) { }
-        public void Error(string message, Exception? exception = null) { }
     }
 }

@@ -78,7 +78,7 @@ public sealed class PlcHost : IDisposable
         File.Delete(Path);
     }
 
-    private sealed class NullLog : ILogService
+    internal sealed class NullLog : ILogService
     {
         public void Debug(string message) { }
         public void Info(string message) { }

@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using Devices;
+using Tests.Shared;
 using TalsaZa;
 
 namespace TalsaZa.Tests;
@@ -54,25 +54,18 @@ public sealed class UHFreaderTests : IDisposable
     [Fact]
     public void SerialLinkConnectsAsksAndDisconnects()
     {
-        var a = Path.Combine(Path.GetTempPath(), "uhf-" + Guid.NewGuid().ToString("N")[..8]);
-        using var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={a}A pty,raw,echo=0,link={a}B") { RedirectStandardError = true })!;
-        try
-        {
-            var until = DateTime.Now.AddSeconds(5);
-            while (!(File.Exists(a + "A") && File.Exists(a + "B")) && DateTime.Now < until) Thread.Sleep(20);
-            using var device = new UhfReader();
-            device.StartSerial(a + "B");
-            var reader = new UHFreader();
-            Assert.True(reader.ComConnect(a + "A"));
-            reader.GetTemperature(); // untimed warm-up: the first frames of a fresh pty can miss the reply window
-            Assert.False(reader.NetConnect("127.0.0.1", 1));
-            Assert.True(reader.SetPower(21.5f));
-            Assert.Equal(21.5f, reader.GetPower().Ant4_WritePower);
-            Assert.Equal(Epc1, reader.TagSingleInventory(0).EPCstring);
-            Assert.True(reader.Disconnect());
-            Assert.Equal(0, reader.Connect_Lable);
-        }
-        finally { socat.Kill(); }
+        using var pty = PtyPair.Start();
+        using var device = new UhfReader();
+        device.StartSerial(pty.B);
+        var reader = new UHFreader();
+        Assert.True(reader.ComConnect(pty.A));
+        reader.GetTemperature(); // untimed warm-up: the first frames of a fresh pty can miss the reply window
+        Assert.False(reader.NetConnect("127.0.0.1", 1));
+        Assert.True(reader.SetPower(21.5f));
+        Assert.Equal(21.5f, reader.GetPower().Ant4_WritePower);
+        Assert.Equal(Epc1, reader.TagSingleInventory(0).EPCstring);
+        Assert.True(reader.Disconnect());
+        Assert.Equal(0, reader.Connect_Lable);
     }
 
     [Fact]
