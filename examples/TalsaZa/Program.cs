@@ -14,9 +14,18 @@ internal static class Program
         }
         var reader = new UHFreader();
         var colon = args[0].LastIndexOf(':');
-        var connected = colon > 0 && !args[0].StartsWith('/')
-            ? reader.NetConnect(args[0][..colon], int.Parse(args[0][(colon + 1)..]))
-            : reader.ComConnect(args[0]);
+        bool connected;
+        try
+        {
+            connected = colon > 0 && !args[0].StartsWith('/')
+                ? reader.NetConnect(args[0][..colon], int.Parse(args[0][(colon + 1)..]))
+                : reader.ComConnect(args[0]);
+        }
+        catch (Exception e) when (e is UnauthorizedAccessException or IOException)
+        {
+            // ComConnect lets a serial port that cannot be opened throw.
+            connected = false;
+        }
         if (!connected)
         {
             Console.Error.WriteLine($"cannot connect to {args[0]}");

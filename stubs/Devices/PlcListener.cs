@@ -1,6 +1,6 @@
 // Stand-in for a PLC on the network (not a real PLC protocol): the peer of the SDM PLC stand-in
 // channel (SDM.Communication.Plc.TcpPlcChannel). It listens on 127.0.0.1 and keeps the bytes written
-// to each address; one request line gives one reply line:
+// to each address; one UTF-8 request line gives one reply line:
 //   "R <address> <length>" -> "OK <hex>"  (the stored bytes, cut or zero-padded to length)
 //   "W <address> <hex>"    -> "OK"
 //   anything else          -> "ERR <message>"
@@ -87,8 +87,8 @@ public sealed class PlcListener : IDeviceMode, IDisposable
         try
         {
             using var stream = client.GetStream();
-            using var reader = new StreamReader(stream, Encoding.ASCII);
-            await using var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\n" };
+            using var reader = new StreamReader(stream, Encoding.UTF8);
+            await using var writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
             string? line;
             while ((line = await reader.ReadLineAsync(ct)) != null)
             {

@@ -229,7 +229,7 @@ public sealed class CommChannelTests
         Assert.Equal("写入成功:true,false,true", await Run(15, "4", "true,false,true"));
         Assert.Equal("读取成功:False,False,False,True,True,False,True", await Run(1, "0", "7"));
         Assert.Equal("读取成功:True,True", await Run(2, "3", "2"));
-        Assert.Equal("读取失败", (await Run(3, "9999", "2")).Split(':')[0]);
+        Assert.Equal("读取失败:Modbus 异常响应: 功能码 03, 异常码 02 (非法数据地址)", await Run(3, "9999", "2"));
 
         await vm.DisconnectCommand.ExecuteAsync(null);
         Assert.False(vm.IsConnected);

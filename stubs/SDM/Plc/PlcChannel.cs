@@ -80,7 +80,7 @@ public interface IPlcChannel : IDisposable
 /// <summary>
 /// The stand-in driver. One request line per operation, one reply line back:
 /// "R &lt;address&gt; &lt;length&gt;" gives "OK &lt;hex&gt;", "W &lt;address&gt; &lt;hex&gt;" gives "OK";
-/// anything else "ERR &lt;message&gt;". Numbers are big-endian, strings ASCII.
+/// anything else "ERR &lt;message&gt;". Lines are UTF-8; numbers are big-endian, strings ASCII.
 /// </summary>
 public sealed class TcpPlcChannel : IPlcChannel
 {
@@ -131,8 +131,8 @@ public sealed class TcpPlcChannel : IPlcChannel
             client.ReceiveTimeout = _options.ReceiveTimeoutMs;
             var stream = client.GetStream();
             _client = client;
-            _reader = new StreamReader(stream, Encoding.ASCII);
-            _writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\n" };
+            _reader = new StreamReader(stream, Encoding.UTF8);
+            _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
             _faulted = false;
             return OperateResult.CreateSuccessResult();
         }

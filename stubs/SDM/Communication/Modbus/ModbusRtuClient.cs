@@ -45,11 +45,18 @@ public sealed class ModbusRtuClient : ModbusClientBase
         ct.ThrowIfCancellationRequested();
         var port = new SerialPort(_cfg.PortName, _cfg.BaudRate, _cfg.Parity, _cfg.DataBits, _cfg.StopBits)
         {
-            RtsEnable = _cfg.RtsEnable,
             WriteTimeout = _cfg.TimeoutMs,
         };
         _port = port;
         port.Open();
+        try
+        {
+            port.RtsEnable = _cfg.RtsEnable;
+        }
+        catch (IOException)
+        {
+            // A pty, the stand-ins' serial line here, has no RTS line to raise.
+        }
         return Task.CompletedTask;
     }
 
