@@ -136,9 +136,9 @@ namespace TortaBex
         public string GetState(string sta)
         {
             string scode = "";
-            // Characters 7 and 8 are summed as char codes, so any characters there count as ready;
-            // only a short reply or one not starting with '~' gives "0E".
-            if (sta.Length > 9 && sta[0] == '~' && System.Convert.ToByte(sta[7]) + System.Convert.ToByte(sta[8]) > 0)
+            // The status digits at 7 and 8 are summed as hex digit values: any non-zero digit means
+            // ready; "00" there, a short reply or one not starting with '~' gives "0E".
+            if (sta.Length > 9 && sta[0] == '~' && System.Convert.ToByte(sta[7].ToString(), 16) + System.Convert.ToByte(sta[8].ToString(), 16) > 0)
             {
                 scode = "00";
             }

@@ -24,6 +24,7 @@ namespace ZPLPrintDLL
         public string GetPrintString(string path,string PrintStr)
         {
             string[] lines = File.ReadAllLines(path, Encoding.Default);
+            dt.Rows.Clear();
             // The template is scanned from the end upward and stops at the first line containing
             // "^LL", so only placeholder lines after that line are recorded.
             for(int i=lines.Length-1;i>=0;i--)
@@ -126,18 +127,24 @@ namespace ZPLPrintDLL
             LinearGradientBrush lg = new LinearGradientBrush(new Rectangle(0, 0, img.Width, img.Height),Color.Black, Color.Black, 1.2f, true);
             g.Clear(Color.White);
             g.DrawString(data, f, lg, 1, 1);
+            lg.Dispose();
+            g.Dispose();
+            tb.Dispose();
             return img;
         }
 
         private string ZPLStr(string data,string name,float Size = 9f)
         {
-            Bitmap img = CreateImage(data, new Font("黑体",Size, FontStyle.Bold));
+            Font font = new Font("黑体",Size, FontStyle.Bold);
+            Bitmap img = CreateImage(data, font);
             // Total bytes = bytes per row * rows. For example, a width of 20 gives 3 bytes per
             // row, and a height of 30 gives 90 bytes.
             string x = ((img.Size.Width / 8) + ((img.Size.Width % 8) == 0 ? 0 : 1)) * img.Size.Height + "";
             string y = (img.Size.Width / 8) + ((img.Size.Width % 8) == 0 ? 0 : 1) + "";
             string s = ConvertImageToCode(img);
             string ss = string.Format("~DGR:{0}.GRF,{1},{2},{3}", name, x, y, s);
+            img.Dispose();
+            font.Dispose();
             return ss;
         }
 

@@ -31,6 +31,7 @@ public class FJ500SPTests
 
     [Theory]
     [InlineData("~000000110", "00")]
+    [InlineData("~000000000", "0E")]
     [InlineData("~00000011", "0E")]
     [InlineData("#000000110", "0E")]
     public void GetStateNeedsAFullReply(string reply, string expected) => Assert.Equal(expected, sp.GetState(reply));
