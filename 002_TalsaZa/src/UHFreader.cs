@@ -67,8 +67,8 @@ namespace TalsaZa{
 
         /// <summary>
         /// Starts an asynchronous TCP connect and polls for up to about 2000 Delay(1) steps.
-        /// Returns false if the socket is not connected by then. The connect attempt itself is not
-        /// cancelled.
+        /// Returns false if the socket is not connected by then, and closes the socket with its
+        /// pending connect attempt.
         /// </summary>
         public bool NetConnect(string IP, int Port)
         {
@@ -91,6 +91,7 @@ namespace TalsaZa{
                 if(ClientSocket.Connected == false)
                 {
                     IPAddress ip = IPAddress.Parse(IP);
+                    ClientSocket.Close();
                     ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     IPEndPoint point = new IPEndPoint(ip, Port);
                     ClientSocket.BeginConnect(point, null,null);
@@ -109,6 +110,7 @@ namespace TalsaZa{
                     return true;
                 }
             }
+            ClientSocket.Close();
             return false;
         }
 
@@ -130,15 +132,20 @@ namespace TalsaZa{
             }
             if (Connect_Lable == 2)
             {
-                // A socket the peer has already dropped reports Connected false, so this path
-                // returns false and the flag stays 2.
+                // A socket the peer has already dropped reports Connected false; it is closed and
+                // the flag reset all the same, and the call returns false.
                 if (ClientSocket.Connected == true)
                 {
                     ClientSocket.Close();
                     Connect_Lable = 0;
                     return true;
                 }
-                else return false;
+                else
+                {
+                    ClientSocket.Close();
+                    Connect_Lable = 0;
+                    return false;
+                }
             }
             Connect_Lable = 0;
             return false;
@@ -232,7 +239,8 @@ namespace TalsaZa{
                                 {
                                     RM.ModuleSN += Frame_buffer[i].Data[5 + jj];
                                 }
-                                RM.IsBelievable = true;
+                                // Believable only when the 0x70 reply above was read as well.
+                                RM.IsBelievable = RM.HardwareVersion != null;
                                 Frame_buffer.RemoveAt(i);
                                 ii = 0;
                                 break;

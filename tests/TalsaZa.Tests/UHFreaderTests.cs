@@ -73,6 +73,13 @@ public sealed class UHFreaderTests : IDisposable
     {
         Assert.False(_reader.NetConnect("127.0.0.1", 1));
         Assert.False(_reader.ComConnect("/dev/null"));
+        // The reader ends the link (the stand-in closes it after its next reply): Disconnect still
+        // closes the socket and frees the client for a new connect.
+        _device.Dispose();
+        for (var i = 0; i < 5 && _reader.ClientSocket.Connected; i++) _reader.GetTemperature();
+        Assert.False(_reader.Disconnect());
+        using var device = new UhfReader();
+        Assert.True(_reader.NetConnect("127.0.0.1", device.Start()));
         Assert.True(_reader.Disconnect());
         Assert.False(_reader.Disconnect());
     }
