@@ -48,6 +48,17 @@ public sealed class FtpTests : IDisposable
         Assert.Contains( list.Content, m => m.Name == "docs" && m.IsDirectory );
         Assert.Contains( list.Content, m => m.Name == "readme.txt" && !m.IsDirectory && m.Size == 5 );
         Assert.Equal( "a.txt", Assert.Single( Client( ).ListFiles( "docs" ).Content ).Name );
+        Assert.Equal( 550, Client( ).ListFiles( "/nothere" ).ErrorCode );
+    }
+
+    [Theory]
+    [InlineData( "type=dir;modify=20210720035651;perm=fle; demo", "demo", true, 0L )]
+    [InlineData( "modify=20210508065949;perm=adfr;size=247646144;type=file;unique=FD00U4489012; test.bin", "test.bin", false, 247646144L )]
+    public void FileItemReadsMlsdFactsInAnyOrder( string line, string name, bool isDirectory, long size )
+    {
+        FtpFileItem item = new FtpFileItem( line );
+
+        Assert.Equal( (name, isDirectory, size), (item.Name, item.IsDirectory, item.Size) );
     }
 
     [Fact]
@@ -101,14 +112,24 @@ public sealed class FtpTests : IDisposable
     [Fact]
     public void EditCommandsChangeTheServerFolder( )
     {
-        FtpClient client = Client( );
+        // The account logs in to /docs; full paths still start at the root.
+        server.CheckAccountFunction = ( user, pass, session ) => { session.CurrentDirectory = "/docs"; return OperateResult.CreateSuccessResult( ); };
+        Directory.CreateDirectory( Path.Combine( root, "tree", "sub" ) );
+        File.WriteAllText( Path.Combine( root, "tree", "sub", "b.txt" ), "b" );
+        File.WriteAllText( Path.Combine( local, "up.txt" ), "up" );
+        FtpClient client = Client( "bob", "secret" );
 
         Assert.True( client.CreateDirectory( "/new" ).IsSuccess );
+        Assert.True( client.UploadFile( Path.Combine( local, "up.txt" ), "/readme.txt" ).IsSuccess );
+        Assert.Equal( "up", File.ReadAllText( Path.Combine( root, "readme.txt" ) ) );
         Assert.True( client.RenameFile( "/readme.txt", "/readme2.txt" ).IsSuccess );
+        Assert.True( client.RenameFile( "/docs/a.txt", "/docs/b.txt" ).IsSuccess );
         Assert.True( client.RenameFolder( "/docs", "/docs2" ).IsSuccess );
         Assert.True( client.DeleteFile( "/readme2.txt" ).IsSuccess );
         Assert.Equal( 550, client.DeleteDirectory( "/docs2" ).ErrorCode );
         Assert.True( client.DeleteDirectory( "/docs2", true ).IsSuccess );
+        Assert.Equal( 550, client.DeleteDirectory( "/tree" ).ErrorCode );
+        Assert.True( client.DeleteDirectory( "/tree", true ).IsSuccess );
 
         Assert.Equal( new[] { "new" }, Directory.GetFileSystemEntries( root ).Select( Path.GetFileName ) );
     }

@@ -126,7 +126,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             string welcome = Encoding.UTF8.GetString( responseBack.Content );
             // Only the first banner line is examined here. serverInfo 1 switches ListHelper to PWD
-            // plus MLSD, and opens the data connection before the transfer command is sent.
+            // plus MLSD, and starts the transfer worker before the transfer command is sent.
             if (welcome.StartsWith("220-FileZilla Server", StringComparison.OrdinalIgnoreCase)) serverInfo = 1;
             // With this banner, PipeConnectServer replaces the address given in the PASV reply
             // with the control connection's IpAddress.
@@ -205,11 +205,12 @@ namespace LanneliaCommunication.Enthernet.Ftp
         /// <returns></returns>
         private OperateResult CloseFtpClient( CommunicationPipe pipe )
         {
-            // Sends QUIT and reads one reply. The pipe itself is not closed here.
+            // Sends QUIT, reads one reply and closes the pipe.
             OperateResult sendResult = SendHelper( pipe, "QUIT" );
             if (!sendResult.IsSuccess) return sendResult;
 
             OperateResult<byte[]> receiveResult = ReceiveHelper( pipe );
+            pipe.CloseCommunication( );
             if (!receiveResult.IsSuccess) return receiveResult;
 
             return OperateResult.CreateSuccessResult( );
@@ -272,7 +273,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             int port = int.Parse( datas[4] ) * 256 + int.Parse( datas[5] );
 
             // The data pipe is returned unopened, with a fixed 5000 ms connect timeout.
-            // PipeConnectServer opens it on the worker thread.
+            // PipeConnectServer opens it before the transfer command is sent.
             return OperateResult.CreateSuccessResult( new PipeTcpNet( ipAddress, port ) { ConnectTimeOut = 5000 } );
         }
 
@@ -294,10 +295,9 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
         private OperateResult<string> CheckResultContent( string content, PipeTcpNet pipe )
         {
-            // Only replies starting with '5' count as failures, and they also close the control
-            // pipe. 4xx replies such as 425 or 451 come back as success, and callers must test for
-            // them themselves.
-            if (content.StartsWith( "5" ))
+            // Replies starting with '4' or '5', such as 425, 451 or 550, count as failures, and
+            // they also close the control pipe.
+            if (content.StartsWith( "5" ) || content.StartsWith( "4" ))
             {
                 pipe?.CloseCommunication( );
                 if (int.TryParse( content.Substring( 0, 3 ), out int errorCode ))
@@ -337,6 +337,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             OperateResult<FtpFileItem[]> result = ListHelper( pipeTcpNet, parent );
             // QUIT is sent only after a successful listing.
             if (result.IsSuccess) CloseFtpClient( pipeTcpNet );
+            else pipeTcpNet.CloseCommunication( );
             return result;
         }
 
@@ -348,6 +349,8 @@ namespace LanneliaCommunication.Enthernet.Ftp
         private bool PipeConnectServer( FtpFileResult result )
         {
             PipeTcpNet transferTask = result.PipeTcpNet;
+            // Already opened before the transfer command was sent.
+            if (transferTask.Socket != null) return true;
             // Some servers announce an address in PASV that the client cannot reach. The host the
             // control connection used is reused instead, and the port from PASV is kept.
             if (pasvUseIp) transferTask.IpAddress = IpAddress;
@@ -384,9 +387,10 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             FtpFileResult result = new FtpFileResult();
             result.PipeTcpNet = transferTask;
-            // For FileZilla servers the data connection is opened on a worker before LIST or MLSD
-            // is sent, so it connects while the command goes out. For other servers the worker is
-            // queued only after the preliminary reply, further down.
+            // The data connection is opened before LIST or MLSD is sent, because some servers
+            // accept it before they send the preliminary reply. For FileZilla servers the worker
+            // that reads it is queued now, for other servers after the preliminary reply.
+            if (!PipeConnectServer( result )) return new OperateResult<FtpFileItem[]>( result.ErrorMessage );
             if (serverInfo == 1) ThreadPool.QueueUserWorkItem( ThreadPool_ThreadWork, result );
 
             OperateResult<string> listResult = SendCommandAndCheckAuth( pipeTcpNet, this.serverInfo == 0 ? "LIST -l" : "MLSD" );
@@ -396,19 +400,19 @@ namespace LanneliaCommunication.Enthernet.Ftp
                 return OperateResult.CreateFailedResult<FtpFileItem[]>( listResult );
             }
 
-            // 425 is not a 5xx reply, so CheckResultContent reports it as success. It has to be
-            // caught here, or the caller would wait for listing data that never comes.
+            // 425 means no data connection, so no listing data will come. CheckResultContent
+            // already reports it as a failure above; this stays as a second guard.
             if (listResult.Content.StartsWith( "425" ))
             {
                 return new OperateResult<FtpFileItem[]>( 425, listResult.Content );
             }
 
-            // Other servers get the data connection only after they have answered the listing
-            // command. Keep this order in step with the FileZilla branch above.
+            // For other servers the data connection is read only after they have answered the
+            // listing command. Keep this order in step with the FileZilla branch above.
             if (serverInfo == 0) ThreadPool.QueueUserWorkItem( ThreadPool_ThreadWork, result );
 
             // This reads the reply that closes the transfer (typically 226) on the control
-            // connection before waiting for the worker. Its content is not checked.
+            // connection before waiting for the worker. Its content is checked after the worker.
             OperateResult<byte[]> okResult = ReceiveHelper( pipeTcpNet );
             if (!okResult.IsSuccess)
             {
@@ -428,6 +432,8 @@ namespace LanneliaCommunication.Enthernet.Ftp
             }
 
             if (!string.IsNullOrEmpty( result.ErrorMessage )) return new OperateResult<FtpFileItem[]>( result.ErrorMessage );
+            OperateResult<string> okCheck = CheckResultContent( Encoding.UTF8.GetString( okResult.Content ), null );
+            if (!okCheck.IsSuccess) return OperateResult.CreateFailedResult<FtpFileItem[]>( okCheck );
             return OperateResult.CreateSuccessResult( result.Files.ToArray( ) );
         }
 
@@ -518,6 +524,9 @@ namespace LanneliaCommunication.Enthernet.Ftp
             result.ProcessReport = processReport;
             result.CancelToken   = cancelToken;
 
+            // The data connection is opened before RETR, because some servers accept it before
+            // they send the preliminary reply.
+            if (!PipeConnectServer( result )) return new OperateResult( result.ErrorMessage );
             if (serverInfo == 1) ThreadPool.QueueUserWorkItem( ThreadPool_DownloadFile, result );
 
             // 发送指令
@@ -662,8 +671,9 @@ namespace LanneliaCommunication.Enthernet.Ftp
             PipeTcpNet pipeTcpNet = pipeResult.Content;
 
             // Splits the remote path into a directory and a file name. For example,
-            // "/dir/sub/a.txt" becomes CWD "/dir/sub" followed by STOR "a.txt".
-            string path = remoteFile.Substring( 0, remoteFile.LastIndexOf( '/' ) );
+            // "/dir/sub/a.txt" becomes CWD "/dir/sub" followed by STOR "a.txt", and "/a.txt"
+            // becomes CWD "/" followed by STOR "a.txt".
+            string path = remoteFile.Substring( 0, Math.Max( 1, remoteFile.LastIndexOf( '/' ) ) );
             remoteFile = remoteFile.Substring( remoteFile.LastIndexOf( '/' ) + 1 );
 
 
@@ -686,6 +696,9 @@ namespace LanneliaCommunication.Enthernet.Ftp
             result.ProcessReport = processReport;
             result.CancelToken   = cancelToken;
 
+            // The data connection is opened before STOR, because some servers accept it before
+            // they send the preliminary reply.
+            if (!PipeConnectServer( result )) return new OperateResult( result.ErrorMessage );
             if (serverInfo == 1) ThreadPool.QueueUserWorkItem( ThreadPool_UploadFile, result );
 
             // 发送指令
@@ -931,7 +944,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             // 分割出相同的路径部分
             string parentPath = "/";
             // Both paths have lost their leading slash at this point. For "/Folder/Old",
-            // parentPath becomes "Folder" and the CWD below is relative to the login directory.
+            // parentPath becomes "Folder" and the CWD below goes to "/Folder" from the root.
             if (oldPath.Contains( "/" ))
             {
                 parentPath = oldPath.Substring( 0, oldPath.LastIndexOf( '/' ) );
@@ -952,7 +965,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             if (!pipeResult.IsSuccess) return OperateResult.CreateFailedResult<string>( pipeResult );
             PipeTcpNet pipeTcpNet = pipeResult.Content;
 
-            OperateResult<string> cwdResult = SendCommandAndCheckAuth( pipeTcpNet, "CWD " + parentPath );
+            OperateResult<string> cwdResult = SendCommandAndCheckAuth( pipeTcpNet, "CWD /" + parentPath.TrimStart( '/' ) );
             if (!cwdResult.IsSuccess) return OperateResult.CreateFailedResult<string>( cwdResult );
 
             OperateResult<string> rnfrResult = SendCommandAndCheckAuth( pipeTcpNet, "RNFR " + oldPath );

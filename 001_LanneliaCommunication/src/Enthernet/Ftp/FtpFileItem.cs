@@ -69,10 +69,12 @@ namespace LanneliaCommunication.Enthernet.Ftp
                     Name = content.Substring( 39 ).Trim( );
                 }
             }
-            else if( content.StartsWith("type=", StringComparison.OrdinalIgnoreCase) )
+            else if( System.Text.RegularExpressions.Regex.IsMatch( content, "^([^=; ]+=[^; ]*;)+ " ) )
             {
-                // MLSD-style facts line. This check is case-sensitive, so any other type,
-                // including "type=cdir;" or "TYPE=dir;", is read as a file.
+                // MLSD-style facts line: "fact=value;" pairs in any order, one space, then the name.
+                // Fact values hold no space, so the name starts after the first space. The type
+                // check is case-sensitive, so any other type, including "type=cdir;" or
+                // "TYPE=dir;", is read as a file.
                 if( System.Text.RegularExpressions.Regex.IsMatch( content, "type=dir;" ) )
                 {
                     IsDirectory = true;
@@ -88,7 +90,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                         CreateTime = DateTime.Parse(time.Substring(7, 4) + "-" + time.Substring(11, 2) + "-" + time.Substring(13, 2) +
                             " " + time.Substring(15, 2) + ":" + time.Substring(17, 2) + ":" + time.Substring(19, 2)).ToLocalTime();
 
-                        Name = content.Substring( fmatch.Index + fmatch.Length + 1 );
+                        Name = content.Substring( content.IndexOf( ' ' ) + 1 );
                     }
                 }
                 else
@@ -111,7 +113,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                         // 247646144.
                         Size = long.Parse( sizeStr.Substring( 5, sizeStr.Length - 6 ) );
 
-                        Name = content.Substring( fmatch.Index + sizeStr.Length + 1 );
+                        Name = content.Substring( content.IndexOf( ' ' ) + 1 );
                     }
                 }
             }

@@ -479,8 +479,17 @@ namespace LanneliaCommunication.Enthernet.Ftp
 				}
 				else if (command.StartsWith( "CWD", StringComparison.OrdinalIgnoreCase ))
 				{
-					ftpSession.CurrentDirectory = command.Substring( command.Length >= 4 ? 4 : 3 ).Trim( );
-					if (SendCommand( ftpSession, 250, "CWD command successfully." )) return;
+					// A relative path joins the current directory, and the result stays inside the served folder
+					string physicalPath = ftpSession.GetPhysicalFilePath( CurrentDirectory, command.Substring( command.Length >= 4 ? 4 : 3 ).Trim( ) );
+					if (!Directory.Exists( physicalPath ))
+					{
+						if (SendCommand( ftpSession, 550, "the system can not find the path specified." )) return;
+					}
+					else
+					{
+						ftpSession.CurrentDirectory = physicalPath.Substring( CurrentDirectory.Length ).Replace( '\\', '/' );
+						if (SendCommand( ftpSession, 250, "CWD command successfully." )) return;
+					}
 				}
 				else if (command.StartsWith( "SIZE ", StringComparison.OrdinalIgnoreCase ))
 				{
@@ -662,13 +671,13 @@ namespace LanneliaCommunication.Enthernet.Ftp
 							}
 							else
 							{
-								if (Directory.GetFiles( physicalPath ).Length > 0)
+								if (Directory.GetFiles( physicalPath, "*", SearchOption.AllDirectories ).Length > 0)
 								{
 									if (SendCommand( ftpSession, 550, "Cannot delete a directory when have files." )) return;
 								}
 								else
 								{
-									// Delete possibly empty folder
+									// Delete the folder and its empty subfolders
 									Directory.Delete( physicalPath, true );
 									if (SendCommand( ftpSession, 250, "RMD command successful." )) return;
 								}
@@ -701,7 +710,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 						{
 							if (downloadOnly)
 							{
-								if (SendCommand( ftpSession, 550, "the system can download file only." )) return;
+								if (SendCommand( ftpSession, 550, "the system can download file only.", pasvServer )) return;
 								pasvServer?.Close( );
 								BeginReceiveAgain( ftpSession );
 								return;
@@ -709,7 +718,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
 							if (!ftpSession.CanUpload)
 							{
-								if (SendCommand( ftpSession, 550, "the account[" + ftpSession.UserName + "] have no STOR permission." )) return;
+								if (SendCommand( ftpSession, 550, "the account[" + ftpSession.UserName + "] have no STOR permission.", pasvServer )) return;
 								pasvServer?.Close( );
 								BeginReceiveAgain( ftpSession );
 								return;
@@ -810,7 +819,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 							string physicalPath = ftpSession.GetPhysicalFilePath( CurrentDirectory, command.Substring( 5 ) );
 							try
 							{
-								FileStream stream = new FileStream( physicalPath, FileMode.Open, FileAccess.Read );
+								using FileStream stream = new FileStream( physicalPath, FileMode.Open, FileAccess.Read );
 								pasvServer.buffer = new byte[4096];
 								while (true)
 								{
@@ -875,7 +884,12 @@ namespace LanneliaCommunication.Enthernet.Ftp
 							pasvServer.SaveFileStream.Flush( );
 							pasvServer.SaveFileStream.Dispose( );
 							pasvServer.Close( );
-							if (SendCommand( ftpSession, 226, "Transfer complete." )) return;
+							if (pasvServer.ErrorMessage != null)
+							{
+								// The disk write or the data connection failed, the file is incomplete
+								if (SendCommand( ftpSession, 451, "Transfer aborted: " + pasvServer.ErrorMessage )) return;
+							}
+							else if (SendCommand( ftpSession, 226, "Transfer complete." )) return;
 						}
 						else
 						{
@@ -917,8 +931,9 @@ namespace LanneliaCommunication.Enthernet.Ftp
 					pasv.SaveFileStream.Write( pasv.buffer, 0, receiveCount );
 					pasv.ClientSocket.BeginReceive( pasv.buffer, 0, pasv.buffer.Length, SocketFlags.None, receiveFileAsyncCallback, pasv );
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					pasv.ErrorMessage = ex.Message;
 					pasv.IsCompleted = true;
 					return;
 				}
@@ -977,6 +992,11 @@ namespace LanneliaCommunication.Enthernet.Ftp
 		/// </summary>
 		public bool IsCompleted { get; set; } = false;
 
+		/// <summary>
+		/// Gets or sets why the file transfer failed, null when it did not fail
+		/// </summary>
+		public string ErrorMessage { get; set; }
+
 		public PasvServer( )
 		{
 		}
@@ -997,6 +1017,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 				}
 				catch
 				{
+					NetSupport.CloseSocket( socket );
 					port = -1;
 					count++;
 					continue;
