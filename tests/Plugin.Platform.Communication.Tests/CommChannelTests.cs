@@ -32,9 +32,12 @@ public sealed class CommChannelTests
         await rig.Comm.ConnectAsync("tcp1");
         await rig.Comm.SendAsync("tcp1", "ping"u8.ToArray());
         var reply = await rig.Comm.ReceiveAsync("tcp1");
+        // A listen without a token, still waiting, ends when the channel is disconnected.
+        var listen = rig.Comm.ListenAsync("tcp1");
         await rig.Comm.DisconnectAsync("tcp1");
 
         Assert.Equal("ping", Encoding.ASCII.GetString(reply));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => listen.WaitAsync(TimeSpan.FromSeconds(3)));
         Assert.False(rig.Comm.IsChannelConnected("tcp1"));
         lock (states)
         {
@@ -221,6 +224,10 @@ public sealed class CommChannelTests
         }
 
         Assert.Equal("写入成功:-5", await Run(6, "0", "-5"));
+        // Bad input is reported and not written (register 0 still reads -5 below).
+        Assert.Equal("写入失败:地址无效: abc", await Run(6, "abc", "7"));
+        Assert.Equal("值无效:寄存器值必须为整数", await Run(16, "0", "7,x"));
+        Assert.Equal("值无效:线圈值必须为 true/false", await Run(15, "4", "1,0,1"));
         Assert.Equal("写入成功:1,2,3,4", await Run(16, "1", "1,2,3,4"));
         Assert.Equal("读取成功:-5,1", await Run(3, "0", "2"));
         Assert.Equal("读取成功:196610", await Run(3, "x=3;2", "1", "DInt"));
@@ -262,13 +269,19 @@ public sealed class CommChannelTests
     public async Task Stop_SavesChannelsChangedThroughTheService()
     {
         using var rig = CommRig.Create(("tcp1", "tcp://127.0.0.1:5000"));
+        var edit = rig.Document.BeginEdit();
+        edit.Definition.Communication = new CommOptions { Channels = edit.Definition.Communication.Channels, DefaultChannel = "tcp1" };
+        rig.Document.Save(edit);
         await rig.Participant.InitializeAsync(CancellationToken.None);
         rig.Comm.UpsertChannelDef(new CommChannelDef { Key = "tcp2", ConnectionString = "tcp://127.0.0.1:5001" });
         await rig.Comm.RemoveChannelDefAsync("tcp1");
 
         await rig.Participant.StopAsync(CancellationToken.None);
 
-        Assert.Equal("tcp2", new MachineDefinitionFile(rig.Path).Capture().Communication.Channels!.Single().Key);
+        var saved = new MachineDefinitionFile(rig.Path).Capture().Communication;
+        Assert.Equal("tcp2", saved.Channels!.Single().Key);
+        // The saved default named the removed channel; the service's current default replaces it.
+        Assert.Equal("tcp2", saved.DefaultChannel);
     }
 
     [Theory]

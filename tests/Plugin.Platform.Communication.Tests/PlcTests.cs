@@ -149,6 +149,34 @@ public sealed class PlcTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => sessions.GetRequiredChannel("PLC1"));
     }
 
+    [Fact]
+    public async Task Concurrent_connects_keep_one_session_and_release_the_others()
+    {
+        // A PLC that only counts connections: after the disconnect, every one it accepted is closed.
+        var peer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        peer.Start();
+        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"machine-{Guid.NewGuid():N}.json");
+        File.WriteAllText(path, JsonSerializer.Serialize(new
+        {
+            Communication = new CommOptions { Channels = [PlcHost.PlcDef("PLC9", ((System.Net.IPEndPoint)peer.LocalEndpoint).Port, "siemens-s7-1200", "siemens", "s7-1200")] },
+        }));
+        using (var container = PlcHost.Start(path))
+        {
+            var sessions = container.Resolve<PlcSessionManager>();
+            await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => sessions.ConnectAsync("PLC9")).ToList());
+            await sessions.DisconnectAsync("PLC9");
+        }
+
+        File.Delete(path);
+        while (peer.Pending())
+        {
+            // Closed: readable within 2 s with nothing to read.
+            using var accepted = peer.AcceptTcpClient();
+            Assert.True(accepted.Client.Poll(2_000_000, System.Net.Sockets.SelectMode.SelectRead) && accepted.Available == 0);
+        }
+        peer.Stop();
+    }
+
     [Theory]
     [InlineData("NOPE", "Int", "does not exist")]
     [InlineData("PLC1", "LReal", "LReal")]
@@ -194,6 +222,13 @@ public sealed class PlcTests : IDisposable
         Assert.Equal(("fins-tcp", "omron-fins-tcp"), (item.ModelKey, item.DriverKey));
         editor.SelectedPlcModel = editor.PlcModels.Single(m => m.ModelKey == "cip");
         Assert.Equal("omron-cip", item.DriverKey);
+        // A TCP channel (which keeps the default brand and model keys) switched to PLC gets the
+        // brand's models, with its model selected.
+        var switched = new ChannelCfgItem { Key = "PLC4" };
+        var switchedEditor = new ChannelEditViewModel(switched, _host.Get<PlcDriverRegistry>(), _host.Get<PlcChannelResolver>(), _host.Get<ICommService>(), _host.Get<ILogService>());
+        switched.ProtocolType = ProtocolType.Plc;
+        Assert.Equal("s7-1200", switchedEditor.SelectedPlcModel?.ModelKey);
+        Assert.Equal(_host.Get<PlcDriverRegistry>().GetModels("siemens"), switchedEditor.PlcModels);
 
         var document = _host.Get<IMachineDocument>();
         var edit = document.BeginEdit();

@@ -255,8 +255,8 @@ public class CommService : ICommService, IDisposable
         // saved, this service's default is written, falling back to the old value when it has
         // none.
         if (string.IsNullOrWhiteSpace(savedDefaultChannel)
-            || combined.Any(x => string.Equals(x.Key, savedDefaultChannel, StringComparison.OrdinalIgnoreCase)
-                && SupportsManagedProtocol(x.ConnectionString)))
+            || !combined.Any(x => string.Equals(x.Key, savedDefaultChannel, StringComparison.OrdinalIgnoreCase)
+                && !SupportsManagedProtocol(x.ConnectionString)))
         {
             savedDefaultChannel = _defaultChannelKey ?? oldDefaultChannel;
         }
@@ -1238,6 +1238,7 @@ public class CommService : ICommService, IDisposable
         private readonly int _receiveTimeoutMs;
         private readonly Queue<byte[]> _receivedChunks = new();
         private readonly SemaphoreSlim _receivedSignal = new(0);
+        private readonly CancellationTokenSource _disposeCts = new();
         private readonly object _sync = new();
 
         public ChannelReceiveBuffer(string channelKey, int receiveTimeoutMs)
@@ -1269,7 +1270,7 @@ public class CommService : ICommService, IDisposable
             {
                 // Bounded reads wait at most the channel's receive timeout, taken from the
                 // connection string when the buffer was created; unbounded reads (ListenAsync)
-                // wait until data arrives or ct is cancelled.
+                // wait until data arrives, ct is cancelled or the buffer is disposed.
                 using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 timeoutCts.CancelAfter(_receiveTimeoutMs);
                 try
@@ -1283,7 +1284,7 @@ public class CommService : ICommService, IDisposable
             }
             else
             {
-                await _receivedSignal.WaitAsync(ct).ConfigureAwait(false);
+                await _receivedSignal.WaitAsync(ct).WaitAsync(_disposeCts.Token).ConfigureAwait(false);
             }
 
             lock (_sync)
@@ -1329,6 +1330,9 @@ public class CommService : ICommService, IDisposable
 
         public void Dispose()
         {
+            // Disposing the semaphore alone would leave a pending listen waiting forever, so the
+            // wait is cancelled first.
+            _disposeCts.Cancel();
             _receivedSignal.Dispose();
         }
     }

@@ -46,7 +46,13 @@ namespace Plugin.Platform.Communication.Services
                 throw new InvalidOperationException(result.Message);
             }
 
-            _channels[channelName] = channel;
+            // A concurrent caller may have stored its session meanwhile; that one is kept and this
+            // client is released, so no connected client is left undisposed.
+            if (!_channels.TryAdd(channelName, channel))
+            {
+                channel.Disconnect();
+                channel.Dispose();
+            }
         }
 
         public async Task DisconnectAsync(string channelName)

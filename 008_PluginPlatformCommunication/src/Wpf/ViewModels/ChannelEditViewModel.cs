@@ -294,9 +294,11 @@ public sealed class ChannelEditViewModel : ObservableObject
                 break;
             case nameof(ChannelCfgItem.ProtocolType):
                 // Switching to PLC fills brand and model defaults, since the channel may have none
-                // yet.
+                // yet, and rebuilds the model list and selection, which a non-PLC channel left empty.
                 EnsureSelectedPlcChannelDefaults();
                 SyncSelectedPlcChannelMetadata(updateCpuType: true);
+                RefreshPlcModels();
+                SyncSelectedPlcModelSelection();
                 break;
         }
 

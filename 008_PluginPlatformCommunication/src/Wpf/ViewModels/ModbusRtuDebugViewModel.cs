@@ -392,12 +392,16 @@ public partial class ModbusRtuDebugViewModel : DebugConsoleViewModelBase<CommDeb
                 }
                 case 15:
                 {
-                    // bool.TryParse accepts only "true" or "false" (any case). Every other entry,
-                    // such as "1", becomes false. An empty value still yields one element, because
+                    // bool.TryParse accepts only "true" or "false" (any case). Any other entry,
+                    // such as "1", rejects the whole write. An empty value is rejected too, because
                     // splitting "" gives [""].
-                    bool[] coilValues = WriteValue.Split(',')
-                        .Select(v => bool.TryParse(v.Trim(), out bool c) && c)
-                        .ToArray();
+                    string[] coilTexts = WriteValue.Split(',');
+                    if (!coilTexts.All(v => bool.TryParse(v.Trim(), out _)))
+                    {
+                        AddDebugEntry(functionCode, L("WriteLabel", "写入"), L("InvalidValueLabel", "值无效"), L("CoilValueMustBeBool", "线圈值必须为 true/false"));
+                        return;
+                    }
+                    bool[] coilValues = coilTexts.Select(v => bool.Parse(v.Trim())).ToArray();
 
                     var writeCoils = await TryWriteSyncAsync(() => _modbusRtu.WriteBool(addr, coilValues));
                     result = writeCoils.IsSuccess;
@@ -410,11 +414,15 @@ public partial class ModbusRtuDebugViewModel : DebugConsoleViewModelBase<CommDeb
                 }
                 case 16:
                 {
-                    // Entries that do not parse as short become 0. An empty value yields a single
-                    // 0.
-                    short[] regValues = WriteValue.Split(',')
-                        .Select(v => short.TryParse(v.Trim(), out short c) ? c : (short)0)
-                        .ToArray();
+                    // Any entry that does not parse as short, or an empty value, rejects the whole
+                    // write.
+                    string[] regTexts = WriteValue.Split(',');
+                    if (!regTexts.All(v => short.TryParse(v.Trim(), out _)))
+                    {
+                        AddDebugEntry(functionCode, L("WriteLabel", "写入"), L("InvalidValueLabel", "值无效"), L("RegisterValueMustBeInt", "寄存器值必须为整数"));
+                        return;
+                    }
+                    short[] regValues = regTexts.Select(v => short.Parse(v.Trim())).ToArray();
 
                     var writeRegs = await TryWriteSyncAsync(() => _modbusRtu.WriteInt16(addr, regValues));
                     result = writeRegs.IsSuccess;
@@ -432,8 +440,7 @@ public partial class ModbusRtuDebugViewModel : DebugConsoleViewModelBase<CommDeb
                 }
             }
 
-            // The raw input text is logged, not the parsed values. A coil list like "1,x" is
-            // reported as written even though all its entries were sent as false.
+            // The raw input text is logged, not the parsed values.
             AddDebugEntry(
                 functionCode,
                 L("WriteLabel", "写入"),
@@ -511,13 +518,14 @@ public partial class ModbusRtuDebugViewModel : DebugConsoleViewModelBase<CommDeb
 
     /// <summary>
     /// Anything up to the first ';' is dropped, so "x=4;100" gives 100. Text that is not a number
-    /// from 0 to 65535, such as "abc" or "70000", gives offset 0 instead of an error.
+    /// from 0 to 65535, such as "abc" or "70000", throws, which the callers' wrappers report as a
+    /// failed read or write.
     /// </summary>
     private static ushort ParseAddress(string addr)
     {
         int semi = addr.IndexOf(';');
         string addrPart = semi >= 0 ? addr.Substring(semi + 1) : addr;
-        return ushort.TryParse(addrPart.Trim(), out var offset) ? offset : (ushort)0;
+        return ushort.TryParse(addrPart.Trim(), out var offset) ? offset : throw new FormatException($"{L("InvalidAddress", "地址无效")}: {addr}");
     }
 
     #endregion

@@ -25,6 +25,8 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
 
     // Transaction ID 自增 (每次发送递增，手动构建帧使用)
     private static ushort _transactionId;
+    // 最近一次请求帧的 Transaction ID（响应帧沿用）
+    private ushort _requestTransactionId;
 
     #region Properties — 连接参数
 
@@ -580,15 +582,16 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
     #region Frame Construction
 
     /// <summary>
-    /// Only the text after the first ';' is parsed as the numeric start address. Empty, non-numeric
-    /// or out-of-range text, such as "70000", gives 0. The string APIs still receive the raw
-    /// Address text.
+    /// Only the text after the last ';' is parsed as the numeric start address, so "s=2;x=4;100"
+    /// gives 100. Empty, non-numeric or out-of-range text, such as "70000", throws, which the read
+    /// and write commands report as an exception. The string APIs still receive the raw Address
+    /// text.
     /// </summary>
     private static ushort ParseAddress(string addr)
     {
-        var semi = addr.IndexOf(';');
+        var semi = addr.LastIndexOf(';');
         var part = semi >= 0 ? addr.Substring(semi + 1) : addr;
-        return ushort.TryParse(part.Trim(), out var v) ? v : (ushort)0;
+        return ushort.TryParse(part.Trim(), out var v) ? v : throw new FormatException($"{L("InvalidAddress", "地址无效")}: {addr}");
     }
 
     /// <summary>
@@ -599,12 +602,12 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
     private static ushort NextTransactionId() => _transactionId++;
 
     /// <summary>
-    /// These ids exist only in the logged frame text. Every header built takes a fresh id, so the
-    /// request and response of one operation show different ids.
+    /// These ids exist only in the logged frame text. Every request header takes a fresh id, and
+    /// the response header repeats it, as a real Modbus response does.
     /// </summary>
-    private byte[] BuildMbapHeader(ushort length)
+    private byte[] BuildMbapHeader(ushort length, bool isResponse = false)
     {
-        var transId = NextTransactionId();
+        var transId = isResponse ? _requestTransactionId : _requestTransactionId = NextTransactionId();
         return new byte[]
         {
             (byte)(transId >> 8), (byte)(transId & 0xFF),
@@ -636,7 +639,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
         for (var i = 0; i < values.Length; i++)
             if (values[i]) data[i / 8] |= (byte)(1 << (i % 8));
 
-        var mbap = BuildMbapHeader((ushort)(2 + coilCount));
+        var mbap = BuildMbapHeader((ushort)(3 + coilCount), isResponse: true);
         var pdu = new byte[2 + coilCount];
         pdu[0] = fc;
         pdu[1] = (byte)coilCount;
@@ -646,7 +649,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
 
     private string BuildReadRegisterResponseFrame(byte fc, byte[] data)
     {
-        var mbap = BuildMbapHeader((ushort)(2 + data.Length));
+        var mbap = BuildMbapHeader((ushort)(3 + data.Length), isResponse: true);
         var pdu = new byte[2 + data.Length];
         pdu[0] = fc;
         pdu[1] = (byte)data.Length;
@@ -685,7 +688,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
         for (var i = 0; i < values.Length; i++)
             if (values[i]) data[i / 8] |= (byte)(1 << (i % 8));
 
-        var mbap = BuildMbapHeader((ushort)(6 + coilCount));
+        var mbap = BuildMbapHeader((ushort)(7 + coilCount));
         var pdu = new byte[6 + coilCount];
         pdu[0] = 0x0F;
         pdu[1] = (byte)(startAddr >> 8);
@@ -700,7 +703,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
     private string BuildWriteMultipleRegistersFrame(ushort startAddr, ushort registerCount, byte[] data)
     {
         byte byteCount = (byte)data.Length;
-        var mbap = BuildMbapHeader((ushort)(6 + byteCount));
+        var mbap = BuildMbapHeader((ushort)(7 + byteCount));
         var pdu = new byte[6 + byteCount];
         pdu[0] = 0x10;
         pdu[1] = (byte)(startAddr >> 8);
@@ -718,7 +721,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
     /// </summary>
     private string BuildWriteMultipleResponseFrame(byte fc, ushort startAddr, ushort quantity)
     {
-        var mbap = BuildMbapHeader(6);
+        var mbap = BuildMbapHeader(6, isResponse: true);
         var pdu = new byte[]
         {
             fc,

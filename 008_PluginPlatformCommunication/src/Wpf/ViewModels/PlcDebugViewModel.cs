@@ -244,7 +244,9 @@ public sealed partial class PlcDebugViewModel : SDM.UI.Foundation.Mvvm.Observabl
             // The blocking Connect runs on the thread pool. IsConnecting keeps ConnectCommand
             // disabled meanwhile, so a second click cannot start a parallel connect.
             var result = await Task.Run(() => ConnectCore());
-            if (result.IsSuccess)
+            // A Disconnect during the connect has released the client, so the view stays
+            // disconnected.
+            if (result.IsSuccess && _client is not null)
             {
                 IsConnected = true;
                 StatusText = LF("ConnectedToFormat", "已连接 {0} ({1}:{2})", _selectedModel.DisplayName, Host, Port);

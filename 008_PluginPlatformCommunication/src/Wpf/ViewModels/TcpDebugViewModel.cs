@@ -262,14 +262,15 @@ public sealed partial class TcpDebugViewModel : DebugConsoleViewModelBase<CommDe
                     // 非自动接收：静默丢弃数据
                     if (!AutoReceive) continue;
 
-                    // The text is built on the pool thread from the flag's value at read time; the
-                    // entry's Format below reads IsHexDisplay again, so a toggle in between can
+                    // The text is built on the pool thread from the flag's value at read time, and
+                    // the entry's Format uses that same value, so a toggle in between cannot
                     // mismatch them.
-                    var displayText = IsHexDisplay ? FormatHex(data) : Encoding.UTF8.GetString(data);
+                    var isHexDisplay = IsHexDisplay;
+                    var displayText = isHexDisplay ? FormatHex(data) : Encoding.UTF8.GetString(data);
                     RunOnUiThread(() =>
                     {
                         ReceiveCount += data.Length;
-                        AddEntry(CommDebugDirection.Receive, data, displayText, IsHexDisplay ? CommDebugFormat.Hex : CommDebugFormat.Text);
+                        AddEntry(CommDebugDirection.Receive, data, displayText, isHexDisplay ? CommDebugFormat.Hex : CommDebugFormat.Text);
                     });
                 }
                 catch (OperationCanceledException)
@@ -298,24 +299,30 @@ public sealed partial class TcpDebugViewModel : DebugConsoleViewModelBase<CommDe
     private async Task StopReceiveLoopAsync()
     {
         // A null token source means no loop was started or it was already stopped, so repeated
-        // calls are harmless.
-        if (_receiveCts is null) return;
+        // calls are harmless. The source and loop are taken once, so an overlapping stop or a
+        // restart in between cannot make this call dispose or clear a newer loop's fields.
+        var receiveCts = _receiveCts;
+        var receiveLoopTask = _receiveLoopTask;
+        if (receiveCts is null) return;
         try
         {
-            _receiveCts.Cancel();
-            if (_receiveLoopTask is not null)
+            receiveCts.Cancel();
+            if (receiveLoopTask is not null)
             {
                 // Awaiting the loop guarantees it has stopped before the token source is disposed;
                 // any exception from the loop is swallowed so stopping never throws.
-                await _receiveLoopTask.ConfigureAwait(false);
+                await receiveLoopTask.ConfigureAwait(false);
             }
         }
         catch { }
         finally
         {
-            _receiveCts.Dispose();
-            _receiveCts = null;
-            _receiveLoopTask = null;
+            receiveCts.Dispose();
+            if (_receiveCts == receiveCts)
+            {
+                _receiveCts = null;
+                _receiveLoopTask = null;
+            }
         }
     }
 
@@ -499,8 +506,9 @@ public sealed partial class TcpDebugViewModel : DebugConsoleViewModelBase<CommDe
         {
             _commService.ConnectionStateChanged -= OnCommConnectionStateChanged;
         }
-        // Blocks until the receive loop has ended; the event is detached first so no late state
-        // change restarts the loop.
-        StopReceiveLoopAsync().GetAwaiter().GetResult();
+        // The receive loop is cancelled without blocking, since a loop waiting on the UI thread
+        // would never end while this thread waits for it; the event is detached first so no late
+        // state change restarts the loop.
+        AsyncUi.FireAndForget(StopReceiveLoopAsync, "TcpDebug.Dispose");
     }
 }
