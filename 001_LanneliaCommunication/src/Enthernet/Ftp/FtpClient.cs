@@ -526,7 +526,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             // The data connection is opened before RETR, because some servers accept it before
             // they send the preliminary reply.
-            if (!PipeConnectServer( result )) return new OperateResult( result.ErrorMessage );
+            if (!PipeConnectServer( result )) { CloseFtpClient( pipeTcpNet ); return new OperateResult( result.ErrorMessage ); }
             if (serverInfo == 1) ThreadPool.QueueUserWorkItem( ThreadPool_DownloadFile, result );
 
             // 发送指令
@@ -698,7 +698,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             // The data connection is opened before STOR, because some servers accept it before
             // they send the preliminary reply.
-            if (!PipeConnectServer( result )) return new OperateResult( result.ErrorMessage );
+            if (!PipeConnectServer( result )) { CloseFtpClient( pipeTcpNet ); return new OperateResult( result.ErrorMessage ); }
             if (serverInfo == 1) ThreadPool.QueueUserWorkItem( ThreadPool_UploadFile, result );
 
             // 发送指令
