@@ -134,18 +134,10 @@ namespace TalsaZa{
             {
                 // A socket the peer has already dropped reports Connected false; it is closed and
                 // the flag reset all the same, and the call returns false.
-                if (ClientSocket.Connected == true)
-                {
-                    ClientSocket.Close();
-                    Connect_Lable = 0;
-                    return true;
-                }
-                else
-                {
-                    ClientSocket.Close();
-                    Connect_Lable = 0;
-                    return false;
-                }
+                bool connected = ClientSocket.Connected;
+                ClientSocket.Close();
+                Connect_Lable = 0;
+                return connected;
             }
             Connect_Lable = 0;
             return false;

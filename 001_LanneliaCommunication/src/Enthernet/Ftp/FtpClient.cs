@@ -349,8 +349,6 @@ namespace LanneliaCommunication.Enthernet.Ftp
         private bool PipeConnectServer( FtpFileResult result )
         {
             PipeTcpNet transferTask = result.PipeTcpNet;
-            // Already opened before the transfer command was sent.
-            if (transferTask.Socket != null) return true;
             // Some servers announce an address in PASV that the client cannot reach. The host the
             // control connection used is reused instead, and the port from PASV is kept.
             if (pasvUseIp) transferTask.IpAddress = IpAddress;
@@ -359,9 +357,8 @@ namespace LanneliaCommunication.Enthernet.Ftp
             if (!connectResult.IsSuccess)
             {
                 transferTask.CloseCommunication( );
-                // Setting IsCompleted here releases the polling loop in the calling method.
-                // ErrorMessage carries the reason back.
-                result.IsCompleted = true;
+                // ErrorMessage carries the reason back to the caller, which sends no transfer
+                // command then.
                 result.ErrorMessage = $"{transferTask} connect failed: " + connectResult.Message;
                 return false;
             }
@@ -400,13 +397,6 @@ namespace LanneliaCommunication.Enthernet.Ftp
                 return OperateResult.CreateFailedResult<FtpFileItem[]>( listResult );
             }
 
-            // 425 means no data connection, so no listing data will come. CheckResultContent
-            // already reports it as a failure above; this stays as a second guard.
-            if (listResult.Content.StartsWith( "425" ))
-            {
-                return new OperateResult<FtpFileItem[]>( 425, listResult.Content );
-            }
-
             // For other servers the data connection is read only after they have answered the
             // listing command. Keep this order in step with the FileZilla branch above.
             if (serverInfo == 0) ThreadPool.QueueUserWorkItem( ThreadPool_ThreadWork, result );
@@ -422,8 +412,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             while (true)
             {
-                // Polls every 20 ms. The worker sets IsCompleted on each of its exits, and
-                // PipeConnectServer sets it when the connect fails.
+                // Polls every 20 ms. The worker sets IsCompleted on each of its exits.
                 LanneliaHelper.ThreadSleep( 20 );
                 if (result.IsCompleted)
                 {
@@ -442,7 +431,6 @@ namespace LanneliaCommunication.Enthernet.Ftp
             if (obj is FtpFileResult result)
             {
                 PipeTcpNet transferTask = result.PipeTcpNet;
-                if (!PipeConnectServer( result )) return;
 
                 result.Files = new List<FtpFileItem>( );
                 while (true)
@@ -574,7 +562,6 @@ namespace LanneliaCommunication.Enthernet.Ftp
             if (obj is FtpFileResult result)
             {
                 PipeTcpNet transferTask = result.PipeTcpNet;
-                if (!PipeConnectServer( result )) return;
 
                 long alreadyLength = 0;
                 byte[] receiveBytes = new byte[4096];
@@ -744,7 +731,6 @@ namespace LanneliaCommunication.Enthernet.Ftp
             if (obj is FtpFileResult result)
             {
                 PipeTcpNet transferTask = result.PipeTcpNet;
-                if (!PipeConnectServer( result )) return;
 
                 long alreadyLength = 0;
                 byte[] sendBytes   = new byte[4096];
