@@ -348,18 +348,18 @@ namespace LanneliaCommunication.Enthernet.Ftp
         /// <returns></returns>
         private bool PipeConnectServer( FtpFileResult result )
         {
-            PipeTcpNet transferTask = result.PipeTcpNet;
+            PipeTcpNet dataPipe = result.PipeTcpNet;
             // Some servers announce an address in PASV that the client cannot reach. The host the
             // control connection used is reused instead, and the port from PASV is kept.
-            if (pasvUseIp) transferTask.IpAddress = IpAddress;
+            if (pasvUseIp) dataPipe.IpAddress = IpAddress;
 
-            OperateResult connectResult = transferTask.OpenCommunication( );
+            OperateResult connectResult = dataPipe.OpenCommunication( );
             if (!connectResult.IsSuccess)
             {
-                transferTask.CloseCommunication( );
+                dataPipe.CloseCommunication( );
                 // ErrorMessage carries the reason back to the caller, which sends no transfer
                 // command then.
-                result.ErrorMessage = $"{transferTask} connect failed: " + connectResult.Message;
+                result.ErrorMessage = $"{dataPipe} connect failed: " + connectResult.Message;
                 return false;
             }
 
@@ -380,33 +380,33 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             OperateResult<PipeTcpNet> pasvResult = PasvCommand( pipeTcpNet );
             if (!pasvResult.IsSuccess) return OperateResult.CreateFailedResult<FtpFileItem[]>( pasvResult );
-            PipeTcpNet transferTask = pasvResult.Content;
+            PipeTcpNet dataPipe = pasvResult.Content;
 
             FtpFileResult result = new FtpFileResult();
-            result.PipeTcpNet = transferTask;
+            result.PipeTcpNet = dataPipe;
             // The data connection is opened before LIST or MLSD is sent, because some servers
             // accept it before they send the preliminary reply. For FileZilla servers the worker
             // that reads it is queued now, for other servers after the preliminary reply.
             if (!PipeConnectServer( result )) return new OperateResult<FtpFileItem[]>( result.ErrorMessage );
-            if (serverInfo == 1) ThreadPool.QueueUserWorkItem( ThreadPool_ThreadWork, result );
+            if (serverInfo == 1) ThreadPool.QueueUserWorkItem( ThreadPool_ListFiles, result );
 
             OperateResult<string> listResult = SendCommandAndCheckAuth( pipeTcpNet, this.serverInfo == 0 ? "LIST -l" : "MLSD" );
             if (!listResult.IsSuccess)
             {
-                transferTask.CloseCommunication( );
+                dataPipe.CloseCommunication( );
                 return OperateResult.CreateFailedResult<FtpFileItem[]>( listResult );
             }
 
             // For other servers the data connection is read only after they have answered the
             // listing command. Keep this order in step with the FileZilla branch above.
-            if (serverInfo == 0) ThreadPool.QueueUserWorkItem( ThreadPool_ThreadWork, result );
+            if (serverInfo == 0) ThreadPool.QueueUserWorkItem( ThreadPool_ListFiles, result );
 
             // This reads the reply that closes the transfer (typically 226) on the control
             // connection before waiting for the worker. Its content is checked after the worker.
             OperateResult<byte[]> okResult = ReceiveHelper( pipeTcpNet );
             if (!okResult.IsSuccess)
             {
-                transferTask.CloseCommunication( );
+                dataPipe.CloseCommunication( );
                 return OperateResult.CreateFailedResult<FtpFileItem[]>( okResult );
             }
 
@@ -426,11 +426,11 @@ namespace LanneliaCommunication.Enthernet.Ftp
             return OperateResult.CreateSuccessResult( result.Files.ToArray( ) );
         }
 
-        private void ThreadPool_ThreadWork( object obj )
+        private void ThreadPool_ListFiles( object obj )
         {
             if (obj is FtpFileResult result)
             {
-                PipeTcpNet transferTask = result.PipeTcpNet;
+                PipeTcpNet dataPipe = result.PipeTcpNet;
 
                 result.Files = new List<FtpFileItem>( );
                 while (true)
@@ -438,11 +438,11 @@ namespace LanneliaCommunication.Enthernet.Ftp
                     // Each listing line ends with CR LF. A failed receive, which includes the
                     // server closing the data connection after the last line, ends the listing
                     // without an error, and so does an empty line.
-                    OperateResult<byte[]> receiveData = transferTask.ReceiveMessage( new SpecifiedCharacterMessage( 0x0D, 0x0A ), null, true, null, null );
+                    OperateResult<byte[]> receiveData = dataPipe.ReceiveMessage( new SpecifiedCharacterMessage( 0x0D, 0x0A ), null, true, null, null );
                     if (!receiveData.IsSuccess)
                     {
                         result.IsCompleted = true;
-                        transferTask.CloseCommunication( );
+                        dataPipe.CloseCommunication( );
                         break;
                     }
 
@@ -450,7 +450,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                     if (string.IsNullOrEmpty( fileInfo ))
                     {
                         result.IsCompleted = true;
-                        transferTask.CloseCommunication( );
+                        dataPipe.CloseCommunication( );
                         break;
                     }
 
@@ -461,7 +461,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                     catch (Exception ex)
                     {
                         result.IsCompleted = true;
-                        transferTask.CloseCommunication( );
+                        dataPipe.CloseCommunication( );
                         // A single line that FtpFileItem cannot parse aborts the whole listing.
                         // The offending line is put into the message.
                         result.ErrorMessage = "Parse line failed: " + ex.Message + "\r\nSource Line: " + fileInfo;
@@ -499,12 +499,12 @@ namespace LanneliaCommunication.Enthernet.Ftp
             // 被动模式
             OperateResult<PipeTcpNet> pasvResult = PasvCommand( pipeTcpNet );
             if (!pasvResult.IsSuccess) return OperateResult.CreateFailedResult<FtpFileItem[]>( pasvResult );
-            PipeTcpNet transferTask = pasvResult.Content;
+            PipeTcpNet dataPipe = pasvResult.Content;
 
             // Files[0] only carries data to the worker. Name is the local path to write, and Size
             // is the byte count expected from SIZE.
             FtpFileResult result = new FtpFileResult { 
-                PipeTcpNet = transferTask,
+                PipeTcpNet = dataPipe,
                 Files = new List<FtpFileItem>( ) {
                     new FtpFileItem( ) { Name = localFile, Size = fileSize, }
                 }
@@ -521,7 +521,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             OperateResult<string> retrResult = SendCommandAndCheckAuth( pipeTcpNet, "RETR " + remoteFile );
             if (!retrResult.IsSuccess)
             {
-                transferTask.CloseCommunication( );
+                dataPipe.CloseCommunication( );
                 return OperateResult.CreateFailedResult<string>( retrResult );
             }
 
@@ -539,7 +539,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             if (!string.IsNullOrEmpty( result.ErrorMessage ))
             {
-                transferTask.CloseCommunication( );
+                dataPipe.CloseCommunication( );
                 CloseFtpClient( pipeTcpNet );
                 return new OperateResult<FtpFileItem[]>( result.ErrorMessage );
             }
@@ -549,7 +549,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             OperateResult<byte[]> okResult = ReceiveHelper( pipeTcpNet );
             if (!okResult.IsSuccess)
             {
-                transferTask.CloseCommunication( );
+                dataPipe.CloseCommunication( );
                 return OperateResult.CreateFailedResult<string>( okResult );
             }
 
@@ -561,7 +561,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
         {
             if (obj is FtpFileResult result)
             {
-                PipeTcpNet transferTask = result.PipeTcpNet;
+                PipeTcpNet dataPipe = result.PipeTcpNet;
 
                 long alreadyLength = 0;
                 byte[] receiveBytes = new byte[4096];
@@ -578,11 +578,11 @@ namespace LanneliaCommunication.Enthernet.Ftp
                             // 4096, 4096 and 1808 bytes.
                             int readCount = (int)Math.Min( receiveBytes.Length, result.Files[0].Size - alreadyLength );
                             // Each single read may wait up to 60 s.
-                            OperateResult<int> receive = transferTask.Receive( receiveBytes, 0, readCount, 60000, null );
+                            OperateResult<int> receive = dataPipe.Receive( receiveBytes, 0, readCount, 60000, null );
                             if (!receive.IsSuccess)
                             {
                                 result.IsCompleted = true;
-                                transferTask.CloseCommunication( );
+                                dataPipe.CloseCommunication( );
                                 result.ErrorMessage = $"Receive file[{result.Files[0].Size}] failed: " + receive.Message;
                                 break;
                             }
@@ -594,7 +594,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                             {
                                 fs.Flush( );
                                 result.IsCompleted = true;
-                                transferTask.CloseCommunication( );
+                                dataPipe.CloseCommunication( );
                                 break;
                             }
 
@@ -610,7 +610,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                                 if (result.CancelToken.IsCancelled)
                                 {
                                     result.IsCompleted = true;
-                                    transferTask.CloseCommunication( );
+                                    dataPipe.CloseCommunication( );
                                     result.ErrorMessage = "User Cancelled";
                                     break;
                                 }
@@ -624,7 +624,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                             {
                                 fs.Flush( );
                                 result.IsCompleted = true;
-                                transferTask.CloseCommunication( );
+                                dataPipe.CloseCommunication( );
                                 break;
                             }
                         }
@@ -633,7 +633,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                 catch (Exception ex)
                 {
                     result.IsCompleted = true;
-                    transferTask.CloseCommunication( );
+                    dataPipe.CloseCommunication( );
                     result.ErrorMessage = ex.Message;
                 }
             }
@@ -670,12 +670,12 @@ namespace LanneliaCommunication.Enthernet.Ftp
             // 被动模式
             OperateResult<PipeTcpNet> pasvResult = PasvCommand( pipeTcpNet );
             if (!pasvResult.IsSuccess) return OperateResult.CreateFailedResult<string>( pasvResult );
-            PipeTcpNet transferTask = pasvResult.Content;
+            PipeTcpNet dataPipe = pasvResult.Content;
 
             // Size is taken from the local file once it is opened for the transfer.
             FtpFileResult result = new FtpFileResult
             {
-                PipeTcpNet = transferTask,
+                PipeTcpNet = dataPipe,
                 Files = new List<FtpFileItem>( ) {
                     new FtpFileItem( ) { Name = localFile, }
                 }
@@ -689,11 +689,11 @@ namespace LanneliaCommunication.Enthernet.Ftp
             if (serverInfo == 1) ThreadPool.QueueUserWorkItem( ThreadPool_UploadFile, result );
 
             // 发送指令
-            OperateResult<string> retrResult = SendCommandAndCheckAuth( pipeTcpNet, "STOR " + remoteFile );
-            if (!retrResult.IsSuccess)
+            OperateResult<string> storResult = SendCommandAndCheckAuth( pipeTcpNet, "STOR " + remoteFile );
+            if (!storResult.IsSuccess)
             {
-                transferTask.CloseCommunication( );
-                return OperateResult.CreateFailedResult<string>( retrResult );
+                dataPipe.CloseCommunication( );
+                return OperateResult.CreateFailedResult<string>( storResult );
             }
 
             if (!(serverInfo == 1)) ThreadPool.QueueUserWorkItem( ThreadPool_UploadFile, result );
@@ -710,7 +710,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             if (!string.IsNullOrEmpty( result.ErrorMessage ))
             {
-                transferTask.CloseCommunication( );
+                dataPipe.CloseCommunication( );
                 CloseFtpClient( pipeTcpNet );
                 return new OperateResult( result.ErrorMessage );
             }
@@ -718,7 +718,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             OperateResult<byte[]> okResult = ReceiveHelper( pipeTcpNet );
             if (!okResult.IsSuccess)
             {
-                transferTask.CloseCommunication( );
+                dataPipe.CloseCommunication( );
                 return OperateResult.CreateFailedResult<string>( okResult );
             }
 
@@ -730,7 +730,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
         {
             if (obj is FtpFileResult result)
             {
-                PipeTcpNet transferTask = result.PipeTcpNet;
+                PipeTcpNet dataPipe = result.PipeTcpNet;
 
                 long alreadyLength = 0;
                 byte[] sendBytes   = new byte[4096];
@@ -749,14 +749,14 @@ namespace LanneliaCommunication.Enthernet.Ftp
                                 // In stream mode, closing the data connection is what tells the
                                 // server that the file is complete.
                                 result.IsCompleted = true;
-                                transferTask.CloseCommunication( );
+                                dataPipe.CloseCommunication( );
                                 break;
                             }
-                            OperateResult send = transferTask.Send( sendBytes, 0, count );
+                            OperateResult send = dataPipe.Send( sendBytes, 0, count );
                             if (!send.IsSuccess)
                             {
                                 result.IsCompleted = true;
-                                transferTask.CloseCommunication( );
+                                dataPipe.CloseCommunication( );
                                 result.ErrorMessage = $"Upload file[{result.Files[0].Size}] failed: " + send.Message;
                                 break;
                             }
@@ -769,7 +769,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                                 if (result.CancelToken.IsCancelled)
                                 {
                                     result.IsCompleted = true;
-                                    transferTask.CloseCommunication( );
+                                    dataPipe.CloseCommunication( );
                                     result.ErrorMessage = "User Cancelled";
                                     break;
                                 }
@@ -782,7 +782,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                 catch (Exception ex)
                 {
                     result.IsCompleted = true;
-                    transferTask.CloseCommunication( );
+                    dataPipe.CloseCommunication( );
                     result.ErrorMessage = ex.Message;
                 }
             }
@@ -904,8 +904,8 @@ namespace LanneliaCommunication.Enthernet.Ftp
                 if (!cwdResult.IsSuccess) return OperateResult.CreateFailedResult<string>( cwdResult );
             }
 
-            OperateResult<string> delResult = SendCommandAndCheckAuth( pipeTcpNet, "MKD " + path );
-            if (!delResult.IsSuccess) return OperateResult.CreateFailedResult<string>( delResult );
+            OperateResult<string> mkdResult = SendCommandAndCheckAuth( pipeTcpNet, "MKD " + path );
+            if (!mkdResult.IsSuccess) return OperateResult.CreateFailedResult<string>( mkdResult );
 
             CloseFtpClient( pipeTcpNet );
             return OperateResult.CreateSuccessResult();
@@ -939,11 +939,11 @@ namespace LanneliaCommunication.Enthernet.Ftp
 
             if (newPath.Contains( "/" ))
             {
-                string pa = newPath.Substring( 0, newPath.LastIndexOf( '/' ) );
+                string newParentPath = newPath.Substring( 0, newPath.LastIndexOf( '/' ) );
                 // RNFR and RNTO are sent only as bare names inside parentPath, so both paths must
                 // share the same parent. "Old" paired with "Dir/New" is rejected because "Dir"
                 // differs from "/".
-                if (pa != parentPath) return new OperateResult( "Can't rename to different folder." );
+                if (newParentPath != parentPath) return new OperateResult( "Can't rename to different folder." );
                 newPath = newPath.Substring( newPath.LastIndexOf( '/' ) + 1 );
             }
 
