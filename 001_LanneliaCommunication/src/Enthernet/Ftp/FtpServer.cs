@@ -231,11 +231,11 @@ namespace LanneliaCommunication.Enthernet.Ftp
 			// 第二步骤，密码判断
 			OperateResult<byte[]> commandResult = ReceiveHelper( pipe );
 			if (!commandResult.IsSuccess) return OperateResult.CreateFailedResult<FtpSession>( commandResult );
-			string command2 = Encoding.UTF8.GetString( commandResult.Content ).Trim( );
-			if(command2.StartsWith( "PASS ", StringComparison.OrdinalIgnoreCase ))
+			string passCommand = Encoding.UTF8.GetString( commandResult.Content ).Trim( );
+			if(passCommand.StartsWith( "PASS ", StringComparison.OrdinalIgnoreCase ))
 			{
 				string user = command.Substring( 5 );
-				string pass = command2.Substring( 5 );
+				string pass = passCommand.Substring( 5 );
 				FtpSession session = new FtpSession
 				{
 					Session          = pipe,
@@ -394,7 +394,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 				// 尝试接收数据，出现错误的时候关闭
 				try
 				{
-					int receiveCount = ftpSession.Session.Socket.EndReceive( iar );
+					ftpSession.Session.Socket.EndReceive( iar );
 				}
 				catch (ObjectDisposedException)
 				{
@@ -420,7 +420,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 				if (command.Equals( "QUIT", StringComparison.OrdinalIgnoreCase ))
 				{
 					// 退出FTP
-					OperateResult quit = SendString( pipe, 221, "Goodbye." );
+					SendString( pipe, 221, "Goodbye." );
 					pipe.CloseCommunication( );
 					RemoveFtpSession( ftpSession, "User quit" );
 					return;
@@ -766,8 +766,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 								string[] list = Directory.GetDirectories( physicalPath );
 								foreach (string filename in list)
 								{
-									string sendst = GetFileString( filename, true ) + "\r\n";
-									pasvServer.ClientSocket.Send( ftpSession.Encoding.GetBytes( sendst ) );
+									pasvServer.ClientSocket.Send( ftpSession.Encoding.GetBytes( GetFileString( filename, true ) + "\r\n" ) );
 								}
 							}
 							catch (UnauthorizedAccessException)
@@ -791,8 +790,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
 								string[] list = Directory.GetFiles( physicalPath );
 								foreach (string filename in list)
 								{
-									string sendst = GetFileString( filename, false ) + "\r\n";
-									pasvServer.ClientSocket.Send( ftpSession.Encoding.GetBytes( sendst ) );
+									pasvServer.ClientSocket.Send( ftpSession.Encoding.GetBytes( GetFileString( filename, false ) + "\r\n" ) );
 								}
 							}
 							catch (UnauthorizedAccessException)
