@@ -64,8 +64,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                     IsDirectory = false;
                     // For files, the size is padded within columns 18-38, so it is trimmed before
                     // parsing.
-                    string temp = content.Substring( 18, 21 ).Trim( );
-                    Size = long.Parse( temp );
+                    Size = long.Parse( content.Substring( 18, 21 ).Trim( ) );
                     Name = content.Substring( 39 ).Trim( );
                 }
             }
@@ -121,8 +120,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
             {
                 // Unix ls -l style, read by fixed columns: size 29-40, month 42-44, day 46-47,
                 // time or year 49-53, name from 55.
-                string name = content.Substring( 55 ).Trim( );
-                Name = name;
+                Name = content.Substring( 55 ).Trim( );
 
                 string mmm = content.Substring(42, 3).Trim();
                 // Invariant culture, so English month abbreviations such as "Jan" parse under any
@@ -147,7 +145,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                 else
                 {
                     // Entries that show a year carry no time of day, so midnight is used.
-                    int year = int.Parse("" + modify);
+                    int year = int.Parse(modify);
                     CreateTime = DateTime.Parse( $"{year}-{month:D2}-{day:D2} 00:00:00" );
                 }
 
@@ -161,8 +159,7 @@ namespace LanneliaCommunication.Enthernet.Ftp
                 else
                 {
                     IsDirectory = false;
-                    string temp = content.Substring(29, 12).Trim();
-                    Size = long.Parse(temp);
+                    Size = long.Parse(content.Substring(29, 12).Trim());
                 }
 
             }
