@@ -52,11 +52,11 @@ namespace LanneliaCommunication.Instrument.Temperature
             if (!byte.TryParse( address, out byte addr )) return new OperateResult<byte[]>( $"Address [{address}] Wrong!" );
             // Stations below 128 are sent with 0x80 added, so station 1 goes out as 0x81. Stations
             // of 128 and above are sent unchanged.
-            byte station2 = station < 128 ? (byte)(station + 0x80) : station;
+            byte offsetStation = station < 128 ? (byte)(station + 0x80) : station;
 
             byte[] buffer = new byte[8];
-            buffer[0] = station2;
-            buffer[1] = station2;
+            buffer[0] = offsetStation;
+            buffer[1] = offsetStation;
             buffer[2] = code;
             buffer[3] = addr;
             buffer[4] = data1;
@@ -157,8 +157,7 @@ namespace LanneliaCommunication.Instrument.Temperature
         public override async Task<OperateResult> WriteAsync( string address, double[] values )
         {
             // The cast to short drops any fractional part.
-            var write = await WriteAsync( address, values.Select( m => (short)m ).ToArray( ) ).ConfigureAwait( false );
-            return write;
+            return await WriteAsync( address, values.Select( m => (short)m ).ToArray( ) ).ConfigureAwait( false );
         }
 
         #endregion
