@@ -449,12 +449,12 @@ namespace LanneliaCommunication.Profinet.Inovance
                 {
                     if (ioType >= 0x40)                         // W, D, R
                     {
-                        string[] tmp1    = address.SplitDot( );
+                        string[] wordAndBit = address.SplitDot( );
                         // For W, D and R the word number is multiplied by 16 to give a bit index,
                         // plus an optional bit after the dot. Example: D200.8 gives 3208.
                         // ushort.Parse limits the word number to 65535.
-                        startIndex       = ushort.Parse( tmp1[0] ) * 16;
-                        if (tmp1.Length > 1) startIndex += LanneliaHelper.CalculateBitStartIndex( tmp1[1] );
+                        startIndex       = ushort.Parse( wordAndBit[0] ) * 16;
+                        if (wordAndBit.Length > 1) startIndex += LanneliaHelper.CalculateBitStartIndex( wordAndBit[1] );
                     }
 
                     buffer[0] = BitConverter.GetBytes(startIndex)[0];

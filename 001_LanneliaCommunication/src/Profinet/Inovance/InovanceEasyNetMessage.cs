@@ -19,8 +19,7 @@ namespace LanneliaCommunication.Profinet.Inovance
             // The first two bytes hold the frame's total length little-endian, and that total
             // includes these two bytes, which is why 2 is subtracted to get the remaining byte
             // count.
-            var length = BitConverter.ToUInt16(HeadBytes, 0);
-            return length - 2;
+            return BitConverter.ToUInt16(HeadBytes, 0) - 2;
         }
     }
 }
