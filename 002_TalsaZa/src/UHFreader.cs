@@ -318,8 +318,8 @@ namespace TalsaZa{
             buff[3] = 0x41;
             buff[4] = 0x02;
             for (int i = 0; i < Len; i++) buff[i + 5] = AntChannel[i];
-            int li = buffLength - 2; buff[li] = 0x00;
-            for (int i = 2; i < li; i++) buff[li] ^= buff[i];
+            int checksumIndex = buffLength - 2; buff[checksumIndex] = 0x00;
+            for (int i = 2; i < checksumIndex; i++) buff[checksumIndex] ^= buff[i];
             buff[buffLength - 1] = 0x0D;
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
@@ -383,9 +383,9 @@ namespace TalsaZa{
                             {
                                 if (Frame_buffer[i].Data[5] == 0x01)
                                 {
-                                    byte aa = Frame_buffer[i].Data[6];
+                                    byte antenna = Frame_buffer[i].Data[6];
                                     Frame_buffer.RemoveAt(i);
-                                    return aa;
+                                    return antenna;
                                 }
                             }
                         }
@@ -429,13 +429,13 @@ namespace TalsaZa{
                                 if ((Frame_buffer[i].Data[5] == 0x02) && (Frame_buffer[i].Data[2] >= 1))
                                 {
                                     int Len = Frame_buffer[i].Data[2] - 1;
-                                    byte[] aa = new byte[Len];
+                                    byte[] antennas = new byte[Len];
                                     for (int j = 0; j < Len; j++)
                                     {
-                                        aa[j] = Frame_buffer[i].Data[j + 6];
+                                        antennas[j] = Frame_buffer[i].Data[j + 6];
                                     }
                                     Frame_buffer.RemoveAt(i);
-                                    return aa;
+                                    return antennas;
                                 }
                             }
                         }
@@ -641,8 +641,8 @@ namespace TalsaZa{
                 buff[i * 3 + 5] = (byte)(jj & 0xFF); jj >>= 8;
                 buff[i * 3 + 4] = (byte)(jj & 0xFF);
             }
-            int li = buffLength - 2; buff[li] = 0x00;
-            for (int i = 2; i < li; i++) buff[li] ^= buff[i];
+            int checksumIndex = buffLength - 2; buff[checksumIndex] = 0x00;
+            for (int i = 2; i < checksumIndex; i++) buff[checksumIndex] ^= buff[i];
             buff[buffLength - 1] = 0x0D;
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
@@ -1132,12 +1132,12 @@ namespace TalsaZa{
                             StatusCode = Frame_buffer[i].Data[4];
                             if (Frame_buffer[i].Data[4] == 0)
                             {
-                                int tt = Frame_buffer[i].Data[5];
+                                int temperature = Frame_buffer[i].Data[5];
                                 // Raw values above 127 lose 128, so 0x85 (133) returns 5. This
                                 // byte is not read as two's complement.
-                                if (tt > 127) tt -= 128;
+                                if (temperature > 127) temperature -= 128;
                                 Frame_buffer.RemoveAt(i);
-                                return tt;
+                                return temperature;
                             }
                             Frame_buffer.RemoveAt(i);
                             return 555;
@@ -1179,8 +1179,8 @@ namespace TalsaZa{
             {
                 buff[i + 12] = select.Data[i];
             }
-            int li = buffLength - 2; buff[li] = 0x00;
-            for (int i = 2; i < li; i++) buff[li] ^= buff[i];
+            int checksumIndex = buffLength - 2; buff[checksumIndex] = 0x00;
+            for (int i = 2; i < checksumIndex; i++) buff[checksumIndex] ^= buff[i];
             buff[buffLength - 1] = 0x0D;
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
@@ -1209,13 +1209,13 @@ namespace TalsaZa{
                                 // The top five bits of PC word byte 0 give the EPC length in
                                 // 16-bit words. 0x30 means 6 words, which is 12 bytes.
                                 int j = (TF.PC[0] >> 3) * 2;
-                                byte[] aa = new byte[j];
+                                byte[] epc = new byte[j];
                                 for (int jj = 0; jj < j; jj++)
                                 {
-                                    aa[jj] = Frame_buffer[i].Data[jj + 11];
-                                    TF.EPCstring += aa[jj].ToString("X2");
+                                    epc[jj] = Frame_buffer[i].Data[jj + 11];
+                                    TF.EPCstring += epc[jj].ToString("X2");
                                 }
-                                TF.EPC = aa;
+                                TF.EPC = epc;
                                 TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
                                 TF.Time = Frame_buffer[i].Time;
                                 Frame_buffer.RemoveAt(i);
@@ -1272,13 +1272,13 @@ namespace TalsaZa{
                                 TF.PC[0] = Frame_buffer[i].Data[9];
                                 TF.PC[1] = Frame_buffer[i].Data[10];
                                 int j = (TF.PC[0] >> 3) * 2;
-                                byte[] aa = new byte[j];
+                                byte[] epc = new byte[j];
                                 for (int jj = 0; jj < j; jj++)
                                 {
-                                    aa[jj] = Frame_buffer[i].Data[jj + 11];
-                                    TF.EPCstring += aa[jj].ToString("X2");
+                                    epc[jj] = Frame_buffer[i].Data[jj + 11];
+                                    TF.EPCstring += epc[jj].ToString("X2");
                                 }
-                                TF.EPC = aa;
+                                TF.EPC = epc;
                                 TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
                                 TF.Time = Frame_buffer[i].Time;
                                 Frame_buffer.RemoveAt(i);
@@ -1319,8 +1319,8 @@ namespace TalsaZa{
             {
                 buff[i + 12] = select.Data[i];
             }
-            int li = buffLength - 2; buff[li] = 0x00;
-            for (int i = 2; i < li; i++) buff[li] ^= buff[i];
+            int checksumIndex = buffLength - 2; buff[checksumIndex] = 0x00;
+            for (int i = 2; i < checksumIndex; i++) buff[checksumIndex] ^= buff[i];
             buff[buffLength - 1] = 0x0D;
             DataSend(buff, 0, buff.Length);
             DateTime LastTime = DateTime.Now;
@@ -1623,13 +1623,13 @@ namespace TalsaZa{
                             {
                                 // Takes Data[2] bytes starting at Data[5].
                                 int Len2 = Frame_buffer[i].Data[2];//后面字节长度
-                                byte[] daa = new byte[Len2];
+                                byte[] data = new byte[Len2];
                                 for (int j = 0; j < Len2; j++)
                                 {
-                                    daa[j] = Frame_buffer[i].Data[j + 5];
+                                    data[j] = Frame_buffer[i].Data[j + 5];
                                 }
                                 Frame_buffer.RemoveAt(i);
-                                return daa;
+                                return data;
                             }
                             Frame_buffer.RemoveAt(i);
                             return new byte[0];
@@ -1939,8 +1939,8 @@ namespace TalsaZa{
             {
                 buff[i + 12] = select.Data[i];
             }
-            int li = buffLength - 2; buff[li] = 0x00;
-            for (int i = 2; i < li; i++) buff[li] ^= buff[i];
+            int checksumIndex = buffLength - 2; buff[checksumIndex] = 0x00;
+            for (int i = 2; i < checksumIndex; i++) buff[checksumIndex] ^= buff[i];
             buff[buffLength - 1] = 0x0D;
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
@@ -2943,13 +2943,13 @@ namespace TalsaZa{
                             TF.PC[0] = Frame_buffer[i].Data[8];
                             TF.PC[1] = Frame_buffer[i].Data[9];
                             int j = Frame_buffer[i].Data[2] - 5;
-                            byte[] aa = new byte[j];
+                            byte[] epc = new byte[j];
                             for (int jj = 0; jj < j; jj++)
                             {
-                                aa[jj] = Frame_buffer[i].Data[jj + 10];
-                                TF.EPCstring += aa[jj].ToString("X2");
+                                epc[jj] = Frame_buffer[i].Data[jj + 10];
+                                TF.EPCstring += epc[jj].ToString("X2");
                             }
-                            TF.EPC = aa;
+                            TF.EPC = epc;
                             TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
                             TF.Time = Frame_buffer[i].Time;
                             TagList.Add(TF);
@@ -2972,21 +2972,21 @@ namespace TalsaZa{
                             TF.PC[0] = Frame_buffer[i].Data[index++];
                             TF.PC[1] = Frame_buffer[i].Data[index++];
                             int j = (TF.PC[0] >> 3) * 2;
-                            byte[] aa = new byte[j];
+                            byte[] epc = new byte[j];
                             for (int k = 0; k < j; k++)
                             {
-                                aa[k] = Frame_buffer[i].Data[index++];
-                                TF.EPCstring += aa[k].ToString("X2");
+                                epc[k] = Frame_buffer[i].Data[index++];
+                                TF.EPCstring += epc[k].ToString("X2");
                             }
-                            TF.EPC = aa;
+                            TF.EPC = epc;
                             TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
-                            int k2 = Frame_buffer[i].Data[index++] << 8;
-                            k2 += Frame_buffer[i].Data[index++];
-                            k2 >>= 3;
-                            byte[] bb = TF.Data = new byte[k2];
-                            for (int k = 0; k < k2; k++)
+                            int dataLength = Frame_buffer[i].Data[index++] << 8;
+                            dataLength += Frame_buffer[i].Data[index++];
+                            dataLength >>= 3;
+                            TF.Data = new byte[dataLength];
+                            for (int k = 0; k < dataLength; k++)
                             {
-                                bb[k] = Frame_buffer[i].Data[index++];
+                                TF.Data[k] = Frame_buffer[i].Data[index++];
                             }
                             TF.Time = Frame_buffer[i].Time;
                             TagList.Add(TF);
@@ -3007,7 +3007,7 @@ namespace TalsaZa{
             int ByteToRead = 0;
             // Reads only as much as fits in 4096 bytes; the rest stays in the OS buffer for the
             // next call.
-            int nn = 4096 - Receive_buffer.Count;
+            int freeSpace = 4096 - Receive_buffer.Count;
             if (Connect_Lable == 1)
             {
                 ByteToRead = COM.BytesToRead;
@@ -3016,7 +3016,7 @@ namespace TalsaZa{
             {
                 ByteToRead = ClientSocket.Available;
             }
-            if (ByteToRead > nn) ByteToRead = nn;//缓存队列超过4096时，截取接受的字节满足4096
+            if (ByteToRead > freeSpace) ByteToRead = freeSpace;//缓存队列超过4096时，截取接受的字节满足4096
             if (ByteToRead == 0) return FrameReceive_Counter;
             byte[] readtemp = new byte[ByteToRead];
             if (Connect_Lable == 1)
@@ -3045,13 +3045,13 @@ namespace TalsaZa{
                     if (Receive_buffer[Len - 1] != 0x0D) Receive_buffer.RemoveAt(0);
                     else
                     {
-                        byte temp = 0x00;
-                        int jj = Len - 2;
-                        for (int i = 2; i < jj; i++)
+                        byte checksum = 0x00;
+                        int checksumIndex = Len - 2;
+                        for (int i = 2; i < checksumIndex; i++)
                         {
-                            temp ^= Receive_buffer[i];
+                            checksum ^= Receive_buffer[i];
                         }
-                        if (Receive_buffer[jj] != temp) Receive_buffer.RemoveAt(0);
+                        if (Receive_buffer[checksumIndex] != checksum) Receive_buffer.RemoveAt(0);
                         else
                         {
                             FrameMessage FM = new FrameMessage();
@@ -3089,9 +3089,9 @@ namespace TalsaZa{
             int index = 0;
             while (index < Count)
             {
-                int i = (int)TimeNow.Subtract(Frame_buffer[index].Time).TotalMilliseconds;
+                int age = (int)TimeNow.Subtract(Frame_buffer[index].Time).TotalMilliseconds;
 
-                if (i > MilliSecond)
+                if (age > MilliSecond)
                 {
                     Frame_buffer.RemoveAt(index);
                     Count--;
