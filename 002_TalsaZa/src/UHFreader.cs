@@ -170,8 +170,8 @@ namespace TalsaZa{
             Delay(10);
             // About 100 polling rounds of at least 1 ms each. The window is therefore around 100
             // ms plus parse time, not a fixed timeout.
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -191,9 +191,9 @@ namespace TalsaZa{
                                 RM.HardwareVersion = Frame_buffer[i].Data[6].ToString() + "." + Frame_buffer[i].Data[7].ToString() + "." + Frame_buffer[i].Data[8].ToString();
                                 RM.FirmwareVersion = Frame_buffer[i].Data[9].ToString() + "." + Frame_buffer[i].Data[10].ToString() + "." + Frame_buffer[i].Data[11].ToString();
                                 Frame_buffer.RemoveAt(i);
-                                // Setting ii to 0 together with break leaves both the for loop and
+                                // Setting rounds to 0 together with break leaves both the for loop and
                                 // the while loop.
-                                ii = 0;
+                                rounds = 0;
                                 break;
                             }
                         }
@@ -212,8 +212,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            ii = 100;
-            while (ii-- > 0)
+            rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -234,7 +234,7 @@ namespace TalsaZa{
                                 // Believable only when the 0x70 reply above was read as well.
                                 RM.IsBelievable = RM.HardwareVersion != null;
                                 Frame_buffer.RemoveAt(i);
-                                ii = 0;
+                                rounds = 0;
                                 break;
                             }
                         }
@@ -267,8 +267,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -324,8 +324,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -369,8 +369,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -412,8 +412,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -501,8 +501,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -556,8 +556,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -647,8 +647,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -689,8 +689,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -744,8 +744,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -786,8 +786,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -866,8 +866,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -910,8 +910,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -964,8 +964,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1008,8 +1008,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1077,8 +1077,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1120,8 +1120,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1185,8 +1185,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = time + 200;
-            while (ii-- > 0)
+            int rounds = time + 200;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1253,8 +1253,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = time + 200;
-            while (ii-- > 0)
+            int rounds = time + 200;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1329,8 +1329,8 @@ namespace TalsaZa{
             // Extra 100 ms so replies sent at the very end of the reader's window are still
             // collected.
             time += 100;
-            int ii = 0;
-            while (ii <= time)
+            int elapsed = 0;
+            while (elapsed <= time)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1396,7 +1396,7 @@ namespace TalsaZa{
                 }
                 Delay(1);
                 // The loop ends on elapsed wall time, not on the number of rounds.
-                ii = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
+                elapsed = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
             }
             return TagList;
         }
@@ -1424,8 +1424,8 @@ namespace TalsaZa{
             FrameTimeOutClear(5000);
             Delay(10);
             time += 100;
-            int ii = 0;
-            while (ii <= time)
+            int elapsed = 0;
+            while (elapsed <= time)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1478,7 +1478,7 @@ namespace TalsaZa{
                     }
                 }
                 Delay(1);
-                ii = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
+                elapsed = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
             }
             return TagList;
         }
@@ -1540,8 +1540,8 @@ namespace TalsaZa{
             Delay(10);
             // Waits about time+100 polling rounds, long enough to cover the tag operation time
             // sent in the frame.
-            int ii = time + 100;
-            while (ii-- > 0)
+            int rounds = time + 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1609,8 +1609,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = time + 100;
-            while (ii-- > 0)
+            int rounds = time + 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1683,8 +1683,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = time + 100;
-            while (ii-- > 0)
+            int rounds = time + 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1746,8 +1746,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = time + 100;
-            while (ii-- > 0)
+            int rounds = time + 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1820,8 +1820,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = time + 100;
-            while (ii-- > 0)
+            int rounds = time + 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1888,8 +1888,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = time + 100;
-            while (ii-- > 0)
+            int rounds = time + 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1945,8 +1945,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -1992,8 +1992,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2047,8 +2047,8 @@ namespace TalsaZa{
                 DataSend(buff, 0, buff.Length);
                 FrameTimeOutClear(5000);
                 Delay(10);
-                int ii = 1000;
-                while (ii-- > 0)
+                int rounds = 1000;
+                while (rounds-- > 0)
                 {
                     if (FrameReceive() > 0)
                     {
@@ -2095,8 +2095,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2146,8 +2146,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             Delay(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2218,8 +2218,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2278,8 +2278,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2352,8 +2352,8 @@ namespace TalsaZa{
             FrameTimeOutClear(5000);
             Delay(10);
             time += 100;
-            int ii = 0;
-            while (ii <= time)
+            int elapsed = 0;
+            while (elapsed <= time)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2422,7 +2422,7 @@ namespace TalsaZa{
                     }
                 }
                 Delay(1);
-                ii = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
+                elapsed = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
             }
             return TagList;
         }
@@ -2461,8 +2461,8 @@ namespace TalsaZa{
             FrameTimeOutClear(5000);
             Delay(10);
             time += 100;
-            int ii = 0;
-            while (ii <= time)
+            int elapsed = 0;
+            while (elapsed <= time)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2527,7 +2527,7 @@ namespace TalsaZa{
                     }
                 }
                 Delay(1);
-                ii = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
+                elapsed = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
             }
             return TagList;
         }
@@ -2582,8 +2582,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2648,8 +2648,8 @@ namespace TalsaZa{
             DataSend(buff, 0, buff.Length);
             FrameTimeOutClear(5000);
             System.Threading.Thread.Sleep(10);
-            int ii = 100;
-            while (ii-- > 0)
+            int rounds = 100;
+            while (rounds-- > 0)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2727,8 +2727,8 @@ namespace TalsaZa{
             FrameTimeOutClear(5000);
             Delay(10);
             time += 100;
-            int ii = 0;
-            while (ii <= time)
+            int elapsed = 0;
+            while (elapsed <= time)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2785,7 +2785,7 @@ namespace TalsaZa{
                     }
                 }
                 Delay(1);
-                ii = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
+                elapsed = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
             }
             return TagList;
         }
@@ -2829,8 +2829,8 @@ namespace TalsaZa{
             FrameTimeOutClear(5000);
             Delay(10);
             time += 100;
-            int ii = 0;
-            while (ii <= time)
+            int elapsed = 0;
+            while (elapsed <= time)
             {
                 if (FrameReceive() > 0)
                 {
@@ -2887,7 +2887,7 @@ namespace TalsaZa{
                     }
                 }
                 Delay(1);
-                ii = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
+                elapsed = (int)DateTime.Now.Subtract(LastTime).TotalMilliseconds;
             }
             return TagList;
         }
