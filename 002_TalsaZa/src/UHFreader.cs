@@ -1365,7 +1365,7 @@ namespace TalsaZa{
                                     }
                                     TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
                                     TF.Time = Frame_buffer[i].Time;
-                                    int flg = 0;
+                                    int found = 0;
                                     // Linear search per record, so n distinct tags cost O(n²)
                                     // string compares.
                                     foreach (TagInfo t in TagList)
@@ -1379,10 +1379,10 @@ namespace TalsaZa{
                                             // Time always moves to the latest frame that held this
                                             // EPC, so it is the last time the tag was seen.
                                             t.Time = TF.Time;
-                                            flg = 1; break;
+                                            found = 1; break;
                                         }
                                     }
-                                    if (flg == 0)
+                                    if (found == 0)
                                     {
                                         TagList.Add(TF);
                                     }
@@ -1456,7 +1456,7 @@ namespace TalsaZa{
                                     }
                                     TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
                                     TF.Time = Frame_buffer[i].Time;
-                                    int flg = 0;
+                                    int found = 0;
                                     foreach (TagInfo t in TagList)
                                     {
                                         if (t.EPCstring == TF.EPCstring)
@@ -1464,10 +1464,10 @@ namespace TalsaZa{
                                             t.Count += TF.Count;
                                             if (t.RSSI < TF.RSSI) { t.RSSI = TF.RSSI; t.Antana = TF.Antana; }
                                             t.Time = TF.Time;
-                                            flg = 1; break;
+                                            found = 1; break;
                                         }
                                     }
-                                    if (flg == 0)
+                                    if (found == 0)
                                     {
                                         TagList.Add(TF);
                                     }
@@ -2396,7 +2396,7 @@ namespace TalsaZa{
                                         TF.Data[k] = Frame_buffer[i].Data[index++];
                                     }
                                     TF.Time = Frame_buffer[i].Time;
-                                    int flg = 0;
+                                    int found = 0;
                                     foreach (TagInfo t in TagList)
                                     {
                                         if (t.EPCstring == TF.EPCstring)
@@ -2404,10 +2404,10 @@ namespace TalsaZa{
                                             t.Count += TF.Count;
                                             if (t.RSSI < TF.RSSI) { t.RSSI = TF.RSSI; t.Antana = TF.Antana; }
                                             t.Time = TF.Time;
-                                            flg = 1; break;
+                                            found = 1; break;
                                         }
                                     }
-                                    if (flg == 0)
+                                    if (found == 0)
                                     {
                                         TagList.Add(TF);
                                     }
@@ -2501,7 +2501,7 @@ namespace TalsaZa{
                                         TF.Data[k] = Frame_buffer[i].Data[index++];
                                     }
                                     TF.Time = Frame_buffer[i].Time;
-                                    int flg = 0;
+                                    int found = 0;
                                     foreach (TagInfo t in TagList)
                                     {
                                         if (t.EPCstring == TF.EPCstring)
@@ -2509,10 +2509,10 @@ namespace TalsaZa{
                                             t.Count += TF.Count;
                                             if (t.RSSI < TF.RSSI) { t.RSSI = TF.RSSI; t.Antana = TF.Antana; }
                                             t.Time = TF.Time;
-                                            flg = 1; break;
+                                            found = 1; break;
                                         }
                                     }
-                                    if (flg == 0)
+                                    if (found == 0)
                                     {
                                         TagList.Add(TF);
                                     }
@@ -2759,7 +2759,7 @@ namespace TalsaZa{
                                     }
                                     TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
                                     TF.Time = Frame_buffer[i].Time;
-                                    int flg = 0;
+                                    int found = 0;
                                     foreach (TagInfo t in TagList)
                                     {
                                         if (t.EPCstring == TF.EPCstring)
@@ -2767,10 +2767,10 @@ namespace TalsaZa{
                                             t.Count += TF.Count;
                                             if (t.RSSI < TF.RSSI) { t.RSSI = TF.RSSI; t.Antana = TF.Antana; }
                                             t.Time = TF.Time;
-                                            flg = 1; break;
+                                            found = 1; break;
                                         }
                                     }
-                                    if (flg == 0)
+                                    if (found == 0)
                                     {
                                         TagList.Add(TF);
                                     }
@@ -2861,7 +2861,7 @@ namespace TalsaZa{
                                     }
                                     TF.PCstring = TF.PC[0].ToString("X2") + TF.PC[1].ToString("X2");
                                     TF.Time = Frame_buffer[i].Time;
-                                    int flg = 0;
+                                    int found = 0;
                                     foreach (TagInfo t in TagList)
                                     {
                                         if (t.EPCstring == TF.EPCstring)
@@ -2869,10 +2869,10 @@ namespace TalsaZa{
                                             t.Count += TF.Count;
                                             if (t.RSSI < TF.RSSI) { t.RSSI = TF.RSSI; t.Antana = TF.Antana; }
                                             t.Time = TF.Time;
-                                            flg = 1; break;
+                                            found = 1; break;
                                         }
                                     }
-                                    if (flg == 0)
+                                    if (found == 0)
                                     {
                                         TagList.Add(TF);
                                     }
