@@ -570,28 +570,28 @@ namespace TalsaZa{
                             {
                                 // Big-endian hundredths: 0x0B then 0xEA gives 3050, which is 30.5
                                 // dBm.
-                                int jj = (int)(Frame_buffer[i].Data[6] << 8);
+                                int jj = Frame_buffer[i].Data[6] << 8;
                                 jj += Frame_buffer[i].Data[7];
                                 RP.Ant1_ReadPower = jj / 100f;
-                                jj = (int)(Frame_buffer[i].Data[8] << 8);
+                                jj = Frame_buffer[i].Data[8] << 8;
                                 jj += Frame_buffer[i].Data[9];
                                 RP.Ant1_WritePower = jj / 100f;
-                                jj = (int)(Frame_buffer[i].Data[11] << 8);
+                                jj = Frame_buffer[i].Data[11] << 8;
                                 jj += Frame_buffer[i].Data[12];
                                 RP.Ant2_ReadPower = jj / 100f;
-                                jj = (int)(Frame_buffer[i].Data[13] << 8);
+                                jj = Frame_buffer[i].Data[13] << 8;
                                 jj += Frame_buffer[i].Data[14];
                                 RP.Ant2_WritePower = jj / 100f;
-                                jj = (int)(Frame_buffer[i].Data[16] << 8);
+                                jj = Frame_buffer[i].Data[16] << 8;
                                 jj += Frame_buffer[i].Data[17];
                                 RP.Ant3_ReadPower = jj / 100f;
-                                jj = (int)(Frame_buffer[i].Data[18] << 8);
+                                jj = Frame_buffer[i].Data[18] << 8;
                                 jj += Frame_buffer[i].Data[19];
                                 RP.Ant3_WritePower = jj / 100f;
-                                jj = (int)(Frame_buffer[i].Data[21] << 8);
+                                jj = Frame_buffer[i].Data[21] << 8;
                                 jj += Frame_buffer[i].Data[22];
                                 RP.Ant4_ReadPower = jj / 100f;
-                                jj = (int)(Frame_buffer[i].Data[23] << 8);
+                                jj = Frame_buffer[i].Data[23] << 8;
                                 jj += Frame_buffer[i].Data[24];
                                 RP.Ant4_WritePower = jj / 100f;
                                 Frame_buffer.RemoveAt(i);
@@ -707,7 +707,7 @@ namespace TalsaZa{
                                 float[] f = new float[Len];
                                 for (int j = 0; j < Len; j++)
                                 {
-                                    int jj = (int)(Frame_buffer[i].Data[j * 3 + 5]);
+                                    int jj = Frame_buffer[i].Data[j * 3 + 5];
                                     jj <<= 8;
                                     jj += Frame_buffer[i].Data[j * 3 + 6];
                                     jj <<= 8;
