@@ -214,7 +214,7 @@ namespace TalsaZa
         {
             SelectPlan plan = new SelectPlan();
 
-            plan.Bank = 1;
+            plan.Bank = TagBank.EPC;
             // Bit address 0x20 skips the 32 bits of CRC and PC in the EPC bank, so the mask starts
             // at the EPC itself.
             plan.BitAddress = AddressBuild("00 00 00 20");
@@ -234,7 +234,7 @@ namespace TalsaZa
         {
             SelectPlan plan = new SelectPlan();
 
-            plan.Bank = 1;
+            plan.Bank = TagBank.EPC;
             plan.BitAddress = AddressBuild("00 00 00 20");
             plan.Data = EPCbyte;
             // EPCbyte is stored by reference, not copied. A null EPCbyte throws here.
