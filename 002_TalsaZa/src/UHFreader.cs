@@ -775,8 +775,8 @@ namespace TalsaZa{
         /* 查询频率段 */
         public Region GetRegion() {
             StatusCode = 0xFF;
-            Region RM = new Region();
-            if (Connect_Lable == 0) return RM;
+            Region region = new Region();
+            if (Connect_Lable == 0) return region;
             byte[] buff = new byte[6];
             buff[0] = 0xAA; buff[1] = 0x55;
             buff[2] = 0x00;
@@ -798,46 +798,46 @@ namespace TalsaZa{
                             StatusCode = Frame_buffer[i].Data[4];
                             if (Frame_buffer[i].Data[4] == 0)
                             {
-                                RM.Num = Frame_buffer[i].Data[5];
+                                region.Num = Frame_buffer[i].Data[5];
                                 switch (Frame_buffer[i].Data[5])
                                 {
                                     case 0x00:
-                                        RM.Str = "Open"; break;
+                                        region.Str = "Open"; break;
                                     case 0x01:
-                                        RM.Str = "China1"; break;
+                                        region.Str = "China1"; break;
                                     case 0x02:
-                                        RM.Str = "China2"; break;
+                                        region.Str = "China2"; break;
                                     case 0x03:
-                                        RM.Str = "Europe"; break;
+                                        region.Str = "Europe"; break;
                                     case 0x04:
-                                        RM.Str = "Europe2"; break;
+                                        region.Str = "Europe2"; break;
                                     case 0x05:
-                                        RM.Str = "Europe3"; break;
+                                        region.Str = "Europe3"; break;
                                     case 0x06:
-                                        RM.Str = "US"; break;
+                                        region.Str = "US"; break;
                                     case 0x07:
-                                        RM.Str = "NA"; break;
+                                        region.Str = "NA"; break;
                                     case 0x08:
-                                        RM.Str = "Korea"; break;
+                                        region.Str = "Korea"; break;
                                     case 0x09:
-                                        RM.Str = "Korea2"; break;
+                                        region.Str = "Korea2"; break;
                                     case 0x0a:
-                                        RM.Str = "Japan"; break;
+                                        region.Str = "Japan"; break;
                                     case 0x0b:
-                                        RM.Str = "Australia"; break;
+                                        region.Str = "Australia"; break;
                                     case 0x0c:
-                                        RM.Str = "India"; break;
+                                        region.Str = "India"; break;
                                 }
-                                RM.IsBelievable = true;
+                                region.IsBelievable = true;
                                 Frame_buffer.RemoveAt(i);
-                                return RM;
+                                return region;
                             }
                         }
                     }
                 }
                 System.Threading.Thread.Sleep(1);
             }
-            return RM;
+            return region;
         }
 
         /**************************************************************/
@@ -997,8 +997,8 @@ namespace TalsaZa{
         public GPIO GetGPIO()
         {
             StatusCode = 0xFF;
-            GPIO RM = new GPIO();
-            if (Connect_Lable == 0) return RM;
+            GPIO gpio = new GPIO();
+            if (Connect_Lable == 0) return gpio;
             byte[] buff = new byte[6];
             buff[0] = 0xAA; buff[1] = 0x55;
             buff[2] = 0x00;
@@ -1020,34 +1020,34 @@ namespace TalsaZa{
                             StatusCode = Frame_buffer[i].Data[4];
                             if (Frame_buffer[i].Data[4] == 0)
                             {
-                                RM.Dir = Frame_buffer[i].Data[5];
-                                RM.Value = Frame_buffer[i].Data[6];
-                                if ((Frame_buffer[i].Data[5] & 0x01) == 0x01) RM.Gpio1Dir = "IN";
-                                else RM.Gpio1Dir = "OUT";
-                                if ((Frame_buffer[i].Data[5] & 0x02) == 0x02) RM.Gpio2Dir = "IN";
-                                else RM.Gpio2Dir = "OUT";
-                                if ((Frame_buffer[i].Data[5] & 0x04) == 0x04) RM.Gpio3Dir = "IN";
-                                else RM.Gpio3Dir = "OUT";
-                                if ((Frame_buffer[i].Data[5] & 0x08) == 0x08) RM.Gpio4Dir = "IN";
-                                else RM.Gpio4Dir = "OUT";
-                                if ((Frame_buffer[i].Data[6] & 0x01) == 0x01) RM.Gpio1Level = "High";
-                                else RM.Gpio1Level = "Low";
-                                if ((Frame_buffer[i].Data[6] & 0x02) == 0x02) RM.Gpio2Level = "High";
-                                else RM.Gpio2Level = "Low";
-                                if ((Frame_buffer[i].Data[6] & 0x04) == 0x04) RM.Gpio3Level = "High";
-                                else RM.Gpio3Level = "Low";
-                                if ((Frame_buffer[i].Data[6] & 0x08) == 0x08) RM.Gpio4Level = "High";
-                                else RM.Gpio4Level = "Low";
+                                gpio.Dir = Frame_buffer[i].Data[5];
+                                gpio.Value = Frame_buffer[i].Data[6];
+                                if ((Frame_buffer[i].Data[5] & 0x01) == 0x01) gpio.Gpio1Dir = "IN";
+                                else gpio.Gpio1Dir = "OUT";
+                                if ((Frame_buffer[i].Data[5] & 0x02) == 0x02) gpio.Gpio2Dir = "IN";
+                                else gpio.Gpio2Dir = "OUT";
+                                if ((Frame_buffer[i].Data[5] & 0x04) == 0x04) gpio.Gpio3Dir = "IN";
+                                else gpio.Gpio3Dir = "OUT";
+                                if ((Frame_buffer[i].Data[5] & 0x08) == 0x08) gpio.Gpio4Dir = "IN";
+                                else gpio.Gpio4Dir = "OUT";
+                                if ((Frame_buffer[i].Data[6] & 0x01) == 0x01) gpio.Gpio1Level = "High";
+                                else gpio.Gpio1Level = "Low";
+                                if ((Frame_buffer[i].Data[6] & 0x02) == 0x02) gpio.Gpio2Level = "High";
+                                else gpio.Gpio2Level = "Low";
+                                if ((Frame_buffer[i].Data[6] & 0x04) == 0x04) gpio.Gpio3Level = "High";
+                                else gpio.Gpio3Level = "Low";
+                                if ((Frame_buffer[i].Data[6] & 0x08) == 0x08) gpio.Gpio4Level = "High";
+                                else gpio.Gpio4Level = "Low";
                                 Frame_buffer.RemoveAt(i);
-                                RM.IsBelievable = true;
-                                return RM;
+                                gpio.IsBelievable = true;
+                                return gpio;
                             }
                         }
                     }
                 }
                 Delay(1);
             }
-            return RM;
+            return gpio;
         }
 
         /// <summary>
