@@ -801,31 +801,31 @@ namespace TalsaZa{
                                 region.Num = Frame_buffer[i].Data[5];
                                 switch (Frame_buffer[i].Data[5])
                                 {
-                                    case 0x00:
+                                    case Region.Open:
                                         region.Str = "Open"; break;
-                                    case 0x01:
+                                    case Region.China1:
                                         region.Str = "China1"; break;
-                                    case 0x02:
+                                    case Region.China2:
                                         region.Str = "China2"; break;
-                                    case 0x03:
+                                    case Region.Europe:
                                         region.Str = "Europe"; break;
-                                    case 0x04:
+                                    case Region.Europe2:
                                         region.Str = "Europe2"; break;
-                                    case 0x05:
+                                    case Region.Europe3:
                                         region.Str = "Europe3"; break;
-                                    case 0x06:
+                                    case Region.US:
                                         region.Str = "US"; break;
-                                    case 0x07:
+                                    case Region.NA:
                                         region.Str = "NA"; break;
-                                    case 0x08:
+                                    case Region.Korea:
                                         region.Str = "Korea"; break;
-                                    case 0x09:
+                                    case Region.Korea2:
                                         region.Str = "Korea2"; break;
-                                    case 0x0a:
+                                    case Region.Japan:
                                         region.Str = "Japan"; break;
-                                    case 0x0b:
+                                    case Region.Australia:
                                         region.Str = "Australia"; break;
-                                    case 0x0c:
+                                    case Region.India:
                                         region.Str = "India"; break;
                                 }
                                 region.IsBelievable = true;
