@@ -570,30 +570,30 @@ namespace TalsaZa{
                             {
                                 // Big-endian hundredths: 0x0B then 0xEA gives 3050, which is 30.5
                                 // dBm.
-                                int jj = Frame_buffer[i].Data[6] << 8;
-                                jj += Frame_buffer[i].Data[7];
-                                RP.Ant1_ReadPower = jj / 100f;
-                                jj = Frame_buffer[i].Data[8] << 8;
-                                jj += Frame_buffer[i].Data[9];
-                                RP.Ant1_WritePower = jj / 100f;
-                                jj = Frame_buffer[i].Data[11] << 8;
-                                jj += Frame_buffer[i].Data[12];
-                                RP.Ant2_ReadPower = jj / 100f;
-                                jj = Frame_buffer[i].Data[13] << 8;
-                                jj += Frame_buffer[i].Data[14];
-                                RP.Ant2_WritePower = jj / 100f;
-                                jj = Frame_buffer[i].Data[16] << 8;
-                                jj += Frame_buffer[i].Data[17];
-                                RP.Ant3_ReadPower = jj / 100f;
-                                jj = Frame_buffer[i].Data[18] << 8;
-                                jj += Frame_buffer[i].Data[19];
-                                RP.Ant3_WritePower = jj / 100f;
-                                jj = Frame_buffer[i].Data[21] << 8;
-                                jj += Frame_buffer[i].Data[22];
-                                RP.Ant4_ReadPower = jj / 100f;
-                                jj = Frame_buffer[i].Data[23] << 8;
-                                jj += Frame_buffer[i].Data[24];
-                                RP.Ant4_WritePower = jj / 100f;
+                                int hundredths = Frame_buffer[i].Data[6] << 8;
+                                hundredths += Frame_buffer[i].Data[7];
+                                RP.Ant1_ReadPower = hundredths / 100f;
+                                hundredths = Frame_buffer[i].Data[8] << 8;
+                                hundredths += Frame_buffer[i].Data[9];
+                                RP.Ant1_WritePower = hundredths / 100f;
+                                hundredths = Frame_buffer[i].Data[11] << 8;
+                                hundredths += Frame_buffer[i].Data[12];
+                                RP.Ant2_ReadPower = hundredths / 100f;
+                                hundredths = Frame_buffer[i].Data[13] << 8;
+                                hundredths += Frame_buffer[i].Data[14];
+                                RP.Ant2_WritePower = hundredths / 100f;
+                                hundredths = Frame_buffer[i].Data[16] << 8;
+                                hundredths += Frame_buffer[i].Data[17];
+                                RP.Ant3_ReadPower = hundredths / 100f;
+                                hundredths = Frame_buffer[i].Data[18] << 8;
+                                hundredths += Frame_buffer[i].Data[19];
+                                RP.Ant3_WritePower = hundredths / 100f;
+                                hundredths = Frame_buffer[i].Data[21] << 8;
+                                hundredths += Frame_buffer[i].Data[22];
+                                RP.Ant4_ReadPower = hundredths / 100f;
+                                hundredths = Frame_buffer[i].Data[23] << 8;
+                                hundredths += Frame_buffer[i].Data[24];
+                                RP.Ant4_WritePower = hundredths / 100f;
                                 Frame_buffer.RemoveAt(i);
                                 RP.Power[0] = RP.Ant1_ReadPower;
                                 RP.Power[1] = RP.Ant1_WritePower;
@@ -636,10 +636,10 @@ namespace TalsaZa{
             {
                 // 915.25 MHz gives 915250 = 0x0DF732, written as 0D F7 32. The float-to-int cast
                 // truncates fractions of a kHz.
-                int jj = (int)(Frequency[i] * 1000);
-                buff[i * 3 + 6] = (byte)(jj & 0xFF); jj >>= 8;
-                buff[i * 3 + 5] = (byte)(jj & 0xFF); jj >>= 8;
-                buff[i * 3 + 4] = (byte)(jj & 0xFF);
+                int kHz = (int)(Frequency[i] * 1000);
+                buff[i * 3 + 6] = (byte)(kHz & 0xFF); kHz >>= 8;
+                buff[i * 3 + 5] = (byte)(kHz & 0xFF); kHz >>= 8;
+                buff[i * 3 + 4] = (byte)(kHz & 0xFF);
             }
             int checksumIndex = buffLength - 2; buff[checksumIndex] = 0x00;
             for (int i = 2; i < checksumIndex; i++) buff[checksumIndex] ^= buff[i];
@@ -707,12 +707,12 @@ namespace TalsaZa{
                                 float[] f = new float[Len];
                                 for (int j = 0; j < Len; j++)
                                 {
-                                    int jj = Frame_buffer[i].Data[j * 3 + 5];
-                                    jj <<= 8;
-                                    jj += Frame_buffer[i].Data[j * 3 + 6];
-                                    jj <<= 8;
-                                    jj += Frame_buffer[i].Data[j * 3 + 7];
-                                    f[j] = jj / 1000f;
+                                    int kHz = Frame_buffer[i].Data[j * 3 + 5];
+                                    kHz <<= 8;
+                                    kHz += Frame_buffer[i].Data[j * 3 + 6];
+                                    kHz <<= 8;
+                                    kHz += Frame_buffer[i].Data[j * 3 + 7];
+                                    f[j] = kHz / 1000f;
                                 }
                                 Frame_buffer.RemoveAt(i);
                                 return f;
