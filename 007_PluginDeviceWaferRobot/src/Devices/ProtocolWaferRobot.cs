@@ -83,7 +83,7 @@ public sealed class ProtocolWaferRobot : IWaferRobot, IDisposable
     {
         lock (_armOccupied)
         {
-            return _armOccupied.TryGetValue(arm, out var o) && o;
+            return _armOccupied.TryGetValue(arm, out var occupied) && occupied;
         }
     }
 

@@ -54,7 +54,7 @@ public sealed class WaferRobotConnectNode : WaferRobotNodeBase
     [ParamOption("Disconnect", "断开")]
     public string Mode { get; set; } = "Connect";
 
-    public WaferRobotConnectNode(ILogService? logger = null, IWaferRobotRegistry? registry = null) : base(logger!, registry!)
+    public WaferRobotConnectNode(ILogService? logger = null, IWaferRobotRegistry? registry = null) : base(logger, registry)
     {
         Name = "机械手连接";
     }
