@@ -28,10 +28,10 @@ public sealed class WaferRobotRegistry : DeviceRegistry<IWaferRobot>, IWaferRobo
     {
         // Protocol names compare case-insensitively, so "simulated" and "jelascii" are accepted
         // too.
-        if (string.Equals(config.Protocol, "Simulated", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(config.Protocol, WaferRobotProtocolKinds.Simulated, StringComparison.OrdinalIgnoreCase))
             return new SimWaferRobot(config, Logger);
 
-        if (string.Equals(config.Protocol, "JelAscii", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(config.Protocol, WaferRobotProtocolKinds.JelAscii, StringComparison.OrdinalIgnoreCase))
         {
             // Each protocol-driven robot gets its own transport channel built from its own
             // Transport settings.
