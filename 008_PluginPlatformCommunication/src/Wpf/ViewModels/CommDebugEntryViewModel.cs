@@ -69,7 +69,7 @@ public sealed class CommDebugEntryViewModel
     /// </summary>
     public bool IsDataFrame => Direction != CommDebugDirection.System && RawBytes.Length > 0;
 
-    private static string L(string key, string fallback) => Loc.T($"{KeystableKey}.{key}", fallback);
+    private static string L(string key, string fallback) => Loc.T($"{KeyPrefix}.{key}", fallback);
 
-    private const string KeystableKey = "Comm";
+    private const string KeyPrefix = "Comm";
 }
