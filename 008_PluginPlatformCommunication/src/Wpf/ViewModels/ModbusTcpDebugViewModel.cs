@@ -482,8 +482,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
 
     private async Task WriteSingleRegisterAsync()
     {
-        var value = WriteValue;
-        var writeBytes = TrySerializeValue(value, SelectedDataType, out var error);
+        var writeBytes = TrySerializeValue(WriteValue, SelectedDataType, out var error);
         if (writeBytes == null) { StatusText = error; AddDebugEntry("Error", error, functionCode: 6); return; }
 
         // 如果字节数超过 2，需要写多个寄存器
@@ -549,8 +548,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
 
     private async Task WriteMultipleRegistersAsync()
     {
-        var value = WriteValue;
-        var writeBytes = TrySerializeValues(value, SelectedDataType, out var error);
+        var writeBytes = TrySerializeValues(WriteValue, SelectedDataType, out var error);
         if (writeBytes == null) { StatusText = error; AddDebugEntry("Error", error, functionCode: 16); return; }
 
         await WriteMultipleRegistersWithBytesAsync(writeBytes);
@@ -634,16 +632,16 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
     {
         // Bits are packed least significant bit first, with value i going to byte i/8, bit i%8.
         // Nine values 1,0,1,1,0,0,0,0,1 give (9+7)/8 = 2 bytes, 0x0D and 0x01.
-        var coilCount = (values.Length + 7) / 8;
-        var data = new byte[coilCount];
+        var byteCount = (values.Length + 7) / 8;
+        var data = new byte[byteCount];
         for (var i = 0; i < values.Length; i++)
             if (values[i]) data[i / 8] |= (byte)(1 << (i % 8));
 
-        var mbap = BuildMbapHeader((ushort)(3 + coilCount), isResponse: true);
-        var pdu = new byte[2 + coilCount];
+        var mbap = BuildMbapHeader((ushort)(3 + byteCount), isResponse: true);
+        var pdu = new byte[2 + byteCount];
         pdu[0] = fc;
-        pdu[1] = (byte)coilCount;
-        Buffer.BlockCopy(data, 0, pdu, 2, coilCount);
+        pdu[1] = (byte)byteCount;
+        Buffer.BlockCopy(data, 0, pdu, 2, byteCount);
         return FormatFrame(mbap, pdu);
     }
 
@@ -683,20 +681,20 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
 
     private string BuildWriteMultipleCoilsFrame(ushort startAddr, bool[] values)
     {
-        var coilCount = (values.Length + 7) / 8;
-        var data = new byte[coilCount];
+        var byteCount = (values.Length + 7) / 8;
+        var data = new byte[byteCount];
         for (var i = 0; i < values.Length; i++)
             if (values[i]) data[i / 8] |= (byte)(1 << (i % 8));
 
-        var mbap = BuildMbapHeader((ushort)(7 + coilCount));
-        var pdu = new byte[6 + coilCount];
+        var mbap = BuildMbapHeader((ushort)(7 + byteCount));
+        var pdu = new byte[6 + byteCount];
         pdu[0] = 0x0F;
         pdu[1] = (byte)(startAddr >> 8);
         pdu[2] = (byte)(startAddr & 0xFF);
         pdu[3] = (byte)(values.Length >> 8);
         pdu[4] = (byte)(values.Length & 0xFF);
-        pdu[5] = (byte)coilCount;
-        Buffer.BlockCopy(data, 0, pdu, 6, coilCount);
+        pdu[5] = (byte)byteCount;
+        Buffer.BlockCopy(data, 0, pdu, 6, byteCount);
         return FormatFrame(mbap, pdu);
     }
 
@@ -811,7 +809,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
     }
     private static string FormatInt32(byte[] bytes, int offset)
     {
-        var v = (int)bytes[offset] << 24 | (int)bytes[offset + 1] << 16 | (int)bytes[offset + 2] << 8 | bytes[offset + 3];
+        var v = bytes[offset] << 24 | bytes[offset + 1] << 16 | bytes[offset + 2] << 8 | bytes[offset + 3];
         return $"{v} (0x{(uint)v:X8})";
     }
     private static string FormatFloat(byte[] bytes, int offset)
