@@ -281,8 +281,7 @@ public partial class ModbusRtuDebugViewModel : DebugConsoleViewModelBase<CommDeb
                             var strBytes = await TryReadSyncAsync(() => _modbusRtu.ReadModbus(addr, length * 2));
                             if (strBytes.IsSuccess)
                             {
-                                var str = System.Text.Encoding.ASCII.GetString(strBytes.Content).TrimEnd('\0');
-                                result = str;
+                                result = System.Text.Encoding.ASCII.GetString(strBytes.Content).TrimEnd('\0');
                                 break;
                             }
 
@@ -561,7 +560,7 @@ public partial class ModbusRtuDebugViewModel : DebugConsoleViewModelBase<CommDeb
         });
     }
 
-    #region 万国码
+    #region 本地化
     /// <summary>
     /// All keys are looked up under the "Comm." prefix.
     /// </summary>
