@@ -321,7 +321,7 @@ public sealed class CommCfgEditorViewModel : ResourceManagerViewModel<ChannelCfg
             if (Selected == null) return;
             // The flag comes from the panel matching the selected channel's protocol, not from the
             // sender, because the panels are shared across channels.
-            bool isConnected = Selected.ProtocolType switch
+            Selected.IsConnected = Selected.ProtocolType switch
             {
                 ProtocolType.Tcp => _tcpDebugViewModel?.IsConnected ?? false,
                 ProtocolType.Com => _serialDebugViewModel?.IsConnected ?? false,
@@ -329,7 +329,6 @@ public sealed class CommCfgEditorViewModel : ResourceManagerViewModel<ChannelCfg
                 ProtocolType.ModbusRtu => _modbusRtuDebugViewModel?.IsConnected ?? false,
                 _ => false
             };
-            Selected.IsConnected = isConnected;
             UpdateSummary();
         });
     }

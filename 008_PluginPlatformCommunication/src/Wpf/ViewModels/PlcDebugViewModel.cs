@@ -219,10 +219,9 @@ public sealed partial class PlcDebugViewModel : SDM.UI.Foundation.Mvvm.Observabl
         // Selection is kept across a refresh by key, compared case-insensitively. Otherwise the
         // default channel is chosen, then the first one. With no channels the first brand is
         // chosen, so the model list is still filled.
-        var selected = Channels.FirstOrDefault(x => string.Equals(x.ChannelKey, selectedChannelKey, StringComparison.OrdinalIgnoreCase))
-                       ?? Channels.FirstOrDefault(x => x.IsDefault)
-                       ?? Channels.FirstOrDefault();
-        SelectedChannel = selected;
+        SelectedChannel = Channels.FirstOrDefault(x => string.Equals(x.ChannelKey, selectedChannelKey, StringComparison.OrdinalIgnoreCase))
+                          ?? Channels.FirstOrDefault(x => x.IsDefault)
+                          ?? Channels.FirstOrDefault();
         if (SelectedChannel == null)
         {
             SelectedBrand = Brands.FirstOrDefault();
@@ -239,8 +238,7 @@ public sealed partial class PlcDebugViewModel : SDM.UI.Foundation.Mvvm.Observabl
             // Any previous client is torn down first, so reconnecting with new settings never
             // leaves two live channels. The new client is created only after that await finishes.
             await DisconnectCoreAsync();
-            var options = BuildOptions();
-            _client = _clientFactory.CreateChannel(_selectedModel.DriverKey, options);
+            _client = _clientFactory.CreateChannel(_selectedModel.DriverKey, BuildOptions());
             // The blocking Connect runs on the thread pool. IsConnecting keeps ConnectCommand
             // disabled meanwhile, so a second click cannot start a parallel connect.
             var result = await Task.Run(() => ConnectCore());
