@@ -65,7 +65,7 @@ public sealed partial class ModbusTcpDebugViewModel : DebugConsoleViewModelBase<
 
     #endregion
 
-    #region Service availability
+    #region Function Code Filters
 
     private static bool IsReadFunctionCode(ModbusFunctionCode code) =>
         code is ModbusFunctionCode.ReadCoil
