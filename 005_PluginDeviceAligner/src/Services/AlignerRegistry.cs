@@ -33,12 +33,12 @@ public sealed class AlignerRegistry : DeviceRegistry<IAligner>, IAlignerRegistry
     {
         // Protocol names are matched case-insensitively; any value other than Simulated or Jc48
         // throws during construction, and registry resolution fails with it.
-        if (string.Equals(config.Protocol, "Simulated", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(config.Protocol, AlignerProtocolKinds.Simulated, StringComparison.OrdinalIgnoreCase))
         {
             return new SimAligner(config, Logger);
         }
 
-        if (string.Equals(config.Protocol, "Jc48", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(config.Protocol, AlignerProtocolKinds.Jc48, StringComparison.OrdinalIgnoreCase))
         {
             // Each Jc48 device gets its own transport and channel, so two devices never share a
             // line buffer.
