@@ -34,10 +34,10 @@ public sealed class LoadPortRegistry : DeviceRegistry<ILoadPort>, ILoadPortRegis
     {
         // Protocol names are compared without regard to case. Any other value stops registry
         // construction with an exception.
-        if (string.Equals(config.Protocol, "Simulated", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(config.Protocol, LoadPortProtocolKinds.Simulated, StringComparison.OrdinalIgnoreCase))
             return new SimLoadPort(config, Logger);
 
-        if (string.Equals(config.Protocol, "RorzeSmif", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(config.Protocol, LoadPortProtocolKinds.RorzeSmif, StringComparison.OrdinalIgnoreCase))
         {
             // 此处创建传输层，交给 RorzeSmifLoadPort。
             var transport = new AsciiLineTransport(TransportChannelFactory.Create(config.Transport));
