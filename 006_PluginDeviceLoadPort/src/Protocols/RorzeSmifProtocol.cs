@@ -82,10 +82,10 @@ public sealed class RorzeSmifProtocol
         if (mapString.Length < slotCount)
             throw new InvalidOperationException($"Mapping 结果位数不符：期望 {slotCount}，实际 {mapString.Length}（原文：{mapString}）。");
 
-        var raw = new int[slotCount];
+        var codes = new int[slotCount];
         for (var i = 0; i < slotCount; i++)
         {
-            raw[i] = mapString[i] switch
+            codes[i] = mapString[i] switch
             {
                 '0' => 0,
                 '1' => 1,
@@ -94,7 +94,7 @@ public sealed class RorzeSmifProtocol
                 _ => throw new InvalidOperationException($"Mapping 结果包含未知字符 '{mapString[i]}'（原文：{mapString}）。"),
             };
         }
-        return SlotMap.FromRobotMapResult(raw);
+        return SlotMap.FromRobotMapResult(codes);
     }
 
     // ---------------- 传输层 ----------------
