@@ -49,8 +49,8 @@ namespace Plugin.Platform.Communication.Services
                     // Sorts by the first run of digits in the display name, so "S7-200" ranks by 7
                     // and "S7-1200" also by 7; names with no digits, or digit runs too long for an
                     // int, get 0 and sort first.
-                    string nameOnly = new string(m.DisplayName.SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
-                    return int.TryParse(nameOnly, out int result) ? result : 0;
+                    string digits = new string(m.DisplayName.SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
+                    return int.TryParse(digits, out int result) ? result : 0;
                 })
                 .ThenBy(m => m.DisplayName.ToUpper().Contains("SMART") ? 1 : 0)
                 .ToArray();
