@@ -49,7 +49,7 @@ public class CommunicationModule : IModule
 
         ConfigureManual(services);
 
-        ((IContainerExtension)containerRegistry).Populate(services);
+        containerRegistry.Populate(services);
     }
 
     private void ConfigureManual(IServiceCollection services)
