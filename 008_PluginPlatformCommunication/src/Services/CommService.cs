@@ -139,8 +139,7 @@ public class CommService : ICommService, IDisposable
         var normalizedConnectionString = NormalizeConnectionString(definition.ConnectionString);
 
         // 先校验并创建实例，确保参数有效（如果创建失败会抛出异常）
-        var channel = CreateChannel(normalizedKey, normalizedConnectionString, out _);
-        channel.Dispose();
+        CreateChannel(normalizedKey, normalizedConnectionString, out _).Dispose();
 
         var metadata = definition.Metadata is null
             ? null
@@ -484,8 +483,7 @@ public class CommService : ICommService, IDisposable
         {
             ct.ThrowIfCancellationRequested();
 
-            var snapshot = _definition.Capture();
-            var commOptions = snapshot.Communication;
+            var commOptions = _definition.Capture().Communication;
             var channelOptions = commOptions.Channels ?? new List<CommChannelDef>();
 
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
