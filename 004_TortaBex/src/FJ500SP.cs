@@ -38,26 +38,24 @@ namespace TortaBex
             {
                 // Each line is tagged with "X" and a single digit index, so more than ten lines
                 // would give a two-digit index.
-                char[] smss = ("X" + i.ToString("D1") + stm[i]).ToCharArray();
+                char[] lineChars = ("X" + i.ToString("D1") + stm[i]).ToCharArray();
 
                 StringBuilder sb = new StringBuilder();
-                for (int j = 0; j < smss.Length; j++)
+                for (int j = 0; j < lineChars.Length; j++)
                 {
                     // Only CJK Unified Ideographs go out as GB2312 bytes in hex; every other
                     // character goes out as its four-digit UTF-16 code.
-                    if (smss[j] >= 0x4E00 && smss[j] <= 0x9FFF)
+                    if (lineChars[j] >= 0x4E00 && lineChars[j] <= 0x9FFF)
                     {
-                        int ksd = (int)smss[j];
-                        char mp = (char)ksd;
                         Encoding code = Encoding.GetEncoding("GB2312");
-                        byte[] mybyte = code.GetBytes(new char[] { mp });
-                        string s11 = BitConverter.ToString(mybyte);
-                        s11 = s11.Replace("-", "");
-                        sb.Append(s11);
+                        byte[] gb2312Bytes = code.GetBytes(new char[] { lineChars[j] });
+                        string hex = BitConverter.ToString(gb2312Bytes);
+                        hex = hex.Replace("-", "");
+                        sb.Append(hex);
                     }
                     else
                     {
-                        sb.AppendFormat("{0:X4}", (int)smss[j]);
+                        sb.AppendFormat("{0:X4}", (int)lineChars[j]);
                     }
                 }
                 sendcode += sb.ToString();
@@ -67,8 +65,8 @@ namespace TortaBex
             // The length placeholder counts the hex text after the five characters of the command
             // prefix and the '?', so it excludes those and is filled in before the checksum is
             // taken.
-            int pex = sendcode.Length - 5;
-            sendcode = sendcode.Replace("?", pex.ToString("X4"));
+            int dataLength = sendcode.Length - 5;
+            sendcode = sendcode.Replace("?", dataLength.ToString("X4"));
             sendcode += CheckSum(sendcode);
             return stx + sendcode + etx;
         }
@@ -80,10 +78,10 @@ namespace TortaBex
         public string SelMsg(string msg)
         {
             string sendcode = "1200";
-            int sdlong = msg.Length;
+            int msgLength = msg.Length;
             // The length is the character count of msg in two hex digits, and msg is sent as
             // given, unencoded.
-            sendcode += sdlong.ToString("X2");
+            sendcode += msgLength.ToString("X2");
             sendcode += msg;
             string cksum = CheckSum(sendcode);
             sendcode += cksum;
@@ -97,25 +95,25 @@ namespace TortaBex
         /// <returns>返回值</returns>
         public string GetAck(string code)
         {
-            string sxtt = "";
+            string ack = "";
             // "~FF" is checked first; otherwise "00" at positions 3 and 4 means success, and
             // anything else gives "0E".
             if (code.Length > 3 && code[0] == '~' && code[1] == 'F' && code[2] == 'F')
             {
-                sxtt = "0F";
+                ack = "0F";
             }
             else
             {
                 if (code.Length > 4 && code[0] == '~' && code[3] == '0' && code[4] == '0')
                 {
-                    sxtt = "00";
+                    ack = "00";
                 }
                 else
                 {
-                    sxtt = "0E";
+                    ack = "0E";
                 }
             }
-            return sxtt;
+            return ack;
         }
 
         /// <summary>
@@ -124,8 +122,8 @@ namespace TortaBex
         /// <returns>命令</returns>
         public string CheckState()
         {
-            string st = "04000000FE7C";
-            return stx + st + etx;
+            string sendcode = "04000000FE7C";
+            return stx + sendcode + etx;
         }
 
         /// <summary>
@@ -135,16 +133,16 @@ namespace TortaBex
         /// <returns>返回状态</returns>
         public string GetState(string sta)
         {
-            string scode = "";
+            string state = "";
             // The status digits at 7 and 8 are summed as hex digit values: any non-zero digit means
             // ready; "00" there, a short reply or one not starting with '~' gives "0E".
             if (sta.Length > 9 && sta[0] == '~' && System.Convert.ToByte(sta[7].ToString(), 16) + System.Convert.ToByte(sta[8].ToString(), 16) > 0)
             {
-                scode = "00";
+                state = "00";
             }
             else
-                scode = "0E";
-            return scode;
+                state = "0E";
+            return state;
         }
         private static string stx = System.Convert.ToChar(0x7E).ToString();
         private static string etx = System.Convert.ToChar(0x0D).ToString();
@@ -165,7 +163,7 @@ namespace TortaBex
                 int csum = 0;
                 for (int i = 0; i < code.Length; i++)
                 {
-                    csum += (int)code[i];
+                    csum += code[i];
                 }
                 csum %= 65536;
                 // Two's complement of the 16-bit sum, so the sum plus the checksum wraps to zero;
