@@ -46,8 +46,7 @@ namespace ZPLPrintDLL
                     break;
             }
             string boxStr=getBoxFlie(path);
-            string returnStr = replaceGXStr(PrintStr, boxStr);
-            return returnStr;
+            return replaceGXStr(PrintStr, boxStr);
         }  
         private string MidStrEx_New(string sourse, string startstr, string endstr)
         {
@@ -57,13 +56,13 @@ namespace ZPLPrintDLL
         private int GetFontSize(string hw)
         {
             int out_Size = 9;
-            string[] temp = hw.Split(new char[] { ',' });
+            string[] fields = hw.Split(new char[] { ',' });
             try
             {
               // Height is the first comma field after "A0N,", divided by 2.8 and rounded: a height
               // of 28 gives 28 / 2.8 + 0.4 = 10.4, so size 10. Non-numeric or empty text keeps the
               // default of 9.
-              out_Size=(int)(Convert.ToDouble(temp[0]) / 2.8+0.4);
+              out_Size=(int)(Convert.ToDouble(fields[0]) / 2.8+0.4);
             }
             catch { }
             return out_Size;
@@ -73,40 +72,40 @@ namespace ZPLPrintDLL
         {
             StringBuilder sb = new StringBuilder();
             long color = 0;
-            long clen = 0;
-            int IntVar = 0;
+            long bitCount = 0;
+            int byteValue = 0;
             for (int h = 0; h < img.Size.Height; h++)
             {
                 for (int w = 0; w < img.Size.Width; w++)
                 {
-                    IntVar *= 2;
+                    byteValue *= 2;
                     color = img.GetPixel(w, h).ToArgb();
-                    string read = color.ToString("X");
+                    string colorHex = color.ToString("X");
                     // A pixel counts as printed (bit 1) when its RGB hex text sorts below
                     // "BBBBBB", so darker pixels set bits.
-                    if (read.Substring(read.Length - 6, 6).CompareTo("BBBBBB") < 0)
+                    if (colorHex.Substring(colorHex.Length - 6, 6).CompareTo("BBBBBB") < 0)
                     {
-                        IntVar += 1;
+                        byteValue += 1;
                     }
-                    clen += 1;
+                    bitCount += 1;
                     if (w == img.Size.Width - 1)
                     {
                         // At the end of each pixel row, a partial byte is shifted left to pad with
                         // zero bits. This keeps every row byte-aligned, so each row has the byte
                         // count used in the "~DGR" header.
-                        if (clen < 8)
+                        if (bitCount < 8)
                         {
-                            IntVar <<= (8 - (int)clen);
-                            sb.Append(IntVar.ToString("X").PadLeft(2, '0'));
-                            IntVar = 0;
-                            clen = 0;
+                            byteValue <<= (8 - (int)bitCount);
+                            sb.Append(byteValue.ToString("X").PadLeft(2, '0'));
+                            byteValue = 0;
+                            bitCount = 0;
                         }
                     }
-                    if (clen >= 8)
+                    if (bitCount >= 8)
                     {
-                        sb.Append(IntVar.ToString("X").PadLeft(2, '0'));
-                        IntVar = 0;
-                        clen = 0;
+                        sb.Append(byteValue.ToString("X").PadLeft(2, '0'));
+                        byteValue = 0;
+                        bitCount = 0;
                     }
                 }
                 sb.Append(Environment.NewLine);
@@ -139,13 +138,13 @@ namespace ZPLPrintDLL
             Bitmap img = CreateImage(data, font);
             // Total bytes = bytes per row * rows. For example, a width of 20 gives 3 bytes per
             // row, and a height of 30 gives 90 bytes.
-            string x = ((img.Size.Width / 8) + ((img.Size.Width % 8) == 0 ? 0 : 1)) * img.Size.Height + "";
-            string y = (img.Size.Width / 8) + ((img.Size.Width % 8) == 0 ? 0 : 1) + "";
-            string s = ConvertImageToCode(img);
-            string ss = string.Format("~DGR:{0}.GRF,{1},{2},{3}", name, x, y, s);
+            string totalBytes = ((img.Size.Width / 8) + ((img.Size.Width % 8) == 0 ? 0 : 1)) * img.Size.Height + "";
+            string bytesPerRow = (img.Size.Width / 8) + ((img.Size.Width % 8) == 0 ? 0 : 1) + "";
+            string imageHex = ConvertImageToCode(img);
+            string download = string.Format("~DGR:{0}.GRF,{1},{2},{3}", name, totalBytes, bytesPerRow, imageHex);
             img.Dispose();
             font.Dispose();
-            return ss;
+            return download;
         }
 
          private bool HasChinese(string str)
@@ -173,13 +172,13 @@ namespace ZPLPrintDLL
               
                 for (int i = strlist.Length; i >= 1; i--)
                 {
-                    string temp = strlist[i - 1];
-                    if (HasChinese(temp))
+                    string value = strlist[i - 1];
+                    if (HasChinese(value))
                     {
                        // This throws if the row index has no matching "%%" row recorded in dt, or
                        // if the size text is not a whole number.
                        float size= Convert.ToInt16(dt.Select("Name = '%%" + i+"'")[0]["Size"].ToString());
-                       string newStr = ZPLStr(temp, i.ToString(), size);
+                       string newStr = ZPLStr(value, i.ToString(), size);
                        // Every graphic download is inserted right after "^LS0", so the template
                        // must contain that marker for the image to be sent before use.
                        returnStr = returnStr.Replace("^LS0", "^LS0\r\n" + newStr);
@@ -204,7 +203,6 @@ namespace ZPLPrintDLL
             fileStream.Seek(0, SeekOrigin.Begin);
             BinaryReader binaryReader = new BinaryReader(fileStream, Encoding.Default);
             byte[] data = new byte[fileStream.Length];
-            ASCIIEncoding ascii = new ASCIIEncoding();
             string returnStr = "";
             data = binaryReader.ReadBytes(data.Length);
             returnStr = Encoding.Default.GetString(data);
